@@ -7,22 +7,6 @@ using System.Security.Cryptography;
 
 namespace TorveLix.Core.Licensing;
 
-/// <summary>授权状态：Valid/Unregistered/Expired/Invalid 四种。</summary>
-public sealed record LicenseStatus(
-    string State,
-    string Message,
-    bool CanManageLicense,
-    string? CustomerName = null,
-    DateTimeOffset? ServiceExpiresAt = null,
-    string? Detail = null);
-
-public sealed class LicenseOptions
-{
-    public string FilePath { get; set; } = "license/spruce.license";
-    public string AuthorityUrl { get; set; } = "";
-    public string MachineIdFile { get; set; } = "/etc/machine-id";
-}
-
 /// <summary>离线注册码协议：第一段为 Base64Url JSON 规格，第二段为 RSA-SHA256 签名。</summary>
 public static class LicenseProtocol
 {

@@ -1,0 +1,95 @@
+using System.Data.Common;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
+using TorveLix.Core.Configuration;
+using TorveLix.Entity.SystemModels;
+
+namespace TorveLix.Core.EFDbContext
+{
+    /// <summary>按 appsettings 中 DbContexts:{名称} 的 DbType 与 Connection 连接数据库的上下文</summary>
+    public abstract class BaseDbContext : DbContext
+    {
+        private static readonly Dictionary<string, ServerVersion> MySqlVersions = new();
+
+        static BaseDbContext()
+        {
+            // DateTime.Now 写入 timestamp without time zone
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+        }
+
+        protected BaseDbContext() { }
+
+        protected BaseDbContext(DbContextOptions options) : base(options) { }
+
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+        {
+            if (optionsBuilder.IsConfigured) return;
+            string name = GetType().Name;
+            string connection = AppSetting.GetConnectionString(name);
+            switch (AppSetting.GetDbType(name))
+            {
+                case "MySql":
+                    ServerVersion version;
+                    lock (MySqlVersions)
+                    {
+                        if (!MySqlVersions.TryGetValue(connection, out version))
+                            MySqlVersions[connection] = version = ServerVersion.AutoDetect(connection);
+                    }
+                    optionsBuilder.UseMySql(connection, version);
+                    break;
+                case "PgSql":
+                    optionsBuilder.UseNpgsql(connection);
+                    break;
+                case "MsSql":
+                    optionsBuilder.UseSqlServer(connection);
+                    break;
+                default:
+                    throw new InvalidOperationException($"未配置 DbContexts:{name}:DbType");
+            }
+        }
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            foreach (Type type in typeof(BaseEntity).Assembly.GetTypes().Where(x => x.IsClass && !x.IsAbstract && typeof(BaseEntity).IsAssignableFrom(x)))
+                modelBuilder.Entity(type);
+            base.OnModelCreating(modelBuilder);
+        }
+
+        /// <summary>创建模型中数据库还没有的表</summary>
+        public void CreateMissingTables()
+        {
+            DbConnection connection = Database.GetDbConnection();
+            bool opened = connection.State != System.Data.ConnectionState.Open;
+            if (opened) connection.Open();
+            try
+            {
+                var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                using (DbCommand command = connection.CreateCommand())
+                {
+                    command.CommandText = Database.IsNpgsql()
+                        ? "SELECT table_name FROM information_schema.tables WHERE table_schema = current_schema()"
+                        : Database.IsSqlServer()
+                        ? "SELECT table_name FROM information_schema.tables WHERE table_schema = SCHEMA_NAME()"
+                        : "SELECT table_name FROM information_schema.tables WHERE table_schema = DATABASE()";
+                    using DbDataReader reader = command.ExecuteReader();
+                    while (reader.Read()) existing.Add(reader.GetString(0));
+                }
+#pragma warning disable EF1001
+                var operations = this.GetService<IMigrationsModelDiffer>().GetDifferences(null, this.GetService<IDesignTimeModel>().Model.GetRelationalModel())
+                    .Where(x => x is CreateTableOperation t ? !existing.Contains(t.Name) : x is CreateIndexOperation i && !existing.Contains(i.Table))
+                    .ToList();
+#pragma warning restore EF1001
+                if (operations.Count == 0) return;
+                foreach (MigrationCommand command in this.GetService<IMigrationsSqlGenerator>().Generate(operations, this.GetService<IDesignTimeModel>().Model))
+                    Database.ExecuteSqlRaw(command.CommandText);
+            }
+            finally
+            {
+                if (opened) connection.Close();
+            }
+        }
+    }
+}
