@@ -24,7 +24,7 @@ namespace TorveLix.Tests
         public static readonly string PgSql = Environment.GetEnvironmentVariable("TORVELIX_PGSQL")
             ?? "Host=127.0.0.1;Port=5432;Database=torvelix_test;Username=torvelix;Password=torvelix;";
 
-        private static readonly Dictionary<string, TestHost> Hosts = new();
+        private static TestHost _current;
         public string DbType { get; }
         public Dictionary<string, string> Settings { get; } = new();
 
@@ -36,23 +36,28 @@ namespace TorveLix.Tests
             foreach (var item in settings ?? new()) Settings[item.Key] = item.Value;
         }
 
-        /// <summary>One started host per database for the whole run.</summary>
-        public static TestHost For(string dbType)
+        /// <summary>
+        /// The started host for a database and extra settings. AppSetting and the caches the start loads are
+        /// process-wide, so one host runs at a time: asking for another stops the current one first.
+        /// </summary>
+        public static TestHost For(string dbType, Dictionary<string, string> settings = null)
         {
-            lock (Hosts)
+            var wanted = new TestHost(dbType, settings);
+            if (_current != null && _current.Settings.Count == wanted.Settings.Count && !_current.Settings.Except(wanted.Settings).Any())
             {
-                if (!Hosts.TryGetValue(dbType, out var host))
-                {
-                    Hosts[dbType] = host = new TestHost(dbType);
-                    host.CreateClient().Dispose();
-                }
-                return host;
+                wanted.Dispose();
+                return _current;
             }
+            _current?.Dispose();
+            foreach (var item in _current?.Settings ?? new()) Environment.SetEnvironmentVariable(item.Key.Replace(":", "__"), null);
+            foreach (var item in wanted.Settings) Environment.SetEnvironmentVariable(item.Key.Replace(":", "__"), item.Value);
+            _current = wanted;
+            wanted.CreateClient().Dispose();
+            return wanted;
         }
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
-            foreach (var item in Settings) builder.UseSetting(item.Key, item.Value);
             builder.ConfigureServices(services => services.AddControllers().AddApplicationPart(typeof(TestHost).Assembly));
         }
 
