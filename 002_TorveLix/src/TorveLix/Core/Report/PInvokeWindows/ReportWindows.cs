@@ -1505,6 +1505,8 @@ namespace TorveLix.Core.Report.PInvokeWindows
         public event _ExportEventFun ExportBegin;
         public event _ExportEventFun ExportEnd;
 
+        private readonly List<Delegate> boundEvents = new List<Delegate>();
+        private T Keep<T>(T d) where T : Delegate { boundEvents.Add(d); return d; }
         /// <summary>
         /// Attaches a native callback only for events that already have at least one subscriber
         /// when this runs. Handlers added after BindEvents are never wired to the engine, so
@@ -1512,112 +1514,111 @@ namespace TorveLix.Core.Report.PInvokeWindows
         /// </summary>
         public void BindEvents()
         {
-            // The delegate passed to native code is a method group on this instance, made fresh
-            // for each call, and this class keeps no reference to it. The engine can call it only
-            // while that delegate object is still alive in managed memory.
+            // Each delegate passed to native code is kept on this instance (Keep), so the engine can
+            // call it for as long as the report lives.
             if (BeforePostRecord != null && BeforePostRecord.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventBeforePostRecord2(this.NativeHandle, this.BeforePostRecordImpl);
+                RawAPI.GRAttachEventBeforePostRecord2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.BeforePostRecordImpl));
             }
             if (BeforeSort != null && BeforeSort.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventBeforeSort2(this.NativeHandle, this.BeforeSortImpl);
+                RawAPI.GRAttachEventBeforeSort2(this.NativeHandle, Keep<RawAPI.StringArgEventFun>(this.BeforeSortImpl));
             }
             if (ChartRequestData != null && ChartRequestData.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventChartRequestData2(this.NativeHandle, this.ChartRequestDataImpl);
+                RawAPI.GRAttachEventChartRequestData2(this.NativeHandle, Keep<RawAPI.ChartEventFun>(this.ChartRequestDataImpl));
             }
             if (ControlCustomDraw != null && ControlCustomDraw.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventControlCustomDraw2(this.NativeHandle, this.ControlCustomDrawImpl);
+                RawAPI.GRAttachEventControlCustomDraw2(this.NativeHandle, Keep<RawAPI.ControlCustomDrawEventFun>(this.ControlCustomDrawImpl));
             }
             if (ExportBegin != null && ExportBegin.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventExportBegin2(this.NativeHandle, this.ExportBeginImpl);
+                RawAPI.GRAttachEventExportBegin2(this.NativeHandle, Keep<RawAPI.ExportEventFun>(this.ExportBeginImpl));
             }
             if (ExportEnd != null && ExportEnd.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventExportEnd2(this.NativeHandle, this.ExportEndImpl);
+                RawAPI.GRAttachEventExportEnd2(this.NativeHandle, Keep<RawAPI.ExportEventFun>(this.ExportEndImpl));
             }
             if (FetchRecord != null && FetchRecord.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventFetchRecord2(this.NativeHandle, this.FetchRecordImpl);
+                RawAPI.GRAttachEventFetchRecord2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.FetchRecordImpl));
             }
             if (FieldGetDisplayText != null && FieldGetDisplayText.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventFieldGetDisplayText2(this.NativeHandle, this.FieldGetDisplayTextImpl);
+                RawAPI.GRAttachEventFieldGetDisplayText2(this.NativeHandle, Keep<RawAPI.FieldEventFun>(this.FieldGetDisplayTextImpl));
             }
             if (GeneratePagesBegin != null && GeneratePagesBegin.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventGeneratePagesBegin2(this.NativeHandle, this.GeneratePagesBeginImpl);
+                RawAPI.GRAttachEventGeneratePagesBegin2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.GeneratePagesBeginImpl));
             }
             if (GeneratePagesEnd != null && GeneratePagesEnd.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventGeneratePagesEnd2(this.NativeHandle, this.GeneratePagesEndImpl);
+                RawAPI.GRAttachEventGeneratePagesEnd2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.GeneratePagesEndImpl));
             }
             if (GroupBegin != null && GroupBegin.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventGroupBegin2(this.NativeHandle, this.GroupBeginImpl);
+                RawAPI.GRAttachEventGroupBegin2(this.NativeHandle, Keep<RawAPI.GroupEventFun>(this.GroupBeginImpl));
             }
             if (GroupEnd != null && GroupEnd.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventGroupEnd2(this.NativeHandle, this.GroupEndImpl);
+                RawAPI.GRAttachEventGroupEnd2(this.NativeHandle, Keep<RawAPI.GroupEventFun>(this.GroupEndImpl));
             }
             if (Initialize != null && Initialize.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventInitialize2(this.NativeHandle, this.InitializeImpl);
+                RawAPI.GRAttachEventInitialize2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.InitializeImpl));
             }
             if (PageEnd != null && PageEnd.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventPageEnd2(this.NativeHandle, this.PageEndImpl);
+                RawAPI.GRAttachEventPageEnd2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.PageEndImpl));
             }
             if (PageProcessRecord != null && PageProcessRecord.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventPageProcessRecord2(this.NativeHandle, this.PageProcessRecordImpl);
+                RawAPI.GRAttachEventPageProcessRecord2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.PageProcessRecordImpl));
             }
             if (PageStart != null && PageStart.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventPageStart2(this.NativeHandle, this.PageStartImpl);
+                RawAPI.GRAttachEventPageStart2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.PageStartImpl));
             }
             if (PrintAborted != null && PrintAborted.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventPrintAborted2(this.NativeHandle, this.PrintAbortedImpl);
+                RawAPI.GRAttachEventPrintAborted2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.PrintAbortedImpl));
             }
             if (PrintBegin != null && PrintBegin.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventPrintBegin2(this.NativeHandle, this.PrintBeginImpl);
+                RawAPI.GRAttachEventPrintBegin2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.PrintBeginImpl));
             }
             if (PrintEnd != null && PrintEnd.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventPrintEnd2(this.NativeHandle, this.PrintEndImpl);
+                RawAPI.GRAttachEventPrintEnd2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.PrintEndImpl));
             }
             if (PrintPage != null && PrintPage.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventPrintPage2(this.NativeHandle, this.PrintPageImpl);
+                RawAPI.GRAttachEventPrintPage2(this.NativeHandle, Keep<RawAPI.IntArgEventFun>(this.PrintPageImpl));
             }
             if (ProcessBegin != null && ProcessBegin.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventProcessBegin2(this.NativeHandle, this.ProcessBeginImpl);
+                RawAPI.GRAttachEventProcessBegin2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.ProcessBeginImpl));
             }
             if (ProcessEnd != null && ProcessEnd.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventProcessEnd2(this.NativeHandle, this.ProcessEndImpl);
+                RawAPI.GRAttachEventProcessEnd2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.ProcessEndImpl));
             }
             if (ProcessRecord != null && ProcessRecord.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventProcessRecord2(this.NativeHandle, this.ProcessRecordImpl);
+                RawAPI.GRAttachEventProcessRecord2(this.NativeHandle, Keep<RawAPI.GeneralEventFun>(this.ProcessRecordImpl));
             }
             if (RuntimeError != null && RuntimeError.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventRuntimeError2(this.NativeHandle, this.RuntimeErrorImpl);
+                RawAPI.GRAttachEventRuntimeError2(this.NativeHandle, Keep<RawAPI.RuntimeErrorEventFun>(this.RuntimeErrorImpl));
             }
             if (SectionFormat != null && SectionFormat.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventSectionFormat2(this.NativeHandle, this.SectionFormatImpl);
+                RawAPI.GRAttachEventSectionFormat2(this.NativeHandle, Keep<RawAPI.SectionEventFun>(this.SectionFormatImpl));
             }
             if (TextBoxGetDisplayText != null && TextBoxGetDisplayText.GetInvocationList().Length != 0)
             {
-                RawAPI.GRAttachEventTextBoxGetDisplayText2(this.NativeHandle, this.TextBoxGetDisplayTextImpl);
+                RawAPI.GRAttachEventTextBoxGetDisplayText2(this.NativeHandle, Keep<RawAPI.TextBoxEventFun>(this.TextBoxGetDisplayTextImpl));
             }
         }
 
@@ -1701,11 +1702,12 @@ namespace TorveLix.Core.Report.PInvokeWindows
         /// <summary>
         /// Frees the native report only when this instance created it, so wrappers around handles
         /// returned by FiringReport or ParentReport never release a report that another object
-        /// owns. The finalizer also calls this method, so it may run twice if called by hand first.
+        /// owns. The finalizer also calls this method; a zero handle (never created, or already
+        /// released, as _Free zeroes it) is skipped.
         /// </summary>
         public void Release()
         {
-            if (selfCreated)
+            if (selfCreated && handle != IntPtr.Zero)
             {
                 ReportRelease(this.handle);
             }
