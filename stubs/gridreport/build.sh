@@ -3,4 +3,4 @@
 set -e
 cd "$(dirname "$0")"
 command -v gcc >/dev/null || { apt-get update -qq && apt-get install -y -qq gcc; }
-gcc -shared -fPIC -O2 -Wall -Wno-unused-parameter -Wno-unused-variable -o libgridreport.so gridreport.c
+gcc -shared -fPIC -O2 -Wall -o libgridreport.so gridreport.c
