@@ -2,9 +2,13 @@ using System.Text;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
 using TorveLix.Core.Configuration;
+using TorveLix.Core.BaseProvider.DictionaryComponent;
 using TorveLix.Core.EFDbContext;
+using TorveLix.Core.Extensions.AutofacManager;
 using TorveLix.Core.Licensing;
 using TorveLix.Core.ManageUser;
+using TorveLix.Core.Models;
+using TorveLix.Core.UserManager;
 
 var builder = WebApplication.CreateBuilder(args);
 AppSetting.Init(builder.Configuration);
@@ -22,12 +26,19 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
 });
 builder.Services.AddDbContext<SysDbContext>();
 builder.Services.AddScoped<UserContext>();
+builder.Services.AddModule();
 builder.Services.AddControllers().AddNewtonsoftJson();
 
 var app = builder.Build();
 TorveLix.Core.Utilities.HttpContext.Configure(app.Services.GetRequiredService<IHttpContextAccessor>());
 using (var scope = app.Services.CreateScope())
-    scope.ServiceProvider.GetRequiredService<SysDbContext>().CreateMissingTables();
+{
+    var db = scope.ServiceProvider.GetRequiredService<SysDbContext>();
+    db.CreateMissingTables();
+    TableColumnContext.Reload(db);
+    DictionaryListService.Reload(db);
+    IdentityCode.Reload(db);
+}
 LicenseRuntime.CheckEntityContract();
 
 app.UseAuthentication();

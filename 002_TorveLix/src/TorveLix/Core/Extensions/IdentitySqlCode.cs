@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using TorveLix.Core.AuthorizationHandler;
 using TorveLix.Core.BaseProvider;
 using TorveLix.Core.Configuration;
 using TorveLix.Core.Const;

@@ -52,8 +52,7 @@ namespace TorveLix.Core.Generic
 
             // 存在逻辑删除字段时，只查询未删除的数据
             string logicDelField = this.GetLogicDelField(Columns);
-            // Filter may still be null here when neither Filter nor Wheres was supplied, so adding
-            // the logic-delete condition assumes a list exists.
+            options.Filter ??= new List<SearchParameters>();
             if (logicDelField != null)
             {
                 options.Filter.Add(new SearchParameters { Name = logicDelField, Value = "0" });
@@ -650,7 +649,7 @@ namespace TorveLix.Core.Generic
             using (var stream = formFile.OpenReadStream())
             {
                 var readResult = GenericExcelImportHelper.ReadRowsByCellOptions(
-                    TableInfo.TableName, stream, startCol: 1, skipFields: ignoreFields);
+                    TableInfo.TableName, stream, importStartRowIndex: 1, ignoreFields: ignoreFields);
                 if (!readResult.Status)
                     return readResult;
                 // Rows read from the sheet with no cells are dropped before validation.

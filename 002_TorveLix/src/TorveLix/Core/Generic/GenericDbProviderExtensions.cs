@@ -6,7 +6,6 @@ using TorveLix.Core.Configuration;
 using TorveLix.Core.ManageUser;
 using TorveLix.Core.UserManager;
 using TorveLix.Core.Utilities;
-using TorveLix.Core.Utilities.Http;
 using TorveLix.Entity.AttributeManager;
 using TorveLix.Entity.DomainModels;
 namespace TorveLix.Core.Generic

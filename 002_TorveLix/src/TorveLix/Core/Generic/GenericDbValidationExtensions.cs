@@ -282,7 +282,7 @@ namespace TorveLix.Core.Generic
         /// 1) 列类型是 Guid 而值为 System.Guid → 固定 DbType.Guid。
         /// 2) 列类型未知时按参数运行时类型推断（避免一律 String 与 Guid PK 冲突）。
         /// </summary>
-        internal static DbType? EffectiveDapperDbType(object value, TableColumnField col)
+        internal static DbType? EffectiveDapperDbType(this object value, TableColumnField col)
         {
             // A Guid value in a Guid column is bound as DbType.Guid before any other rule is
             // applied.
@@ -322,7 +322,7 @@ namespace TorveLix.Core.Generic
             }
         }
 
-        internal static bool IsGuidColumn(TableColumnField col)
+        internal static bool IsGuidColumn(this TableColumnField col)
         {
             if (col == null) return false;
             if (col.GetDbType() == DbType.Guid) return true;

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Dapper;
+using TorveLix.Core.DBManager;
+using TorveLix.Core.Extensions;
 using TorveLix.Core.ManageUser;
 using TorveLix.Core.UserManager;
 using TorveLix.Entity.DomainModels;
@@ -18,6 +21,20 @@ namespace TorveLix.Core.Tenancy
         private static string ResolvePermissionTableName(string tableName)
         {
             return tableName;
+        }
+
+        /// <summary>
+        /// 非超级管理员：把其角色对该表的行规则（Sys_RoleTableRule.Rules）加入 filters，由 BuildWhere 拼入查询。返回 sql。
+        /// </summary>
+        public static string CreateTenancySqlFilter(string tableName, string sql, List<SearchParameters> filters, DynamicParameters parameters, string arg1, string arg2)
+        {
+            if (UserContext.Current.IsSuperAdmin) return sql;
+            string table = ResolvePermissionTableName(tableName);
+            var roleIds = UserContext.Current.RoleIds;
+            foreach (string rules in DBServerProvider.DbContext.Set<Sys_RoleTableRule>()
+                .Where(x => x.TableName == table && roleIds.Contains(x.RoleId)).Select(s => s.Rules).ToList())
+                AddCustomFilters(filters, rules.DeserializeObject<List<Dictionary<string, string>>>());
+            return sql;
         }
 
         #endregion

@@ -1,0 +1,10 @@
+namespace TorveLix.Core.Const
+{
+    public enum DbCurrentType
+    {
+        MySql,
+        PgSql,
+        MsSql,
+        Oracle
+    }
+}

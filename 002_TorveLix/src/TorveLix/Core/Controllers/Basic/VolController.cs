@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Mvc;
+
+namespace TorveLix.Core.Controllers.Basic
+{
+    public class VolController : Controller
+    {
+    }
+}

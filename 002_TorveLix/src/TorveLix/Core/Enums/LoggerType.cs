@@ -1,0 +1,12 @@
+namespace TorveLix.Core.Enums
+{
+    public enum LoggerType
+    {
+        Info,
+        Error,
+        Add,
+        Edit,
+        Del,
+        Audit
+    }
+}

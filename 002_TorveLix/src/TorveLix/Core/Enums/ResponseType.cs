@@ -1,0 +1,10 @@
+namespace TorveLix.Core.Enums
+{
+    public enum ResponseType
+    {
+        SaveSuccess,
+        EidtSuccess,
+        DelSuccess,
+        KeyError
+    }
+}
