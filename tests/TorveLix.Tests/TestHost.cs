@@ -4,6 +4,8 @@ using System.Security.Claims;
 using System.Text;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using TorveLix.Core.Configuration;
@@ -58,7 +60,11 @@ namespace TorveLix.Tests
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
-            builder.ConfigureServices(services => services.AddControllers().AddApplicationPart(typeof(TestHost).Assembly));
+            builder.ConfigureServices(services =>
+            {
+                services.AddControllers().AddApplicationPart(typeof(TestHost).Assembly);
+                services.ConfigureDbContext<SysDbContext>(o => o.ReplaceService<IModelCustomizer, TestModelCustomizer>());
+            });
         }
 
         public T InScope<T>(Func<IServiceProvider, T> action)

@@ -1,5 +1,6 @@
 using System.Text;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using TorveLix.Core.Configuration;
 using TorveLix.Core.BaseProvider.DictionaryComponent;
@@ -25,9 +26,10 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
     };
 });
 builder.Services.AddDbContext<SysDbContext>();
+builder.Services.AddScoped<DbContext>(sp => sp.GetRequiredService<SysDbContext>());
 builder.Services.AddScoped<UserContext>();
 builder.Services.AddModule();
-builder.Services.AddControllers().AddNewtonsoftJson();
+builder.Services.AddControllersWithViews().AddNewtonsoftJson();
 
 var app = builder.Build();
 TorveLix.Core.Utilities.HttpContext.Configure(app.Services.GetRequiredService<IHttpContextAccessor>());

@@ -26,6 +26,21 @@ namespace TorveLix.Core.Extensions
         /// <summary>写入修改人 id、修改人、修改时间（AppSetting.ModifyMember 的字段）</summary>
         public static Dictionary<string, object> SetModifyDefaultVal(this Dictionary<string, object> data) => SetMember(data, AppSetting.ModifyMember);
 
+        /// <summary>按 AppSetting.CreateMember 的字段写入实体的创建人 id、创建人、创建时间</summary>
+        public static T SetCreateDefaultVal<T>(this T entity, UserInfo userInfo = null) => SetMember(entity, AppSetting.CreateMember, userInfo);
+
+        public static T SetModifyDefaultVal<T>(this T entity, UserInfo userInfo = null) => SetMember(entity, AppSetting.ModifyMember, userInfo);
+
+        private static T SetMember<T>(T entity, CreateMember member, UserInfo userInfo)
+        {
+            userInfo ??= UserContext.Current?.UserInfo ?? new UserInfo();
+            void Set(string field, object value) => typeof(T).GetProperty(field ?? "", System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)?.SetValue(entity, value);
+            Set(member?.UserIdField, userInfo.User_Id);
+            Set(member?.UserNameField, userInfo.UserTrueName);
+            Set(member?.DateField, DateTime.Now);
+            return entity;
+        }
+
         private static Dictionary<string, object> SetMember(Dictionary<string, object> data, CreateMember member)
         {
             UserContext user = UserContext.Current;

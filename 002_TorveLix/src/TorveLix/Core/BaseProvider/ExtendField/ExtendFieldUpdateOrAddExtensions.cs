@@ -336,9 +336,9 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                 var keyProperty = item.Key.GetKeyProperty();
                 foreach (var row in item.Value.ExtendRows ?? new List<ExtendDetailRowPayload>())
                 {
-                    // Keeps keys that were already known. A row without a bound entity keeps an
-                    // empty key.
-                    if (!string.IsNullOrEmpty(row.DetailKeyValue) || row.DetailEntity == null)
+                    // New rows take the key of their saved entity (a sent "0" or empty Guid is no
+                    // key); other rows keep a known key. A row without a bound entity keeps its key.
+                    if (!row.IsAdd && !string.IsNullOrEmpty(row.DetailKeyValue) || row.DetailEntity == null)
                     {
                         continue;
                     }
@@ -523,16 +523,16 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                 return;
             }
 
-            var mode = (def.EditType ?? def.ColumnType ?? "string").ToLower();
-            // Tries the invariant culture first, then the current culture. Text that cannot be
-            // parsed is still kept in ValueText, and number and date stay null.
-            if (mode is "number" or "int" or "long" or "decimal" or "float" or "byte" &&
+            // The same column the filters read. Tries the invariant culture first, then the current
+            // culture. Text that cannot be parsed is still kept in ValueText, and number and date stay null.
+            var mode = ExtendFieldDataSearchExtensions.GetStorageFieldName(def);
+            if (mode == "ValueNumber" &&
                 (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var n) ||
                  decimal.TryParse(text, out n)))
             {
                 number = n;
             }
-            else if (mode is "date" or "datetime" or "month" or "time" && DateTime.TryParse(text, out var d))
+            else if (mode == "ValueDate" && DateTime.TryParse(text, out var d))
             {
                 date = d;
             }

@@ -242,9 +242,9 @@ namespace TorveLix.Core.BaseProvider.ExtendField
             // nor touches entities already tracked by the context.
             ApplyServiceIdFilter(db.Set<Sys_TableExtendData>().Where(x => x.TableName == tableName && keys.Contains(x.TableKeyValue)), serviceId)
                 .ExecuteDelete();
-            // This second delete also removes rows of any table whose TextData holds one of the
-            // removed main keys. It is not limited by tableName.
-            ApplyServiceIdFilter(db.Set<Sys_TableExtendData>().Where(x => keys.Contains(x.TextData)), serviceId)
+            // Detail rows carry "mainTable:mainKey" in TextData, so only this table's details go.
+            List<string> textKeys = keys.Select(x => MainKeyText(tableName, x)).ToList();
+            ApplyServiceIdFilter(db.Set<Sys_TableExtendData>().Where(x => textKeys.Contains(x.TextData)), serviceId)
                 .ExecuteDelete();
         }
 
@@ -262,7 +262,8 @@ namespace TorveLix.Core.BaseProvider.ExtendField
             BaseDbContext db = Db;
             await ApplyServiceIdFilter(db.Set<Sys_TableExtendData>().Where(x => x.TableName == tableName && keys.Contains(x.TableKeyValue)), serviceId)
                 .ExecuteDeleteAsync();
-            await ApplyServiceIdFilter(db.Set<Sys_TableExtendData>().Where(x => keys.Contains(x.TextData)), serviceId)
+            List<string> textKeys = keys.Select(x => MainKeyText(tableName, x)).ToList();
+            await ApplyServiceIdFilter(db.Set<Sys_TableExtendData>().Where(x => textKeys.Contains(x.TextData)), serviceId)
                 .ExecuteDeleteAsync();
         }
 
@@ -328,6 +329,9 @@ namespace TorveLix.Core.BaseProvider.ExtendField
             // Guid.Empty and null both mean "no tenant" and are stored as null.
             return serviceId == Guid.Empty ? null : serviceId;
         }
+
+        /// <summary>明细扩展行 TextData 中记录的主表与主键</summary>
+        internal static string MainKeyText(string mainTableName, string mainKey) => $"{mainTableName}:{mainKey}";
 
         internal static string BuildMapKey(string tableName, string tableKeyValue, string field)
         {

@@ -1,3 +1,8 @@
+using System.ComponentModel;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Text.Json;
+
 namespace TorveLix.Entity.DomainModels
 {
     /// <summary>表格查询参数</summary>
@@ -15,6 +20,46 @@ namespace TorveLix.Entity.DomainModels
         public object Value { get; set; }
         public string DetailTable { get; set; }
         public string[] Columns { get; set; }
+
+        /// <summary>Filter，为空时由 Wheres 解析并存入 Filter</summary>
+        public List<SearchParameters> GetSearchParameters()
+        {
+            if (Filter == null && !string.IsNullOrEmpty(Wheres))
+                Filter = JsonSerializer.Deserialize<List<SearchParameters>>(Wheres, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            return Filter ??= new List<SearchParameters>();
+        }
+
+        /// <summary>Filter 的每一项转为 Where(x => x.Name 操作符 Value)</summary>
+        public IQueryable<T> ConvertQueryFilter<T>(IQueryable<T> queryable)
+        {
+            foreach (var item in GetSearchParameters().Where(x => !string.IsNullOrEmpty(x.Value)))
+            {
+                PropertyInfo property = typeof(T).GetProperty(item.Name, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
+                if (property == null) continue;
+                Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+                ParameterExpression x = Expression.Parameter(typeof(T), "x");
+                Expression member = Expression.Property(x, property), body;
+                object value;
+                try { value = TypeDescriptor.GetConverter(type).ConvertFromInvariantString(item.Value); }
+                catch (Exception) { queryable = queryable.Where(Expression.Lambda<Func<T, bool>>(Expression.Constant(false), x)); continue; }
+                Expression constant = Expression.Constant(value, property.PropertyType);
+                string display = item.DisplayType?.ToLower();
+                if (type == typeof(string) && display is not ("equal" or "=" or "!="))
+                    body = Expression.Call(member, typeof(string).GetMethod("Contains", new[] { typeof(string) }), constant);
+                else
+                    body = display switch
+                    {
+                        "thanorequal" or ">=" => Expression.GreaterThanOrEqual(member, constant),
+                        "lessorequal" or "<=" => Expression.LessThanOrEqual(member, constant),
+                        ">" => Expression.GreaterThan(member, constant),
+                        "<" => Expression.LessThan(member, constant),
+                        "!=" => Expression.NotEqual(member, constant),
+                        _ => Expression.Equal(member, constant)
+                    };
+                queryable = queryable.Where(Expression.Lambda<Func<T, bool>>(body, x));
+            }
+            return queryable;
+        }
     }
 
     public class SearchParameters
@@ -23,11 +68,16 @@ namespace TorveLix.Entity.DomainModels
         public string Value { get; set; }
         /// <summary>=、like、in、&gt;=、&lt;=、isnull ...</summary>
         public string DisplayType { get; set; }
+        public bool Or { get; set; }
+        public string Group { get; set; }
+        public string Fields { get; set; }
     }
 
     public class PageGridData<T>
     {
         public List<T> rows { get; set; }
         public int total { get; set; }
+        /// <summary>扩展字段值：主键 → { 字段 → 值 }</summary>
+        public Dictionary<string, Dictionary<string, object>> extendFieldJson { get; set; }
     }
 }

@@ -1,0 +1,6 @@
+namespace TorveLix.Core.globalconstant
+{
+    public static class GlobalConstant
+    {
+    }
+}
