@@ -92,15 +92,16 @@ namespace TorveLix.Tests.ExtendField
             ctx.SaveChanges();
             Save(O1, new Row { ["Color"] = "red", ["Weight"] = 2.5 }, true);
             Save(O2, new Row { ["Color"] = "blue", ["Weight"] = 7 }, true);
-            List<int> Find(params SearchParameters[] filters)
+            List<int> Find(params SearchParameters[] filters) => FindBy(new PageDataOptions { Filter = filters.ToList() });
+            List<int> FindBy(PageDataOptions options)
             {
                 var service = new TestService<ExtendOrder>();
-                var options = new PageDataOptions { Filter = filters.ToList() };
                 typeof(ExtendOrder).ApplyExtendFieldSearch(service, options);
                 IQueryable<ExtendOrder> query = ctx.Set<ExtendOrder>();
                 return options.ConvertQueryFilter(service.QueryRelativeExpression?.Invoke(query) ?? query).Select(x => x.OrderId).OrderBy(x => x).ToList();
             }
             Assert.Equal(new[] { 1 }, Find(P("Color", "red", "=")));
+            Assert.Equal(new[] { 1 }, FindBy(new PageDataOptions { Wheres = "[{\"name\":\"Color\",\"value\":\"red\",\"displayType\":\"=\"}]" }));
             Assert.Equal(new[] { 2 }, Find(P("Color", "lu", "like"), P("OrderNo", "B", "=")));
             Assert.Empty(Find(P("Color", "lu", "like"), P("OrderNo", "A", "=")));
             Assert.Equal(new[] { 2 }, Find(P("Weight", "5", ">=")));

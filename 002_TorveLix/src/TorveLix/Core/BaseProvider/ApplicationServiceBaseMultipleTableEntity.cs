@@ -1,5 +1,3 @@
-using TorveLix.Core.BaseProvider.ExtendField;
-
 namespace TorveLix.Core.BaseProvider
 {
     /// <summary>一次保存的主表与明细表扩展字段</summary>
@@ -22,10 +20,7 @@ namespace TorveLix.Core.BaseProvider
     {
         public List<ExtendDetailRowPayload> ExtendRows { get; set; }
     }
-}
 
-namespace TorveLix.Core.BaseProvider.ExtendField
-{
     /// <summary>明细行的扩展字段值</summary>
     public class ExtendDetailRowPayload
     {
