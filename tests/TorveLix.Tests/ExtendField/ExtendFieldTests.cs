@@ -188,6 +188,7 @@ namespace TorveLix.Tests.ExtendField
             Assert.Equal(2, page.Total);
             Assert.Equal(new object[] { "3", "red", "订单" }, new[] { page.Rows.Single()["tableKeyValue"], page.Rows[0]["Color"], page.Rows[0]["tableCnName"] });
             Assert.Contains(page.Columns, x => x.Field == "Weight" && x.Title == "Weight名");
+            Assert.NotNull(page.Rows[0]["CreateDate"]);
             red.Filter.Add(P("Weight", "5", "<="));
             Assert.Equal("1", ExtendFieldDataQueryExtensions.GetPivotPage(nameof(ExtendOrder), 1, 10, red).Rows.Single()["tableKeyValue"]);
         });
