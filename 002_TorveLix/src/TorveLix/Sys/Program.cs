@@ -1,13 +1,18 @@
 using System.Text;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
+using TorveLix.Core.BackgroundServices;
 using TorveLix.Core.Configuration;
 using TorveLix.Core.BaseProvider.DictionaryComponent;
 using TorveLix.Core.EFDbContext;
 using TorveLix.Core.Extensions.AutofacManager;
+using TorveLix.Core.Filters;
 using TorveLix.Core.Licensing;
+using TorveLix.Core.Log;
 using TorveLix.Core.ManageUser;
 using TorveLix.Core.Models;
+using TorveLix.Core.PerformanceMonitor;
+using TorveLix.Core.SignalR;
 using TorveLix.Core.UserManager;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -27,7 +32,16 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
 builder.Services.AddDbContext<SysDbContext>();
 builder.Services.AddScoped<UserContext>();
 builder.Services.AddModule();
-builder.Services.AddControllers().AddNewtonsoftJson();
+builder.AddBackgroundServices();
+builder.Services.AddSignalR().AddNewtonsoftJsonProtocol();
+builder.Services.AddMonitor(builder);
+builder.Services.AddHttpClient();
+builder.Services.AddSingleton<WechatChannel>();
+builder.Services.AddHostedService<WechatBackgroundService>();
+builder.Services.AddSingleton<ActionChangeChannel>();
+builder.Services.AddScoped<ActionChangeLog>();
+builder.Services.AddHostedService<ActionChangeBackgroundService>();
+builder.Services.AddControllers(options => options.Filters.Add<ActionExecuteFilter>()).AddNewtonsoftJson();
 
 var app = builder.Build();
 TorveLix.Core.Utilities.HttpContext.Configure(app.Services.GetRequiredService<IHttpContextAccessor>());
@@ -43,7 +57,11 @@ LicenseRuntime.CheckEntityContract();
 
 app.UseAuthentication();
 app.UseAuthorization();
-app.MapControllers();
+bool rateLimiting = builder.Configuration.GetValue<bool>("RateLimiting:Enabled");
+if (rateLimiting) app.UseRateLimiter();
+var controllers = app.MapControllers();
+if (rateLimiting) controllers.RequireRateLimiting("endpoint-path");
+app.MapHub<PerformanceMonitorSignalR>("/hubs/performanceMonitor");
 app.Run();
 
 public partial class Program { }

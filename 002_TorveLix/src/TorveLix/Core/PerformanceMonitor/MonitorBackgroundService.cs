@@ -95,6 +95,7 @@ namespace TorveLix.Core.PerformanceMonitor
                 {
                     // 每轮独立 Scope：Scoped 的 SysDbContext 应在此解析
                     await CollectAndSaveAsync(stoppingToken);
+                    if (_broadcaster != null) await _broadcaster.BroadcastPerformanceMetricsAsync();
                 }
                 catch (OperationCanceledException)
                 {

@@ -29,12 +29,13 @@ namespace TorveLix.Core.PerformanceMonitor
         }
 
         /// <summary>
-        /// Returns a completed task and sends nothing to connected clients, so callers receive no
-        /// data from it.
+        /// 读取当前性能数据（每次一个 scope）并推送给所有客户端的 "ReceivePerformanceMetrics"
         /// </summary>
         public async Task BroadcastPerformanceMetricsAsync()
         {
-            await Task.CompletedTask;
+            using var scope = _scopeFactory.CreateScope();
+            var metrics = await scope.ServiceProvider.GetRequiredService<IPerformanceMonitorService>().GetCurrentMetricsAsync();
+            await _hubContext.Clients.All.SendAsync("ReceivePerformanceMetrics", metrics);
         }
     }
 }

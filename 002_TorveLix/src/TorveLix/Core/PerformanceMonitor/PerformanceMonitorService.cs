@@ -116,10 +116,11 @@ namespace TorveLix.Core.PerformanceMonitor
                 usedMemoryBytes = sysInfo.UsedMemory,
                 cpuUsagePercent = latest.CpuUsage ?? 0.0m,
                 memoryUsagePercent = latest.MemoryUsage ?? 0.0m,
-                swapUsagePercent = 85.0,
-                loadAverage1m = 0.50,
-                gpuInfo = 1250,
-                gpuTemperature = 6,
+                swapUsagePercent = sysInfo.SwapRate,
+                loadAverage1m = sysInfo.LoadAverage1m,
+                gpuInfo = new List<object>(),
+                gpuActiveFans = 0,
+                gpuTemperature = 0,
                 drives = drives,
                 createTime = latest.RecordTime
             };
@@ -142,7 +143,9 @@ namespace TorveLix.Core.PerformanceMonitor
                     Version = System.Runtime.InteropServices.RuntimeInformation.OSDescription,
                     CpuCoreCount = Environment.ProcessorCount,
                     TotalMemory = memoryMetrics.TotalRAM,
-                    UsedMemory = memoryMetrics.UsedRam
+                    UsedMemory = memoryMetrics.UsedRam,
+                    memoryMetrics.SwapRate,
+                    memoryMetrics.LoadAverage1m
                 };
             }
             catch (Exception ex)
@@ -154,21 +157,23 @@ namespace TorveLix.Core.PerformanceMonitor
                     Version = "Unknown",
                     CpuCoreCount = 0,
                     TotalMemory = "0GB",
-                    UsedMemory = "0GB"
+                    UsedMemory = "0GB",
+                    SwapRate = 0.0,
+                    LoadAverage1m = 0.0
                 };
             }
         }
 
         /// <summary>
-        /// The range parameters are not applied to the query; it takes the newest 2000 rows by Id
-        /// for this host and re-sorts them ascending so the caller gets oldest first.
+        /// Takes the newest 2000 rows by Id for this host recorded between from and to, re-sorted
+        /// ascending so the caller gets oldest first.
         /// </summary>
         public async Task<object> GetHistoricalMetricsAsync(DateTime from, DateTime to)
         {
             // 获取当前服务器的MAC地址，以此作为服务器唯一标识
             string currentMacAddress = GetCurrentServerMacAddress();
             var list = await _dbContext.Set<Sys_Monitor>()
-                .Where(x => x.MacAddress == currentMacAddress)
+                .Where(x => x.MacAddress == currentMacAddress && x.RecordTime >= from && x.RecordTime <= to)
                 .OrderByDescending(x => x.Id)
                 .Select(x => new { x.Id, recordTime = x.RecordTime, cpuUsage = x.CpuUsage, memoryUsage = x.MemoryUsage })
                 .Take(2000) // Limit to avoid heavy load

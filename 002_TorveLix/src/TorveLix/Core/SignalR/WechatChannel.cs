@@ -29,6 +29,7 @@ namespace TorveLix.Core.SignalR
         private Dictionary<string, Access_token> tokenCache = new Dictionary<string, Access_token>();
         private static string platform_appid = "";
         private static string platform_secret = "";
+        private static string api = "";
         /// <summary>
         /// Unbounded, so TryWrite in Add only fails once Complete has been called, and AddAsync
         /// never waits for space.
@@ -43,6 +44,7 @@ namespace TorveLix.Core.SignalR
             // the last values read.
             platform_appid = AppSetting.GetSection("wechat")["platform_appid"];
             platform_secret = AppSetting.GetSection("wechat")["platform_secret"];
+            api = AppSetting.GetSection("wechat")["api"] ?? "https://api.weixin.qq.com";
         }
         public void Add(QueueMessage message)
         {
@@ -113,7 +115,7 @@ namespace TorveLix.Core.SignalR
             if (token == null || token.CreateTime.AddSeconds(Convert.ToDouble(1000)) < DateTime.Now)
             {
                 string grant_type = "client_credential";
-                var url = String.Format("https://api.weixin.qq.com/cgi-bin/token?grant_type={0}&appid={1}&secret={2}", grant_type, platform_appid, platform_secret);//直接网络上获取json token信息   
+                var url = String.Format("{0}/cgi-bin/token?grant_type={1}&appid={2}&secret={3}", api, grant_type, platform_appid, platform_secret);//直接网络上获取json token信息   
 
                 var data = await this._httpClientFactory.GetAsync(url, null, null, "application/x-www-form-urlencoded");  
                 // If the response carries errcode instead of a token, access_token is null and
@@ -128,7 +130,7 @@ namespace TorveLix.Core.SignalR
 
         private async Task<bool> SendMessage(string strtoken, QueueMessage data, List<string> oplist)
         {
-            string url_send = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token=" + strtoken;
+            string url_send = api + "/cgi-bin/message/template/send?access_token=" + strtoken;
             // Each recipient gets its own request; a failure is logged and the loop moves on, so
             // one bad id does not stop the rest.
             foreach (var d in oplist)

@@ -13,6 +13,7 @@ public class MailBackgroundService : BackgroundService
     public MailBackgroundService(IServiceProvider serviceProvider)
     {
         _serviceProvider = serviceProvider;
+        MailService.OpenQueue();
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)

@@ -122,11 +122,11 @@ namespace TorveLix.Core.DbManager.DbCopy
             var tables = db.QueryList<string>($"USE `{source}`;SHOW TABLES;");
 
             db.ExecuteScalar($"USE `{target}`");
-            // Foreign key checks are off while tables are created and filled, so the alphabetical
-            // order of SHOW TABLES cannot make a child table's CREATE or INSERT fail because its
-            // parent does not exist yet. This is set on db, but the CREATE TABLE statements run on
-            // toDbContext.
+            // Foreign key checks are off while tables are created (on toDbContext) and filled (on
+            // db), so the alphabetical order of SHOW TABLES cannot make a child table's CREATE or
+            // INSERT fail because its parent does not exist yet.
             db.ExecuteScalar("SET FOREIGN_KEY_CHECKS = 0");
+            toDbContext.ExecuteScalar("SET FOREIGN_KEY_CHECKS = 0");
 
             foreach (var table in tables)
             {
@@ -149,9 +149,8 @@ namespace TorveLix.Core.DbManager.DbCopy
                     {
                         // This runs on db, not toDbContext, and relies on the source and target
                         // living on the same server, because it is one cross-database INSERT ...
-                        // SELECT. The row count is whatever ExecuteScalar returns, passed through
-                        // GetInt.
-                        var rows = db.ExecuteScalar($"INSERT INTO `{target}`.`{table}` SELECT * FROM `{source}`.`{table}`").GetInt();
+                        // SELECT. The row count is the affected-row count.
+                        var rows = db.ExcuteNonQuery($"INSERT INTO `{target}`.`{table}` SELECT * FROM `{source}`.`{table}`");
                         result.TotalRowsCopied += rows;
                         if (rows > 0) logs.Add($"    {rows} 行");
                     }
@@ -165,6 +164,7 @@ namespace TorveLix.Core.DbManager.DbCopy
             // Checks are turned back on only when the loop finishes. Failures for a single table
             // are caught inside the loop, so they never skip this line.
             db.ExecuteScalar("SET FOREIGN_KEY_CHECKS = 1");
+            toDbContext.ExecuteScalar("SET FOREIGN_KEY_CHECKS = 1");
         }
 
         private static int CopyViews(ISqlDapper db, ISqlDapper toDbContext, string source, string target, List<string> logs)
