@@ -16,18 +16,16 @@ namespace TorveLix.Core.BackgroundServices.mail
         /// Static, so every instance shares one queue of at most 1000 pending requests. With Wait
         /// mode, WriteAsync waits for room and TryWrite returns false while the queue is full.
         /// </summary>
-        private static Channel<MailRequest> _mailQueue = NewQueue();
-        private static int port;
-        public static Channel<MailRequest> MailQueue => _mailQueue;
-
-        /// <summary>宿主停止时完成了写入；同一进程中再次启动的宿主（如测试）由邮件后台服务换用新队列</summary>
-        public static void OpenQueue() => _mailQueue = NewQueue();
-
-        private static Channel<MailRequest> NewQueue() => Channel.CreateBounded<MailRequest>(
+        private static Channel<MailRequest> _mailQueue = Channel.CreateBounded<MailRequest>(
             new BoundedChannelOptions(1000)
             {
                 FullMode = BoundedChannelFullMode.Wait
             });
+        private static int port;
+        public static Channel<MailRequest> MailQueue => _mailQueue;
+
+        /// <summary>宿主停止时完成了写入；同一进程中再次启动的宿主（如测试）由邮件后台服务换用新队列</summary>
+        public static void OpenQueue() => _mailQueue = Channel.CreateBounded<MailRequest>(new BoundedChannelOptions(1000) { FullMode = BoundedChannelFullMode.Wait });
 
         private static string address { get; set; }
         private static string authPwd { get; set; }
