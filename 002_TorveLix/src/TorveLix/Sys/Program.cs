@@ -7,6 +7,8 @@ using TorveLix.Core.EFDbContext;
 using TorveLix.Core.Extensions.AutofacManager;
 using TorveLix.Core.Licensing;
 using TorveLix.Core.ManageUser;
+using TorveLix.Core.SignalR;
+using TorveLix.Core.WorkFlow;
 using TorveLix.Core.Models;
 using TorveLix.Core.UserManager;
 
@@ -23,11 +25,24 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
         ValidAudience = AppSetting.Secret.Audience,
         IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(AppSetting.Secret.JWT))
     };
+    // SignalR connections from browsers carry the token as ?access_token=
+    options.Events = new JwtBearerEvents
+    {
+        OnMessageReceived = context =>
+        {
+            if (context.HttpContext.Request.Path.StartsWithSegments("/hub/message")) context.Token ??= context.Request.Query["access_token"];
+            return Task.CompletedTask;
+        }
+    };
 });
 builder.Services.AddDbContext<SysDbContext>();
 builder.Services.AddScoped<UserContext>();
 builder.Services.AddModule();
 builder.Services.AddControllers().AddNewtonsoftJson();
+builder.Services.AddSignalR();
+// issue 5: until issue 4 joins BackgroundServices (AddBackgroundServices)
+builder.Services.AddSingleton<TorveLix.Core.BackgroundServices.mail.IMailService, TorveLix.Core.BackgroundServices.mail.MailService>();
+builder.Services.AddHostedService<TorveLix.Core.BackgroundServices.mail.MailBackgroundService>();
 
 var app = builder.Build();
 TorveLix.Core.Utilities.HttpContext.Configure(app.Services.GetRequiredService<IHttpContextAccessor>());
@@ -39,11 +54,13 @@ using (var scope = app.Services.CreateScope())
     DictionaryListService.Reload(db);
     IdentityCode.Reload(db);
 }
+WorkFlowContainer.Build();
 LicenseRuntime.CheckEntityContract();
 
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
+app.MapHub<MessageHub>("/hub/message");
 app.Run();
 
 public partial class Program { }

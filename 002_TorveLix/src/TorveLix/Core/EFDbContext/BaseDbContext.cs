@@ -4,6 +4,8 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
+using System.Linq.Expressions;
+using TorveLix.Core.Extensions;
 using TorveLix.Core.Configuration;
 using TorveLix.Entity.SystemModels;
 
@@ -26,6 +28,7 @@ namespace TorveLix.Core.EFDbContext
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
+            optionsBuilder.UseQueryTrackingBehavior(QueryTrackingBehavior.NoTracking);
             if (optionsBuilder.IsConfigured) return;
             string name = GetType().Name;
             string connection = AppSetting.GetConnectionString(name);
@@ -57,6 +60,47 @@ namespace TorveLix.Core.EFDbContext
                 modelBuilder.Entity(type);
             base.OnModelCreating(modelBuilder);
         }
+
+        /// <summary>查询是否跟踪实体（默认不跟踪）</summary>
+        public bool QueryTracking
+        {
+            get => ChangeTracker.QueryTrackingBehavior == QueryTrackingBehavior.TrackAll;
+            set => ChangeTracker.QueryTrackingBehavior = value ? QueryTrackingBehavior.TrackAll : QueryTrackingBehavior.NoTracking;
+        }
+
+        public IQueryable<T> SetDbSql<T>() where T : class => Set<T>();
+
+        /// <summary>按主键查找，id 先转为主键类型</summary>
+        public T FindById<T>(object id) where T : class
+        {
+            Type keyType = typeof(T).GetKeyProperty().PropertyType;
+            return Find<T>(id.GetType() == keyType ? id : keyType == typeof(Guid) ? Guid.Parse(id.ToString()) : Convert.ChangeType(id, keyType));
+        }
+
+        /// <summary>只更新 fields 列；未跟踪的实体先附加（同主键的已跟踪实例被分离）</summary>
+        public int Update<T>(T entity, string[] fields, bool saveChanges = false) where T : class
+        {
+            var entry = Entry(entity);
+            if (entry.State == EntityState.Detached)
+            {
+                var key = typeof(T).GetKeyProperty();
+                var tracked = ChangeTracker.Entries<T>().FirstOrDefault(x => Equals(key.GetValue(x.Entity), key.GetValue(entity)));
+                if (tracked != null) tracked.State = EntityState.Detached;
+            }
+            entry.State = EntityState.Unchanged;
+            foreach (string field in fields) entry.Property(field).IsModified = true;
+            return saveChanges ? SaveChanges() : 0;
+        }
+
+        /// <summary>只更新 fields（x => new { x.A, x.B }）列出的列</summary>
+        public void UpdateRange<T>(IEnumerable<T> entities, Expression<Func<T, object>> fields, bool saveChanges = false) where T : class
+        {
+            string[] names = ((NewExpression)fields.Body).Members.Select(x => x.Name).ToArray();
+            foreach (T entity in entities) Update(entity, names, false);
+            if (saveChanges) SaveChanges();
+        }
+
+        public void Detached<T>(T entity) where T : class => Entry(entity).State = EntityState.Detached;
 
         /// <summary>创建模型中数据库还没有的表</summary>
         public void CreateMissingTables()

@@ -27,7 +27,7 @@ namespace TorveLix.Core.Utilities
             return this;
         }
 
-        public WebResponseContent OK(string message = null, object data = null)
+        public WebResponseContent OK(string message = null, object data = null, bool hasToken = false)
         {
             Status = true;
             Message = message;

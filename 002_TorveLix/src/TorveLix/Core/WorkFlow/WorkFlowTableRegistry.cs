@@ -1,4 +1,3 @@
-using TorveLix.Core.Logger;
 using TorveLix.Core.UserManager;
 using TorveLix.Entity.AttributeManager;
 using TorveLix.Entity.BaseModel;
