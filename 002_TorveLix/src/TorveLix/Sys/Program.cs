@@ -11,6 +11,7 @@ using TorveLix.Core.Filters;
 using TorveLix.Core.Licensing;
 using TorveLix.Core.Log;
 using TorveLix.Core.ManageUser;
+using TorveLix.Core.WorkFlow;
 using TorveLix.Core.Models;
 using TorveLix.Core.PerformanceMonitor;
 using TorveLix.Core.SignalR;
@@ -28,6 +29,15 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
         ValidIssuer = AppSetting.Secret.Issuer,
         ValidAudience = AppSetting.Secret.Audience,
         IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(AppSetting.Secret.JWT))
+    };
+    // SignalR connections from browsers carry the token as ?access_token=
+    options.Events = new JwtBearerEvents
+    {
+        OnMessageReceived = context =>
+        {
+            if (context.HttpContext.Request.Path.StartsWithSegments("/hub/message")) context.Token ??= context.Request.Query["access_token"];
+            return Task.CompletedTask;
+        }
     };
 });
 builder.Services.AddDbContext<SysDbContext>();
@@ -55,6 +65,7 @@ using (var scope = app.Services.CreateScope())
     DictionaryListService.Reload(db);
     IdentityCode.Reload(db);
 }
+WorkFlowContainer.Build();
 LicenseRuntime.CheckEntityContract();
 
 app.UseAuthentication();
@@ -64,6 +75,7 @@ if (rateLimiting) app.UseRateLimiter();
 var controllers = app.MapControllers();
 if (rateLimiting) controllers.RequireRateLimiting("endpoint-path");
 app.MapHub<PerformanceMonitorSignalR>("/hubs/performanceMonitor");
+app.MapHub<MessageHub>("/hub/message");
 app.Run();
 
 public partial class Program { }
