@@ -16,9 +16,6 @@ namespace TorveLix.Tests.Services
             string src = "torvelix_copy_" + Guid.NewGuid().ToString("N")[..8], dst = src + "_to";
             var db = DBServerProvider.GetSqlDapperWidthDbService("SysDbContext");
             var to = DBServerProvider.GetSqlDapperWidthDbService("SysDbContext");
-            // 每个实例各占一个连接：USE 与 FOREIGN_KEY_CHECKS 是会话设置
-            db.BeginTrans();
-            to.BeginTrans();
             try
             {
                 db.ExcuteNonQuery($"CREATE DATABASE `{src}`; USE `{src}`; CREATE TABLE b_parent (Id INT PRIMARY KEY, Name VARCHAR(20));" +
@@ -49,8 +46,6 @@ namespace TorveLix.Tests.Services
             finally
             {
                 db.ExcuteNonQuery($"DROP DATABASE IF EXISTS `{src}`; DROP DATABASE IF EXISTS `{dst}`");
-                db.Commit();
-                to.Commit();
             }
         }
     }

@@ -7,7 +7,8 @@ using Npgsql;
 
 namespace TorveLix.Core.Dapper
 {
-    public class SqlDapper : ISqlDapper
+    /// <summary>一个实例一个连接：首次使用时打开并一直保持（USE、SET 等会话设置跨调用有效），请求结束时释放</summary>
+    public class SqlDapper : ISqlDapper, IDisposable
     {
         private readonly DbConnection _connection;
         private DbTransaction _transaction;
@@ -21,30 +22,41 @@ namespace TorveLix.Core.Dapper
                 "MsSql" => new SqlConnection(connectionString),
                 _ => throw new NotSupportedException($"数据库类型[{dbType}]不支持")
             };
+            Utilities.HttpContext.Current?.Response.RegisterForDispose(this);
         }
 
+        private DbConnection Connection
+        {
+            get
+            {
+                if (_connection.State != ConnectionState.Open) _connection.Open();
+                return _connection;
+            }
+        }
+
+        public void Dispose() => _connection.Dispose();
+
         public async Task<List<dynamic>> QueryDynamicListAsync(string sql, object param) =>
-            (await _connection.QueryAsync(sql, param, _transaction)).ToList();
+            (await Connection.QueryAsync(sql, param, _transaction)).ToList();
 
-        public Task<object> ExecuteScalarAsync(string sql, object param) => _connection.ExecuteScalarAsync(sql, param, _transaction);
+        public Task<object> ExecuteScalarAsync(string sql, object param) => Connection.ExecuteScalarAsync(sql, param, _transaction);
 
-        public Task<int> ExcuteNonQueryAsync(string sql, object param) => _connection.ExecuteAsync(sql, param, _transaction);
+        public Task<int> ExcuteNonQueryAsync(string sql, object param) => Connection.ExecuteAsync(sql, param, _transaction);
 
-        public T QueryFirst<T>(string sql, object param) => _connection.QueryFirstOrDefault<T>(sql, param, _transaction);
+        public T QueryFirst<T>(string sql, object param) => Connection.QueryFirstOrDefault<T>(sql, param, _transaction);
 
-        public List<T> QueryList<T>(string sql, object param = null) => _connection.Query<T>(sql, param, _transaction).ToList();
+        public List<T> QueryList<T>(string sql, object param = null) => Connection.Query<T>(sql, param, _transaction).ToList();
 
-        public object ExecuteScalar(string sql, object param = null) => _connection.ExecuteScalar(sql, param, _transaction);
+        public object ExecuteScalar(string sql, object param = null) => Connection.ExecuteScalar(sql, param, _transaction);
 
-        public dynamic QueryDynamicFirst(string sql, object param = null) => _connection.QueryFirstOrDefault(sql, param, _transaction);
+        public dynamic QueryDynamicFirst(string sql, object param = null) => Connection.QueryFirstOrDefault(sql, param, _transaction);
 
-        public int ExcuteNonQuery(string sql, object param = null) => _connection.Execute(sql, param, _transaction);
+        public int ExcuteNonQuery(string sql, object param = null) => Connection.Execute(sql, param, _transaction);
 
         public void BeginTrans()
         {
             if (_transaction != null) return;
-            if (_connection.State != ConnectionState.Open) _connection.Open();
-            _transaction = _connection.BeginTransaction();
+            _transaction = Connection.BeginTransaction();
         }
 
         public void Commit() => EndTrans(true);
@@ -57,7 +69,6 @@ namespace TorveLix.Core.Dapper
             if (commit) _transaction.Commit(); else _transaction.Rollback();
             _transaction.Dispose();
             _transaction = null;
-            _connection.Close();
         }
     }
 }
