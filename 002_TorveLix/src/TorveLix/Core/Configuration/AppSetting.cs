@@ -37,7 +37,7 @@ namespace TorveLix.Core.Configuration
             UseSnow = configuration.GetValue<bool>("UseSnow");
             UseSqlserver2008 = configuration.GetValue<bool>("UseSqlserver2008");
             UseDynamicShareDB = configuration.GetValue<bool>("UseDynamicShareDB");
-            TenancyField = configuration["TenancyField"];
+            TenancyField = string.IsNullOrEmpty(configuration["TenancyField"]) ? null : configuration["TenancyField"];
             CreateMember = configuration.GetSection("CreateMember").Get<CreateMember>() ?? new CreateMember();
             ModifyMember = configuration.GetSection("ModifyMember").Get<ModifyMember>() ?? new ModifyMember();
             Secret = configuration.GetSection("Secret").Get<Secret>() ?? new Secret();

@@ -448,21 +448,26 @@ namespace TorveLix.Core.Generic
                 BeginTrans();
 
                 // 删除主表
-                await Del(keys, TableInfo.TableTrueName);
+                var delResult = await Del(keys, TableInfo.TableName);
+                if (!delResult.Status)
+                {
+                    Rollback();
+                    return delResult;
+                }
 
                 // 删除明细表
                 if (delDetail && !string.IsNullOrEmpty(TableInfo.DetailName))
                 {
                     foreach (var detailTable in TableInfo.DetailName.Split(","))
                     {
-                        string detailMainKey = GetMainKeyField(detailTable);
-                        TableColumnField keyColumn = null;
-                        if (!String.IsNullOrEmpty(detailMainKey))
-                            keyColumn = this.GetTableColumns(TableInfo.TableTrueName)
-                                .Where(s => s.IsKey == 1 && s.ColumnName == detailMainKey).FirstOrDefault();
-                        else
-                            keyColumn = this.GetTableColumns(TableInfo.TableTrueName)
-                                .Where(s => s.IsKey == 1).FirstOrDefault();
+                        // 按明细表的外键字段删除（与 InsertDetailListAsync 取法相同）
+                        string detailMainKey = GetMainKeyField(detailTable) ?? TableColumns.Where(s => s.IsKey == 1).Select(s => s.ColumnName).FirstOrDefault();
+                        TableColumnField keyColumn = this.GetTableColumns(detailTable).FirstOrDefault(s => s.ColumnName == detailMainKey);
+                        if (keyColumn == null)
+                        {
+                            Rollback();
+                            return WebResponse.Error($"明细表[{detailTable}]未找到外键字段[{detailMainKey}]");
+                        }
                         await Del(keys, detailTable, keyColumn);
                     }
                 }
@@ -494,6 +499,8 @@ namespace TorveLix.Core.Generic
 
             // 前端 keys 可能是字符串类型，按列类型转换后再交给 Dapper
             var coercedKeys = keys.Select(k => CoerceDapperParam(k, keyColumn)).ToList();
+            string dbTable = GetTableInfo(table)?.TableTrueName;
+            if (string.IsNullOrEmpty(dbTable)) dbTable = table;
 
             // PgSql 下为每个参数显式声明唯一名称（k0, k1, ...），
             // 并用 DynamicParameters 替代匿名对象传入。
@@ -512,12 +519,12 @@ namespace TorveLix.Core.Generic
                     object pv = coercedKeys[i];
                     pgParameters.Add(pn, pv, pv.EffectiveDapperDbType(keyColumn));
                 }
-                deleteSql = $"DELETE FROM {LeftQuote}{table}{RightQuote} WHERE {LeftQuote}{keyColumn.ColumnName}{RightQuote} IN ({string.Join(",", pgNames)})";
+                deleteSql = $"DELETE FROM {LeftQuote}{dbTable}{RightQuote} WHERE {LeftQuote}{keyColumn.ColumnName}{RightQuote} IN ({string.Join(",", pgNames)})";
                 deleteParam = pgParameters;
             }
             else
             {
-                deleteSql = $"DELETE FROM {LeftQuote}{table}{RightQuote} WHERE {LeftQuote}{keyColumn.ColumnName}{RightQuote} IN @keys";
+                deleteSql = $"DELETE FROM {LeftQuote}{dbTable}{RightQuote} WHERE {LeftQuote}{keyColumn.ColumnName}{RightQuote} IN @keys";
                 deleteParam = new { keys = coercedKeys };
             }
             await ExcuteNonQueryAsync(deleteSql, deleteParam);
@@ -661,16 +668,8 @@ namespace TorveLix.Core.Generic
             if (dataList == null || dataList.Count == 0)
                 return WebResponse.Error(LanguageContainer.Translator("未读取到导入数据"));
 
-            var keyColumn = TableColumns.FirstOrDefault(c => c.IsKey == 1);
-            string validationError = this.ValidateDetailList(TableInfo.TableName, dataList, keyColumn);
-            if (!string.IsNullOrEmpty(validationError))
-                return WebResponse.Error(validationError);
-
-            foreach (var row in dataList)
-                IdentitySqlCode.CreateCode(row, TableInfo.TableName, TableColumns, LeftQuote, RightQuote);
-
             // When an id is passed in the query string, every imported row is tied to that master
-            // record through the master key field.
+            // record through the master key field; set before validation, which converts it to the column type.
             string id = (string)Utilities.HttpContext.Current.Request.Query["id"];
             if (!string.IsNullOrEmpty(id))
             {
@@ -682,6 +681,14 @@ namespace TorveLix.Core.Generic
                 foreach (var row in dataList)
                     row[mainKeyName] = id;
             }
+
+            var keyColumn = TableColumns.FirstOrDefault(c => c.IsKey == 1);
+            string validationError = this.ValidateDetailList(TableInfo.TableName, dataList, keyColumn);
+            if (!string.IsNullOrEmpty(validationError))
+                return WebResponse.Error(validationError);
+
+            foreach (var row in dataList)
+                IdentitySqlCode.CreateCode(row, TableInfo.TableName, TableColumns, LeftQuote, RightQuote);
 
             await InsertDetailListAsync(TableInfo.TableName, dataList);
 
@@ -697,9 +704,41 @@ namespace TorveLix.Core.Generic
         /// </summary>
         public async Task<WebResponseContent> AuditAsync(object[] id, int? auditStatus, string auditReason)
         {
-            _ = TableInfo.TableName;
-            await Task.CompletedTask;
-            return null;
+            var auditColumn = TableColumns.FirstOrDefault(c => c.ColumnName.Equals("AuditStatus", StringComparison.OrdinalIgnoreCase));
+            if (auditColumn == null)
+                return WebResponse.Error("表缺少审核状态字段：AuditStatus");
+            var keyColumn = TableColumns.FirstOrDefault(c => c.IsKey == 1);
+            if (keyColumn == null || id == null || id.Length == 0)
+                return WebResponse.Error(Enums.ResponseType.KeyError);
+
+            string table = string.IsNullOrEmpty(TableInfo.TableTrueName) ? TableInfo.TableName : TableInfo.TableTrueName;
+            var parameters = new DynamicParameters();
+            parameters.Add("auditStatus", auditStatus, DbType.Int32);
+            var names = new List<string>();
+            for (int i = 0; i < id.Length; i++)
+            {
+                object key = CoerceDapperParam(id[i], keyColumn);
+                parameters.Add($"k{i}", key, key.EffectiveDapperDbType(keyColumn));
+                names.Add($"@k{i}");
+            }
+            try
+            {
+                BeginTrans();
+                int count = await ExcuteNonQueryAsync($"UPDATE {LeftQuote}{table}{RightQuote} SET {LeftQuote}{auditColumn.ColumnName}{RightQuote} = @auditStatus WHERE {LeftQuote}{keyColumn.ColumnName}{RightQuote} IN ({string.Join(",", names)})", parameters);
+                if (count == 0)
+                {
+                    Rollback();
+                    return WebResponse.Error("未查到数据,或者数据已被删除");
+                }
+                Services.Logger.OK(Enums.LoggerType.Audit, new { table = TableInfo.TableName, id, auditStatus, auditReason }.Serialize());
+                Commit();
+                return WebResponse.OK(LanguageContainer.Translator("审核成功"));
+            }
+            catch (Exception ex)
+            {
+                Rollback();
+                throw new Exception($"审核异常，table:{TableInfo.TableName},异常信息：{ex.Message}{ex.StackTrace}");
+            }
         }
 
         #endregion
@@ -811,9 +850,8 @@ namespace TorveLix.Core.Generic
             var detailKeyCol = detailColumns.FirstOrDefault(c => c.IsKey == 1);
             if (detailKeyCol == null) return;
 
-            // This looks up MainKeyField by passing the master key column name as the table name.
-            // The detail's foreign key column must then also match the master key's column type.
-            string mainKeyName = GetMainKeyField(mainKeyColumn.ColumnName);
+            // The detail's foreign key column must also match the master key's column type.
+            string mainKeyName = GetMainKeyField(detailTableName) ?? mainKeyColumn.ColumnName;
             var mainKeyColumnInDetail = detailColumns.FirstOrDefault(c =>
                 c.ColumnName.Equals(mainKeyName, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(c.ColumnType, mainKeyColumn.ColumnType, StringComparison.OrdinalIgnoreCase));
