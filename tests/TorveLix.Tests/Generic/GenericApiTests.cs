@@ -142,10 +142,11 @@ namespace TorveLix.Tests.Generic
             }
         }
 
-        private static List<string[]> ReadSheet(byte[] bytes)
+        private static List<string[]> ReadSheet(byte[] bytes, int drawings = 0)
         {
             using var package = new ExcelPackage(new MemoryStream(bytes));
             var sheet = package.Workbook.Worksheets.First();
+            Assert.Equal(drawings, sheet.Drawings.Count);
             return Enumerable.Range(1, sheet.Dimension.End.Row).Select(r => Enumerable.Range(1, sheet.Dimension.End.Column).Select(c => sheet.Cells[r, c].Text).ToArray()).ToList();
         }
 
@@ -167,13 +168,19 @@ namespace TorveLix.Tests.Generic
         {
             var g = Start(db);
             g.Exec(Seed);
+            // an image column embeds the file (libgdiplus)
+            string root = g.Host.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath;
+            Directory.CreateDirectory(Path.Combine(root, "Upload"));
+            File.WriteAllBytes(Path.Combine(root, "Upload", "gen.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+            g.Exec("UPDATE `gen_order` SET `Photo` = 'Upload/gen.png' WHERE `Name` = 'apple'");
             var response = await g.Admin.PostAsync("api/generic/export", Json(new { TableName = "gen_order", Sort = "Qty", Order = "asc" }));
-            var sheet = ReadSheet(await response.Content.ReadAsByteArrayAsync());
+            Directory.Delete(Path.Combine(root, "Upload"), true);
+            var sheet = ReadSheet(await response.Content.ReadAsByteArrayAsync(), 1);
             int name = Array.IndexOf(sheet[0], "名称"), status = Array.IndexOf(sheet[0], "状态");
             Assert.Equal(new[] { "apple:启用", "banana:停用", "cherry:", "date:启用" }, sheet.Skip(1).Select(r => r[name] + ":" + r[status]));
 
             byte[] template = await g.Admin.GetByteArrayAsync("api/generic/downLoadTemplate?tableName=gen_order");
-            Assert.Equal(new[] { "编号", "单号", "名称", "数量", "状态", "审核状态" }, ReadSheet(template)[0]);
+            Assert.Equal(new[] { "编号", "单号", "名称", "数量", "状态", "审核状态", "图片" }, ReadSheet(template)[0]);
             var result = await Import(g.Admin, "tableName=gen_order", template, "名称", "imported", "数量", "8", "状态", "停用");
             Assert.True((bool)result["status"], result.ToString());
             Assert.Equal("SO-0001:8:0", g.List<string>("SELECT CONCAT(`OrderNo`, ':', `Qty`, ':', `Status`) FROM `gen_order` WHERE `Name` = 'imported'").Single());

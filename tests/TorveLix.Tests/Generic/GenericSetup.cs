@@ -21,7 +21,7 @@ namespace TorveLix.Tests.Generic
         public HttpClient User { get; private set; }
 
         private const string Ddl = @"DROP TABLE IF EXISTS `gen_orderline`; DROP TABLE IF EXISTS `gen_order`; DROP TABLE IF EXISTS `gen_guid`; DROP TABLE IF EXISTS `gen_str`;
-CREATE TABLE `gen_order` (`Order_Id` int AUTO_INCREMENT PRIMARY KEY, `OrderNo` varchar(50), `Name` varchar(20) NOT NULL, `Qty` int, `Status` varchar(10), `AuditStatus` int, `IsDel` int,
+CREATE TABLE `gen_order` (`Order_Id` int AUTO_INCREMENT PRIMARY KEY, `OrderNo` varchar(50), `Name` varchar(20) NOT NULL, `Qty` int, `Status` varchar(10), `Photo` varchar(100), `AuditStatus` int, `IsDel` int,
  `CreateID` int, `Creator` varchar(50), `CreateDate` datetime, `ModifyID` int, `Modifier` varchar(50), `ModifyDate` datetime);
 CREATE TABLE `gen_orderline` (`Line_Id` int AUTO_INCREMENT PRIMARY KEY, `Order_Id` int, `Product` varchar(50), `Amount` decimal(10,2));
 CREATE TABLE `gen_guid` (`Id` char(36) PRIMARY KEY, `Title` varchar(50));
@@ -56,7 +56,7 @@ CREATE TABLE `gen_str` (`Code` varchar(36) PRIMARY KEY, `Title` varchar(50));";
                 ctx.AddRange(
                     Col("gen_order", "Order_Id", "编号", "int", key: 1), Col("gen_order", "OrderNo", "单号", "string", max: 50),
                     Col("gen_order", "Name", "名称", "string", isNull: 0, max: 20, unique: 1), Col("gen_order", "Qty", "数量", "int"),
-                    Col("gen_order", "Status", "状态", "string", dropNo: "gen_status"), Col("gen_order", "AuditStatus", "审核状态", "int"),
+                    Col("gen_order", "Status", "状态", "string", dropNo: "gen_status"), Col("gen_order", "AuditStatus", "审核状态", "int"), Col("gen_order", "Photo", "图片", "string", image: 1),
                     Col("gen_order", "IsDel", "删除", "int", display: 0), Col("gen_order", "CreateID", null, "int", display: 0),
                     Col("gen_order", "Creator", "创建人", "string"), Col("gen_order", "CreateDate", "创建时间", "datetime"),
                     Col("gen_order", "ModifyID", null, "int", display: 0), Col("gen_order", "Modifier", "修改人", "string"),
@@ -79,8 +79,8 @@ CREATE TABLE `gen_str` (`Code` varchar(36) PRIMARY KEY, `Title` varchar(50));";
             return setup;
         }
 
-        private static Sys_TableColumn Col(string table, string name, string cn, string type, int key = 0, int isNull = 1, int? max = null, int unique = 0, int display = 1, string dropNo = null) =>
-            new() { TableName = table, ColumnName = name, ColumnCnName = cn, ColumnType = type, IsKey = key, IsNull = isNull, Maxlength = max, IsUnique = unique, IsDisplay = display, ReferenceField = 0, DropNo = dropNo };
+        private static Sys_TableColumn Col(string table, string name, string cn, string type, int key = 0, int isNull = 1, int? max = null, int unique = 0, int display = 1, string dropNo = null, int image = 0) =>
+            new() { IsImage = image, TableName = table, ColumnName = name, ColumnCnName = cn, ColumnType = type, IsKey = key, IsNull = isNull, Maxlength = max, IsUnique = unique, IsDisplay = display, ReferenceField = 0, DropNo = dropNo };
 
         /// <summary>SQL written with backquotes, run in the host's dialect.</summary>
         public string Sql(string sql) => Host.DbType == "MySql" ? sql

@@ -10,6 +10,8 @@ using TorveLix.Core.ManageUser;
 using TorveLix.Core.Models;
 using TorveLix.Core.UserManager;
 
+// EPPlus draws image columns through System.Drawing.Common 6 (libgdiplus on Linux)
+AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
 var builder = WebApplication.CreateBuilder(args);
 AppSetting.Init(builder.Configuration);
 
