@@ -46,6 +46,7 @@ namespace TorveLix.Tests
                     Hosts[dbType] = host = new TestHost(dbType);
                     host.CreateClient().Dispose();
                 }
+                AppSetting.Init(host.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()); // settings are static: follow the host in use
                 return host;
             }
         }

@@ -197,8 +197,11 @@ namespace TorveLix.Tests.Generic
         {
             var g = Start(db);
             int a = await g.AddOrder("a", 1);
+            const string logged = "SELECT COUNT(1) FROM `Sys_Log` WHERE `LogType` = 'Audit' AND `Message` LIKE '%gen_order%'";
+            int logs = g.List<int>(logged).Single();
             var result = await Post(g.Admin, "api/generic/audit?tableName=gen_order&auditStatus=1&auditReason=ok", new[] { a });
             Assert.True((bool)result["status"], result.ToString());
+            Assert.Equal(logs + 1, g.List<int>(logged).Single());
             Assert.Equal(1, g.List<int>("SELECT `AuditStatus` FROM `gen_order`").Single());
             Assert.False((bool)(await Post(g.Admin, "api/generic/audit?tableName=gen_order&auditStatus=1", new[] { a + 100 }))["status"]);
             var noColumn = await Post(g.Admin, "api/generic/audit?tableName=gen_str&auditStatus=1", new[] { "x" });
