@@ -1,6 +1,7 @@
 using Dapper;
 using Microsoft.Extensions.Configuration;
 using TorveLix.Core.Configuration;
+using TorveLix.Core.Dapper;
 using TorveLix.Core.Generic;
 using TorveLix.Core.UserManager;
 using TorveLix.Entity.DomainModels;
@@ -33,7 +34,7 @@ namespace TorveLix.Tests.Generic
         private static void With(Dictionary<string, string> settings, Action action)
         {
             var old = AppSetting.Configuration;
-            AppSetting.Init(new ConfigurationBuilder().AddInMemoryCollection(settings).Build());
+            AppSetting.Init(new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json").AddInMemoryCollection(settings).Build());
             try { action(); }
             finally { if (old != null) AppSetting.Init(old); }
         }
@@ -86,6 +87,56 @@ namespace TorveLix.Tests.Generic
             });
             Assert.Equal(" OUTPUT INSERTED.[Id]", new SqlServerProbe().Identity(true));
             Assert.Equal(";SELECT SCOPE_IDENTITY();", new SqlServerProbe().Identity(false));
+        }
+
+        /// <summary>Records the SQL; scalars answer 5, queries one row per VALUES tuple.</summary>
+        private class RecordingDapper : ISqlDapper
+        {
+            public List<string> Sql { get; } = new();
+            public Task<List<dynamic>> QueryDynamicListAsync(string sql, object param)
+            {
+                Sql.Add(sql);
+                return Task.FromResult(Enumerable.Range(6, sql.Split("),(").Length).Select(i => (dynamic)new Dictionary<string, object> { ["Line_Id"] = i }).ToList());
+            }
+            public Task<object> ExecuteScalarAsync(string sql, object param) { Sql.Add(sql); return Task.FromResult<object>(5); }
+            public Task<int> ExcuteNonQueryAsync(string sql, object param) { Sql.Add(sql); return Task.FromResult(1); }
+            public T QueryFirst<T>(string sql, object param) => default;
+            public List<T> QueryList<T>(string sql, object param = null) => new();
+            public object ExecuteScalar(string sql, object param = null) => null;
+            public dynamic QueryDynamicFirst(string sql, object param = null) => null;
+            public int ExcuteNonQuery(string sql, object param = null) => 0;
+            public void BeginTrans() { }
+            public void Commit() { }
+            public void Rollback() { }
+        }
+
+        [Fact]
+        public void SqlServer_add_puts_SCOPE_IDENTITY_after_the_insert_and_OUTPUT_before_VALUES()
+        {
+            if (!TableColumnContext.TableInfo.Any(x => x.TableName == "ms_order"))
+            {
+                TableColumnContext.TableInfo.AddRange(new[] { new TableInfo { TableName = "ms_order", DBServer = "MsDb", DetailName = "ms_line" }, new TableInfo { TableName = "ms_line", DBServer = "MsDb", MainKeyField = "Order_Id" } });
+                TableColumnContext.Data.AddRange(new[]
+                {
+                    new TableColumnField { TableName = "ms_order", ColumnName = "Order_Id", ColumnType = "int", IsKey = 1, ReferenceField = 0 },
+                    new TableColumnField { TableName = "ms_order", ColumnName = "Name", ColumnType = "string", ReferenceField = 0 },
+                    new TableColumnField { TableName = "ms_line", ColumnName = "Line_Id", ColumnType = "int", IsKey = 1, ReferenceField = 0 },
+                    new TableColumnField { TableName = "ms_line", ColumnName = "Order_Id", ColumnType = "int", ReferenceField = 0 },
+                });
+            }
+            var dapper = new RecordingDapper();
+            var provider = new GenericSqlServerProvider();
+            typeof(GenericBaseService).GetProperty("_dapper", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(provider, dapper);
+            GenericTableAsyncLocal.Clear();
+            GenericTableAsyncLocal.CurrentTableName = "ms_order";
+            // no system database here: the add log fails quietly
+            With(new() { ["DbContexts:MsDb:DbType"] = "MsSql", ["DbContexts:SysDbContext:DbType"] = "" }, () =>
+            {
+                var result = provider.AddAsync(new SaveModel { MainData = new() { ["Name"] = "n" }, DetailData = new() { new(), new() } }).GetAwaiter().GetResult();
+                Assert.True(result.Status, result.Message);
+            });
+            Assert.Equal("INSERT INTO [ms_order] ([Name]) VALUES (@Name) ;SELECT SCOPE_IDENTITY();", dapper.Sql[0]);
+            Assert.Equal("INSERT INTO [ms_line] ([Order_Id])  OUTPUT INSERTED.[Line_Id] VALUES (@Order_Id_0),(@Order_Id_1);", dapper.Sql[1]);
         }
 
         [Theory]
