@@ -17,6 +17,8 @@ using TorveLix.Core.PerformanceMonitor;
 using TorveLix.Core.SignalR;
 using TorveLix.Core.UserManager;
 
+// EPPlus draws image columns through System.Drawing.Common 6 (libgdiplus on Linux)
+AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
 var builder = WebApplication.CreateBuilder(args);
 AppSetting.Init(builder.Configuration);
 
