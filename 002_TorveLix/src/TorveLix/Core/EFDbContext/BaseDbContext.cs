@@ -77,18 +77,25 @@ namespace TorveLix.Core.EFDbContext
             return Find<T>(id.GetType() == keyType ? id : keyType == typeof(Guid) ? Guid.Parse(id.ToString()) : Convert.ChangeType(id, keyType));
         }
 
-        /// <summary>只更新 fields 列；未跟踪的实体先附加（同主键的已跟踪实例被分离）</summary>
+        /// <summary>只更新 fields 列：未跟踪的实体先附加（同主键的已跟踪实例被分离），其它列不写（保留当前值）</summary>
         public int Update<T>(T entity, string[] fields, bool saveChanges = false) where T : class
         {
-            var entry = Entry(entity);
-            if (entry.State == EntityState.Detached)
+            if (Entry(entity).State == EntityState.Detached)
             {
                 var key = typeof(T).GetKeyProperty();
-                var tracked = ChangeTracker.Entries<T>().FirstOrDefault(x => Equals(key.GetValue(x.Entity), key.GetValue(entity)));
+                var tracked = ChangeTracker.Entries<T>().FirstOrDefault(x => x.Entity != entity && Equals(key.GetValue(x.Entity), key.GetValue(entity)));
                 if (tracked != null) tracked.State = EntityState.Detached;
+                Entry(entity).State = EntityState.Unchanged;
             }
-            entry.State = EntityState.Unchanged;
-            foreach (string field in fields) entry.Property(field).IsModified = true;
+            foreach (var property in Entry(entity).Properties.Where(x => !x.Metadata.IsPrimaryKey()))
+            {
+                if (fields.Contains(property.Metadata.Name)) property.IsModified = true;
+                else if (property.IsModified)
+                {
+                    property.OriginalValue = property.CurrentValue;
+                    property.IsModified = false;
+                }
+            }
             return saveChanges ? SaveChanges() : 0;
         }
 
