@@ -133,6 +133,12 @@ namespace TorveLix.Tests.WorkFlow
             Assert.Equal(new int?[] { 11, 12, 13 }, flow.Sys_WorkFlowTableStep.Where(x => x.StepAttrType == "node").OrderBy(x => x.OrderId).Select(x => x.AuditId));
         }
 
+        private static bool Listening()
+        {
+            try { using var client = new System.Net.Sockets.TcpClient("127.0.0.1", SmtpPort); return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        }
+
         [Theory]
         [InlineData("MySql")]
         [InlineData("PgSql")]
@@ -158,7 +164,7 @@ namespace TorveLix.Tests.WorkFlow
             var mail = new System.Text.StringBuilder();
             smtp.OutputDataReceived += (_, e) => { lock (mail) mail.AppendLine(e.Data); };
             smtp.BeginOutputReadLine();
-            await Task.Delay(1000);
+            for (int i = 0; i < 50 && !Listening(); i++) await Task.Delay(100);
             try
             {
                 Guid id = Submit(1);

@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Microsoft.EntityFrameworkCore;
 using TorveLix.Core.EFDbContext;
 using TorveLix.Core.Extensions;
 using TorveLix.Entity.DomainModels;
