@@ -12,5 +12,7 @@ namespace TorveLix.Core.Extensions
                 value = context.Request.Form[key];
             return value;
         }
+
+        public static T GetService<T>(this HttpContext context) where T : class => context.RequestServices.GetService(typeof(T)) as T;
     }
 }

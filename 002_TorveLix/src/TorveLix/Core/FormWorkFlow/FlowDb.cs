@@ -197,10 +197,7 @@ namespace TorveLix.Core.FormWorkFlow
             // SaveChangesAsync below, so none of it is stored without the rest.
             if (addSteps != null) await DbContext.Set<Sys_FormWorkFlowApplyStep>().AddRangeAsync(addSteps);
             DbContext.Update(flowApply);
-            // This marks every step still attached to the apply as modified. Entries that were
-            // just removed or added keep their Deleted or Added state, because Update does not
-            // turn those into modified rows.
-            DbContext.Set<Sys_FormWorkFlowApplyStep>().UpdateRange(flowApply.Sys_FormWorkFlowApplyStep);
+            // The other steps are tracked, so their edited OrderId/NextStepId/ParentId are saved as well.
 
 
             await DbContext.SaveChangesAsync();

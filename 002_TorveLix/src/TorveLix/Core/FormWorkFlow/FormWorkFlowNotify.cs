@@ -100,9 +100,8 @@ namespace TorveLix.Core.FormWorkFlow
                 SendCC(flowApply, stepConfig, nextStep);
             }
             var displayTitle = isCC ? "审批抄送" : "审批提醒";
-            // The passed-in title is always overwritten here, so a title given by a caller never
-            // reaches the message or the email; displayTitle only picks the in-app heading.
-            title = $"有新的审批流程【{flowApply.Name}】,节点【{nextStep?.StepName}】";
+            // A title given by the caller is kept; displayTitle only picks the in-app heading.
+            title ??= $"有新的审批流程【{flowApply.Name}】,节点【{nextStep?.StepName}】";
             //发送邮件
             if (userIds == null && nextStep != null)
                 userIds = flowApply.Sys_FormWorkFlowApplyStep.Where(x => x.StepId == nextStep.StepId).SelectMany(x =>
