@@ -183,7 +183,7 @@ namespace TorveLix.Core.FormWorkFlow
             {
                 var startStep = steps.FirstOrDefault(x => x.StepAttrType == StepType.start.ToString());
                 if (writeState == FlowWriteState.重新开始)
-                    notifyStep = startStep == null ? currentStep : FormWorkFlowGeneric.GetNextStep(flowApply, startStep).FirstOrDefault();
+                    notifyStep = (startStep == null ? null : FormWorkFlowGeneric.GetNextStep(flowApply, startStep).FirstOrDefault()) ?? currentStep;
                 else
                     notifyStep = steps.Where(x => x.OrderId < currentStep.OrderId && x.StepAttrType == StepType.node.ToString())
                         .OrderByDescending(x => x.OrderId).FirstOrDefault() ?? currentStep;
