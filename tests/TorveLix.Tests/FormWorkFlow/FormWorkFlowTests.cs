@@ -163,6 +163,11 @@ namespace TorveLix.Tests.FormWorkFlow
             apply = Load(host, id);
             Assert.Equal(("n1", (byte)FlowApplyAuditState.审核中, "1:6002:|1:6003:"), (apply.CurrentStepId, apply.AuditStatus.Value, Rows(apply, "n1")));
 
+            await Audit(host, U2, id, AuditStatus.审核通过);
+            await Audit(host, U2, id, AuditStatus.审核通过);
+            await Audit(host, U4, id, AuditStatus.审核未通过, FlowWriteState.重新开始);
+            apply = Load(host, id);
+            Assert.Equal(("n1", "1:6002:|1:6003:", "1:6002:|1:6004:"), (apply.CurrentStepId, Rows(apply, "n1"), Rows(apply, "n2")));
             await Audit(host, U2, id, AuditStatus.终止, FlowWriteState.终止);
             Assert.Equal((byte)FlowApplyAuditState.终止, Load(host, id).AuditStatus);
         }
