@@ -1,13 +1,9 @@
 using System.ComponentModel.DataAnnotations;
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using TorveLix.Core.BackgroundServices.mail;
 using TorveLix.Core.EFDbContext;
 using TorveLix.Core.Filters;
 using TorveLix.Core.Utilities;
@@ -39,19 +35,10 @@ namespace TorveLix.Tests.WorkFlow
         protected override void OnModelCreating(ModelBuilder modelBuilder) => modelBuilder.Entity<FlowOrder>();
     }
 
-    /// <summary>
-    /// Registers FlowTestDbContext in the host when the settings name this assembly as a hosting startup, and a
-    /// mail service that sends at once through MailService.SendAsync: MailService's queue is process-wide and the
-    /// first test host that stops completes it for good.
-    /// </summary>
+    /// <summary>Registers FlowTestDbContext in the host when the settings name this assembly as a hosting startup.</summary>
     public class FlowTestStartup : IHostingStartup
     {
-        public void Configure(IWebHostBuilder builder) => builder.ConfigureServices(s => s.AddDbContext<FlowTestDbContext>().AddSingleton<IMailService, SendAtOnce>());
-    }
-
-    public class SendAtOnce : MailService, IMailService
-    {
-        void IMailService.Send(string email, string subject, string body, bool isHtml) => SendAsync(email, subject, body, isHtml).GetAwaiter().GetResult();
+        public void Configure(IWebHostBuilder builder) => builder.ConfigureServices(s => s.AddDbContext<FlowTestDbContext>());
     }
 
     /// <summary>Runs the test's job inside a request of the host, as the signed-in user.</summary>
@@ -70,22 +57,6 @@ namespace TorveLix.Tests.WorkFlow
 
     public static class FlowTest
     {
-        /// <summary>MailService reads Mail:* once per process (at the first host start), so the SMTP port is fixed here.</summary>
-        public static int SmtpPort;
-
-        [ModuleInitializer]
-        internal static void SetMail()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            SmtpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Environment.SetEnvironmentVariable("Mail__Host", "127.0.0.1");
-            Environment.SetEnvironmentVariable("Mail__Port", SmtpPort.ToString());
-            Environment.SetEnvironmentVariable("Mail__Address", "flow@test.local");
-            Environment.SetEnvironmentVariable("Mail__EnableSsl", "false");
-        }
-
         public static TestHost Host;
 
         /// <summary>Host with FlowTestDbContext; users 10-15 (12 has role 5, 13 is in department Dept); the flow table registered.</summary>

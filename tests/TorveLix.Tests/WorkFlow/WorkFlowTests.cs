@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
@@ -133,11 +132,10 @@ namespace TorveLix.Tests.WorkFlow
             Assert.Equal(new int?[] { 11, 12, 13 }, flow.Sys_WorkFlowTableStep.Where(x => x.StepAttrType == "node").OrderBy(x => x.OrderId).Select(x => x.AuditId));
         }
 
-        private static bool Listening()
-        {
-            try { using var client = new System.Net.Sockets.TcpClient("127.0.0.1", SmtpPort); return true; }
-            catch (System.Net.Sockets.SocketException) { return false; }
-        }
+        private static readonly string MailDir = Environment.GetEnvironmentVariable("TORVELIX_MAILDIR") ?? "/tmp/torvelix-maildir";
+
+        private static string MailTo(string address, DateTime since) => Directory.GetFiles(Path.Combine(MailDir, "new"))
+            .Where(x => File.GetLastWriteTimeUtc(x) >= since).Select(File.ReadAllText).FirstOrDefault(x => x.Contains("To: " + address));
 
         [Theory]
         [InlineData("MySql")]
@@ -160,24 +158,19 @@ namespace TorveLix.Tests.WorkFlow
                 await connection.StartAsync();
                 connections.Add(connection);
             }
-            using var smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-u -m aiosmtpd -n -l 127.0.0.1:{SmtpPort}") { RedirectStandardOutput = true });
-            var mail = new System.Text.StringBuilder();
-            smtp.OutputDataReceived += (_, e) => { lock (mail) mail.AppendLine(e.Data); };
-            smtp.BeginOutputReadLine();
-            for (int i = 0; i < 50 && !Listening(); i++) await Task.Delay(100);
+            var since = DateTime.UtcNow.AddSeconds(-1);
             try
             {
                 Guid id = Submit(1);
                 Audit(11, id, AuditStatus.审核通过);
-                for (int i = 0; i < 100 && (received.Count < 2 || !mail.ToString().Contains("flow11@test.local")); i++) await Task.Delay(100);
+                for (int i = 0; i < 100 && (received.Count < 2 || MailTo("flow11@test.local", since) == null); i++) await Task.Delay(100);
                 Assert.Equal(new[] { 11, 12 }, received.Select(x => x.Item1));
                 Assert.All(received, x => Assert.Equal((id.ToString(), nameof(FlowOrder)), (x.Item2.TableKey, x.Item2.TableName)));
-                Assert.Contains("flow11@test.local", mail.ToString());
-                Assert.DoesNotContain("flow12@test.local", mail.ToString());
+                Assert.NotNull(MailTo("flow11@test.local", since));
+                Assert.Null(MailTo("flow12@test.local", since));
             }
             finally
             {
-                smtp.Kill();
                 foreach (var connection in connections) await connection.DisposeAsync();
             }
         }
