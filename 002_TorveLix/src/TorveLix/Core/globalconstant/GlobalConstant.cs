@@ -1,6 +1,4 @@
+// ExtendFieldSearchExtensions imports this namespace; nothing in it is used yet
 namespace TorveLix.Core.globalconstant
 {
-    public static class GlobalConstant
-    {
-    }
 }
