@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Reflection;
-using System.Text.Json;
+using Newtonsoft.Json;
 
 namespace TorveLix.Entity.DomainModels
 {
@@ -25,7 +25,7 @@ namespace TorveLix.Entity.DomainModels
         public List<SearchParameters> GetSearchParameters()
         {
             if (Filter == null && !string.IsNullOrEmpty(Wheres))
-                Filter = JsonSerializer.Deserialize<List<SearchParameters>>(Wheres, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                Filter = JsonConvert.DeserializeObject<List<SearchParameters>>(Wheres);
             return Filter ??= new List<SearchParameters>();
         }
 
@@ -42,7 +42,8 @@ namespace TorveLix.Entity.DomainModels
                 object value;
                 try { value = TypeDescriptor.GetConverter(type).ConvertFromInvariantString(item.Value); }
                 catch (Exception) { queryable = queryable.Where(Expression.Lambda<Func<T, bool>>(Expression.Constant(false), x)); continue; }
-                Expression constant = Expression.Constant(value, property.PropertyType);
+                // a captured value, so EF sends it as a parameter
+                Expression constant = Expression.Convert(((Expression<Func<object>>)(() => value)).Body, property.PropertyType);
                 string display = item.DisplayType?.ToLower();
                 if (type == typeof(string) && display is not ("equal" or "=" or "!="))
                     body = Expression.Call(member, typeof(string).GetMethod("Contains", new[] { typeof(string) }), constant);
