@@ -207,12 +207,14 @@ void GRReportLoadWatermarkFromFile(O *o, const U *f) { ss(child(o, "Watermark"),
 O *GRReportPrepareExport(O *o, int t) { drop(o, "ExportOption"); O *x = child(o, "ExportOption"); sn(x, "ExportType", t); return x; }
 void GRReportUnprepareExport(O *o) { drop(o, "ExportOption"); }
 int GRReportExport(O *o, int open) { return exportto(o, NULL); }
-O *GRReportExportToBinaryObject(O *o) { O *b = newo(); if (exportto(o, b)) return b; freeo(b); return NULL; }
+/* a binary result belongs to its report (freed with it or by the next one), as nothing frees it from outside */
+static O *keep(O *o, O *b) { drop(o, "Binary"); sp(o, "Binary", b, 1); return b; }
+O *GRReportExportToBinaryObject(O *o) { O *b = newo(); if (exportto(o, b)) return keep(o, b); freeo(b); return NULL; }
 int GRReportExportDirect(O *o, int t, const U *f, int dlg, int open) {
     ss(GRReportPrepareExport(o, t), "FileName", a(f)); int r = exportto(o, NULL); drop(o, "ExportOption"); return r;
 }
 O *GRReportExportDirectToBinaryObject(O *o, int t) { GRReportPrepareExport(o, t); O *b = GRReportExportToBinaryObject(o); drop(o, "ExportOption"); return b; }
-O *GRReportGenerateDocumentData(O *o) { O *b = newo(); char *s = doc(o); ss(b, "Data", s); free(s); return b; }
+O *GRReportGenerateDocumentData(O *o) { O *b = newo(); char *s = doc(o); ss(b, "Data", s); free(s); return keep(o, b); }
 void GRReportGenerateDocumentFile(O *o, const U *f) { char *s = doc(o); writef(a(f), s); free(s); }
 /* printing: no printer here */
 void GRReportPrint(O *o, int dlg) { }

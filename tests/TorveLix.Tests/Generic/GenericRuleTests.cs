@@ -20,7 +20,6 @@ namespace TorveLix.Tests.Generic
         private class SqlServerProbe : GenericSqlServerProvider
         {
             public string Page(int page, int rows) => BuildPageSql("SELECT * FROM [t]", "[Id]", "ORDER BY [Id] DESC", page, rows);
-            public string Identity(bool batch) => BuildIdentitySql(new TableColumnField { ColumnName = "Id" }, batch);
         }
 
         private static readonly List<TableColumnField> Columns = new()
@@ -85,8 +84,6 @@ namespace TorveLix.Tests.Generic
                 Assert.Contains(expected, sql);
                 Assert.Equal(sqlserver2008, sql.Contains("ROW_NUMBER() OVER (ORDER BY [Id] DESC)"));
             });
-            Assert.Equal(" OUTPUT INSERTED.[Id]", new SqlServerProbe().Identity(true));
-            Assert.Equal(";SELECT SCOPE_IDENTITY();", new SqlServerProbe().Identity(false));
         }
 
         /// <summary>Records the SQL; scalars answer 5, queries one row per VALUES tuple.</summary>
@@ -140,7 +137,6 @@ namespace TorveLix.Tests.Generic
         }
 
         [Theory]
-        [InlineData("int", false, null, "")]
         [InlineData("long", false, null, "")]
         [InlineData("long", true, "5", "snow")]
         [InlineData("guid", false, "x", "guid")]

@@ -76,11 +76,19 @@ CREATE TABLE `gen_str` (`Code` varchar(36) PRIMARY KEY, `Title` varchar(50));";
         public string Sql(string sql) => Host.DbType == "MySql" ? sql
             : sql.Replace('`', '"').Replace("int AUTO_INCREMENT", "serial").Replace("datetime", "timestamp").Replace(" char(36)", " uuid");
 
-        private ISqlDapper Dapper => new SqlDapper(Host.DbType == "MySql" ? TestHost.MySql : TestHost.PgSql, Host.DbType);
+        private SqlDapper Dapper => new SqlDapper(Host.DbType == "MySql" ? TestHost.MySql : TestHost.PgSql, Host.DbType);
 
-        public int Exec(string sql, object param = null) => Dapper.ExcuteNonQuery(Sql(sql), param);
+        public int Exec(string sql, object param = null)
+        {
+            using var dapper = Dapper;
+            return dapper.ExcuteNonQuery(Sql(sql), param);
+        }
 
-        public List<T> List<T>(string sql, object param = null) => Dapper.QueryList<T>(Sql(sql), param);
+        public List<T> List<T>(string sql, object param = null)
+        {
+            using var dapper = Dapper;
+            return dapper.QueryList<T>(Sql(sql), param);
+        }
 
         public static async Task<JObject> Post(HttpClient client, string url, object body)
         {

@@ -1,3 +1,4 @@
+using TorveLix.Core.Dapper;
 using TorveLix.Core.DBManager;
 using TorveLix.Core.DbManager.DbCopy;
 using TorveLix.Core.EFDbContext;
@@ -14,8 +15,8 @@ namespace TorveLix.Tests.Services
         {
             var host = TestHost.For("MySql");
             string src = "torvelix_copy_" + Guid.NewGuid().ToString("N")[..8], dst = src + "_to";
-            var db = DBServerProvider.GetSqlDapperWidthDbService("SysDbContext");
-            var to = DBServerProvider.GetSqlDapperWidthDbService("SysDbContext");
+            using var db = (SqlDapper)DBServerProvider.GetSqlDapperWidthDbService("SysDbContext");
+            using var to = (SqlDapper)DBServerProvider.GetSqlDapperWidthDbService("SysDbContext");
             try
             {
                 db.ExcuteNonQuery($"CREATE DATABASE `{src}`; USE `{src}`; CREATE TABLE b_parent (Id INT PRIMARY KEY, Name VARCHAR(20));" +

@@ -78,6 +78,7 @@ namespace TorveLix.Tests.Services
             await mail.SendAsync("d@test.local", subject + "-now", "now");
             Assert.NotNull(Mail(subject + "-now"));
             await mail.SendAsync("", subject + "-empty", "dropped");
+            Assert.Null(Mail(subject + "-empty"));
             await Assert.ThrowsAsync<SmtpException>(() => mail.SendAsync("d@test.local", subject + "-big", new string('x', 1100000)));
         }
 
@@ -129,8 +130,8 @@ namespace TorveLix.Tests.Services
             }).Build();
             connection.On<System.Text.Json.JsonElement>("ReceivePerformanceMetrics", x => received.TrySetResult(x.GetRawText()));
             await connection.StartAsync();
-            await host.Services.GetRequiredService<IPerformanceMonitorBroadcaster>().BroadcastPerformanceMetricsAsync();
-            Assert.Equal(row.MacAddress, (string)JObject.Parse(await received.Task.WaitAsync(TimeSpan.FromSeconds(10)))["macAddress"]);
+            // the collection loop (every 20 s) broadcasts after each round
+            Assert.Equal(row.MacAddress, (string)JObject.Parse(await received.Task.WaitAsync(TimeSpan.FromSeconds(40)))["macAddress"]);
         }
 
         [Fact]

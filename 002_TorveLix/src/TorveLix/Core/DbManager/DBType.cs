@@ -5,8 +5,6 @@ namespace TorveLix.Core.DBManager
 {
     public class DBType
     {
-        public const string MySql = "MySql";
-        public const string PgSql = "PgSql";
         public const string MsSql = "MsSql";
 
         /// <summary>系统库（SysDbContext）的数据库类型</summary>

@@ -5,8 +5,6 @@ namespace TorveLix.Core.Enums
         Info,
         Error,
         Add,
-        Edit,
-        Del,
         Audit
     }
 }

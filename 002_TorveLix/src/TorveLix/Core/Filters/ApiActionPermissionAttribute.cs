@@ -8,9 +8,6 @@ namespace TorveLix.Core.Filters
     {
         public ApiActionPermissionAttribute(ActionPermissionOptions actionPermission)
         {
-            ActionPermission = actionPermission;
         }
-
-        public ActionPermissionOptions ActionPermission { get; }
     }
 }

@@ -23,7 +23,5 @@ namespace TorveLix.Core.Generic
     {
         /// <summary>当前表的 provider</summary>
         IGenericDbProvider Provider { get; }
-
-        IGenericDbProvider GetProvider(string table = null);
     }
 }

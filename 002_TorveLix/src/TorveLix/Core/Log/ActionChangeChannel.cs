@@ -69,14 +69,14 @@ namespace TorveLix.Core.Log
         {
             try
             {
-                await foreach (var log in _channel.Reader.ReadAllAsync(stoppingToken))
+                await foreach (var log in _channel.Reader.ReadAllAsync())
                 {
                     try
                     {
                         using var scope = _scopeFactory.CreateScope();
                         var db = scope.ServiceProvider.GetRequiredService<SysDbContext>();
                         db.Add(log);
-                        await db.SaveChangesAsync(stoppingToken);
+                        await db.SaveChangesAsync();
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {

@@ -2,7 +2,7 @@ using Microsoft.Extensions.Hosting;
 
 namespace TorveLix.Core.SignalR
 {
-    /// <summary>运行 WechatChannel 的推送循环直到停止；停止时完成写入</summary>
+    /// <summary>运行 WechatChannel 的推送循环；停止时完成写入，循环发完已排队的消息后结束</summary>
     public class WechatBackgroundService : BackgroundService
     {
         private readonly WechatChannel _channel;
@@ -12,7 +12,7 @@ namespace TorveLix.Core.SignalR
             _channel = channel;
         }
 
-        protected override Task ExecuteAsync(CancellationToken stoppingToken) => _channel.Run(stoppingToken);
+        protected override Task ExecuteAsync(CancellationToken stoppingToken) => _channel.Run();
 
         public override Task StopAsync(CancellationToken cancellationToken)
         {

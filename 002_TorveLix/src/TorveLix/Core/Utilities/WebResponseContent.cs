@@ -21,12 +21,6 @@ namespace TorveLix.Core.Utilities
         /// <summary>每次取得新的实例</summary>
         public static WebResponseContent Instance => new WebResponseContent();
 
-        public WebResponseContent OK()
-        {
-            Status = true;
-            return this;
-        }
-
         public WebResponseContent OK(string message = null, object data = null, bool hasToken = false)
         {
             Status = true;

@@ -36,7 +36,7 @@ namespace TorveLix.Sys.Controllers
 
         [HttpPost("export")]
         public async Task<IActionResult> Export([FromBody] PageDataOptions options) =>
-            File(await _factory.Provider.ExportAsync(options) ?? Array.Empty<byte>(), Xlsx, options.TableName + ".xlsx");
+            File(await _factory.Provider.ExportAsync(options), Xlsx, options.TableName + ".xlsx");
 
         [HttpGet("downLoadTemplate")]
         public IActionResult DownLoadTemplate([FromQuery] string tableName) => File(_factory.Provider.DownLoadTemplateAsync(), Xlsx, tableName + ".xlsx");
