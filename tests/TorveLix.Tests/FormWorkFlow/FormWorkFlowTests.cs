@@ -1,16 +1,13 @@
-using System.Security.Claims;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using TorveLix.Core.EFDbContext;
 using TorveLix.Core.FormWorkFlow;
-using TorveLix.Core.ManageUser;
 using TorveLix.Core.Utilities;
 using TorveLix.Core.WorkFlow;
 using TorveLix.Entity.DomainModels;
+using TorveLix.Tests.WorkFlow;
 using Xunit;
 
 namespace TorveLix.Tests.FormWorkFlow
@@ -21,7 +18,6 @@ namespace TorveLix.Tests.FormWorkFlow
         const int Applicant = 6001, U2 = 6002, U3 = 6003, U4 = 6004, U5 = 6005, U6 = 6006, U7 = 6007;
         static readonly string Run = Guid.NewGuid().ToString("N")[..8];
         static readonly Guid D0 = Guid.NewGuid(), D1 = Guid.NewGuid(), D2 = Guid.NewGuid();
-        static readonly string MailDir = Environment.GetEnvironmentVariable("TORVELIX_MAILDIR") ?? "/tmp/torvelix-maildir";
 
         /// <summary>Users 6001-6007; the applicant is in D1 under D0, U5 in D0, U4 in D2; U3 holds role 61.</summary>
         static TestHost Host(string db)
@@ -61,17 +57,12 @@ namespace TorveLix.Tests.FormWorkFlow
         }
 
         /// <summary>Runs the action inside a request of the host signed in as userId.</summary>
-        static async Task<WebResponseContent> As(TestHost host, int userId, Func<Task<WebResponseContent>> action)
+        static Task<WebResponseContent> As(TestHost host, int userId, Func<Task<WebResponseContent>> action)
         {
-            using var scope = host.Services.CreateScope();
-            var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
-            accessor.HttpContext = new DefaultHttpContext
-            {
-                RequestServices = scope.ServiceProvider,
-                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(UserContext.UserIdClaim, userId.ToString()) }, "test"))
-            };
-            try { return await action(); }
-            finally { accessor.HttpContext = null; }
+            WebResponseContent result = null;
+            FlowTest.Host = host;
+            FlowTest.As(userId, async () => result = await action());
+            return Task.FromResult(result);
         }
 
         static async Task<Guid> Submit(TestHost host, Guid flowId, Dictionary<string, string> formData = null)
@@ -94,18 +85,8 @@ namespace TorveLix.Tests.FormWorkFlow
         static string Rows(Sys_FormWorkFlowApply apply, string stepId) => string.Join("|", apply.Sys_FormWorkFlowApplyStep
             .Where(x => x.StepId == stepId).Select(x => $"{x.StepType}:{x.StepValue}:{x.AuditStatus}").OrderBy(x => x));
 
-        static async Task<HubConnection> Listen(TestHost host, int userId, List<JObject> received)
-        {
-            var connection = new HubConnectionBuilder().WithUrl(new Uri(host.Server.BaseAddress, "hub/message"), o =>
-            {
-                o.HttpMessageHandlerFactory = _ => host.Server.CreateHandler();
-                o.Transports = HttpTransportType.LongPolling;
-                o.AccessTokenProvider = () => Task.FromResult(TestHost.SignToken(userId));
-            }).Build();
-            connection.On<System.Text.Json.JsonElement>("ReceiveMessage", x => { lock (received) received.Add(JObject.Parse(x.GetRawText())); });
-            await connection.StartAsync();
-            return connection;
-        }
+        static Task<HubConnection> Listen(TestHost host, int userId, List<JObject> received) =>
+            FlowTest.Listen<System.Text.Json.JsonElement>(host, userId, x => { lock (received) received.Add(JObject.Parse(x.GetRawText())); });
 
         static async Task<string> WaitFor(Func<string> read)
         {
@@ -119,7 +100,7 @@ namespace TorveLix.Tests.FormWorkFlow
             lock (received) return received.FirstOrDefault(x => (int)x.GetValue("notificationType", StringComparison.OrdinalIgnoreCase) == type && ((string)x.GetValue("content", StringComparison.OrdinalIgnoreCase)).Contains(content))?.ToString();
         }
 
-        static string Mail(int userId) => Directory.GetFiles(Path.Combine(MailDir, "new")).Select(File.ReadAllText).FirstOrDefault(x => x.Contains($"To: ff{userId}{Run}@test.local"));
+        static string Mail(int userId) => FlowTest.MailTo($"ff{userId}{Run}@test.local");
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
         public async Task SubmitResolvesApprovers(string db)
@@ -140,8 +121,9 @@ namespace TorveLix.Tests.FormWorkFlow
         public async Task AuditOrSignCountersignNotPassBackTerminate(string db)
         {
             var host = Host(db);
-            Guid flow = Flow(host, N("n1", 1, "6002,6003"), N("n2", 1, "6002,6004", method: 1));
-            Guid id = await Submit(host, flow);
+            Guid flow = Flow(host, N("n1", 1, "6002,6003"), N("n2", 8, "{\"field\":\"m\",\"type\":1}", method: 1));
+            var form = new Dictionary<string, string> { ["m"] = "6002,6004" };
+            Guid id = await Submit(host, flow, form);
             Assert.False((await Audit(host, U4, id, AuditStatus.审核通过)).Status);
             Assert.True((await Audit(host, U2, id, AuditStatus.审核通过)).Status);
             Assert.Equal("n2", Load(host, id).CurrentStepId);
@@ -153,11 +135,11 @@ namespace TorveLix.Tests.FormWorkFlow
             Assert.Equal(("1:6002:1|1:6003:", "1:6002:1|1:6004:1"), (Rows(apply, "n1"), Rows(apply, "n2")));
             Assert.Equal(4, Logs(host, id).Count);
 
-            id = await Submit(host, flow);
+            id = await Submit(host, flow, form);
             await Audit(host, U3, id, AuditStatus.审核未通过);
             Assert.Equal((byte)FlowApplyAuditState.审核未通过, Load(host, id).AuditStatus);
 
-            id = await Submit(host, flow);
+            id = await Submit(host, flow, form);
             await Audit(host, U3, id, AuditStatus.审核通过);
             Assert.True((await Audit(host, U4, id, AuditStatus.驳回, FlowWriteState.回退上一级节点)).Status);
             apply = Load(host, id);
@@ -187,6 +169,7 @@ namespace TorveLix.Tests.FormWorkFlow
             apply = Load(host, id);
             Assert.Equal(("n1", (byte)FlowApplyAuditState.待提交, "1:6002:"), (apply.CurrentStepId, apply.AuditStatus.Value, Rows(apply, "n1")));
 
+            Assert.False((await As(host, U5, () => FormWorkFlowOperate.CancelAudit(new AntiData { Key = id }, -1))).Status);
             Assert.True((await As(host, Applicant, () => FormWorkFlowOperate.CancelAudit(new AntiData { Key = id }, -1))).Status);
             Assert.Equal((byte)FlowApplyAuditState.终止, Load(host, id).AuditStatus);
             Assert.Equal($"[ff{Applicant}{Run}]终止了流程", Logs(host, id).Last().Remark);

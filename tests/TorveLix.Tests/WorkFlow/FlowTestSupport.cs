@@ -1,7 +1,9 @@
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.ExceptionServices;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using TorveLix.Core.EFDbContext;
@@ -45,13 +47,13 @@ namespace TorveLix.Tests.WorkFlow
     [JWTAuthorize, Route("api/flowtest")]
     public class FlowTestController : Controller
     {
-        public static Action Job;
+        public static Func<Task> Job;
         public static Exception Error;
 
         [HttpPost("run")]
-        public void Run()
+        public async Task Run()
         {
-            try { Job(); } catch (Exception ex) { Error = ex; }
+            try { await Job(); } catch (Exception ex) { Error = ex; }
         }
     }
 
@@ -114,8 +116,10 @@ namespace TorveLix.Tests.WorkFlow
             return order.Id;
         });
 
-        /// <summary>Runs job in a request signed in as userId.</summary>
-        public static void As(int userId, Action job)
+        /// <summary>Runs job in a request of Host signed in as userId.</summary>
+        public static void As(int userId, Action job) => As(userId, () => { job(); return Task.CompletedTask; });
+
+        public static void As(int userId, Func<Task> job)
         {
             FlowTestController.Job = job;
             FlowTestController.Error = null;
@@ -124,6 +128,26 @@ namespace TorveLix.Tests.WorkFlow
             if (FlowTestController.Error != null) ExceptionDispatchInfo.Throw(FlowTestController.Error);
             Assert.True(response.IsSuccessStatusCode, response.StatusCode.ToString());
         }
+
+        /// <summary>Connects userId to the message hub of host; onMessage gets each ReceiveMessage.</summary>
+        public static async Task<HubConnection> Listen<T>(TestHost host, int userId, Action<T> onMessage)
+        {
+            var connection = new HubConnectionBuilder().WithUrl(new Uri(host.Server.BaseAddress, "hub/message"), o =>
+            {
+                o.HttpMessageHandlerFactory = _ => host.Server.CreateHandler();
+                o.Transports = HttpTransportType.LongPolling;
+                o.AccessTokenProvider = () => Task.FromResult(TestHost.SignToken(userId));
+            }).Build();
+            connection.On("ReceiveMessage", onMessage);
+            await connection.StartAsync();
+            return connection;
+        }
+
+        private static readonly string MailDir = Environment.GetEnvironmentVariable("TORVELIX_MAILDIR") ?? "/tmp/torvelix-maildir";
+
+        /// <summary>The first mail in the Maildir to address, written since since.</summary>
+        public static string MailTo(string address, DateTime since = default) => Directory.GetFiles(Path.Combine(MailDir, "new"))
+            .Where(x => File.GetLastWriteTimeUtc(x) >= since).Select(File.ReadAllText).FirstOrDefault(x => x.Contains("To: " + address));
 
         /// <summary>Loads the record in the request and decides its current step.</summary>
         public static WebResponseContent Audit(int userId, Guid id, AuditStatus status, FlowWriteState state = FlowWriteState.审批)

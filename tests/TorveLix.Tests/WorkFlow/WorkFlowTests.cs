@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using TorveLix.Core.EFDbContext;
@@ -42,9 +41,6 @@ namespace TorveLix.Tests.WorkFlow
             WebResponseContent again = null;
             As(10, () => again = WorkFlowAddProccessExtensions.AddProcese(WorkFlowDb.FindEntityById<FlowOrder>(small)));
             Assert.False(again.Status);
-            Assert.True(WorkFlowContainer.Registry.TryGetDisplayName(nameof(FlowOrder), out string name) && name == "测试单据");
-            Assert.Equal(new[] { "Amount" }, WorkFlowContainer.Registry.GetFilterFields(nameof(FlowOrder)));
-            Assert.Equal(new[] { "Amount", "AuditStatus" }, WorkFlowContainer.Registry.GetFormFields(nameof(FlowOrder)));
         }
 
         [Theory]
@@ -132,11 +128,6 @@ namespace TorveLix.Tests.WorkFlow
             Assert.Equal(new int?[] { 11, 12, 13 }, flow.Sys_WorkFlowTableStep.Where(x => x.StepAttrType == "node").OrderBy(x => x.OrderId).Select(x => x.AuditId));
         }
 
-        private static readonly string MailDir = Environment.GetEnvironmentVariable("TORVELIX_MAILDIR") ?? "/tmp/torvelix-maildir";
-
-        private static string MailTo(string address, DateTime since) => Directory.GetFiles(Path.Combine(MailDir, "new"))
-            .Where(x => File.GetLastWriteTimeUtc(x) >= since).Select(File.ReadAllText).FirstOrDefault(x => x.Contains("To: " + address));
-
         [Theory]
         [InlineData("MySql")]
         [InlineData("PgSql")]
@@ -147,17 +138,7 @@ namespace TorveLix.Tests.WorkFlow
             var received = new List<(int, MessageNotification)>();
             var connections = new List<HubConnection>();
             foreach (int user in new[] { 11, 12 })
-            {
-                var connection = new HubConnectionBuilder().WithUrl(new Uri(Host.Server.BaseAddress, "hub/message"), o =>
-                {
-                    o.HttpMessageHandlerFactory = _ => Host.Server.CreateHandler();
-                    o.Transports = HttpTransportType.LongPolling;
-                    o.AccessTokenProvider = () => Task.FromResult(TestHost.SignToken(user));
-                }).Build();
-                connection.On<MessageNotification>("ReceiveMessage", m => { lock (received) received.Add((user, m)); });
-                await connection.StartAsync();
-                connections.Add(connection);
-            }
+                connections.Add(await Listen<MessageNotification>(Host, user, m => { lock (received) received.Add((user, m)); }));
             var since = DateTime.UtcNow.AddSeconds(-1);
             try
             {

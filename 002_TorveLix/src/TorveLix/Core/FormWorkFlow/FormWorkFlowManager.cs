@@ -53,8 +53,7 @@ namespace TorveLix.Core.FormWorkFlow
                 AuditStatus = (byte)FlowApplyAuditState.审核中,
                 DbServiceId = UserContext.CurrentServiceId
             }.SetCreateDefaultVal();
-            flowApply.Sys_FormWorkFlowApplyStep = flow.Sys_FormWorkFlowStep.SelectMany(x => (x.StepType is 1 or 2 or 3 ? (x.StepValue ?? "").Split(',') : new[] { x.StepValue })
-                .Select(value => new Sys_FormWorkFlowApplyStep
+            flowApply.Sys_FormWorkFlowApplyStep = flow.Sys_FormWorkFlowStep.Select(x => new Sys_FormWorkFlowApplyStep
                 {
                     WorkFlowApplyStep_Id = Guid.NewGuid(),
                     FormWorkFlowApply_Id = flowApply.FormWorkFlowApply_Id,
@@ -63,7 +62,7 @@ namespace TorveLix.Core.FormWorkFlow
                     StepName = x.StepName,
                     StepAttrType = x.StepAttrType,
                     StepType = x.StepType,
-                    StepValue = string.IsNullOrEmpty(value) ? null : value,
+                    StepValue = x.StepValue,
                     NextStepId = x.NextStepId,
                     ParentId = x.ParentId,
                     OrderId = x.OrderId,
@@ -73,7 +72,7 @@ namespace TorveLix.Core.FormWorkFlow
                     AttachType = x.AttachType,
                     AttachQty = x.AttachQty,
                     Weight = x.Weight
-                }.SetCreateDefaultVal())).ToList();
+                }.SetCreateDefaultVal()).ToList();
 
             content = flowApply.Sys_FormWorkFlowApplyStep.ResolveDynamicAuditSteps(flow.WorkName);
             if (!content.Status)
@@ -83,6 +82,16 @@ namespace TorveLix.Core.FormWorkFlow
                 if (!step.TryResolveFormFieldStepValue(formData, flow.WorkName, out string errMsg))
                     return content.Error(errMsg, false);
             }
+            //类型 1-3 的节点每个审批人一行（4、5、8 解析后也是 1-3）
+            flowApply.Sys_FormWorkFlowApplyStep = flowApply.Sys_FormWorkFlowApplyStep.SelectMany(x => x.StepType is 1 or 2 or 3 && x.StepValue?.Contains(',') == true
+                ? x.StepValue.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(value =>
+                {
+                    var row = x.Serialize().DeserializeObject<Sys_FormWorkFlowApplyStep>();
+                    row.WorkFlowApplyStep_Id = Guid.NewGuid();
+                    row.StepValue = value;
+                    return row;
+                })
+                : new[] { x }).ToList();
             var startStep = flowApply.Sys_FormWorkFlowApplyStep.FirstOrDefault(x => x.StepAttrType == StepType.start.ToString());
             var firstStep = startStep == null ? null : FormWorkFlowGeneric.GetNextStep(flowApply, startStep).FirstOrDefault();
             if (firstStep == null)
@@ -128,7 +137,7 @@ namespace TorveLix.Core.FormWorkFlow
             if (currentSteps.Count == 0)
                 return content.Error($"未查到流程节点[{flowApply.CurrentStepId}]信息,请检查数据是否被删除");
             Sys_FormWorkFlowApplyStep auditStep = currentSteps.FirstOrDefault(x => IsPending(x) && WorkFlowManager.CheckAuditUserValue(x.StepType, x.StepValue));
-            if (auditStep == null && !terminate)
+            if (auditStep == null && !(terminate && flowApply.CreateID == UserContext.Current.UserId))
                 return content.Error("当前用户不是该节点的审批人");
             Sys_FormWorkFlowApplyStep currentStep = auditStep ?? currentSteps[0];
 
