@@ -381,7 +381,7 @@ namespace TorveLix.Core.WorkFlow
                 // The entity's status is saved at once on its own context, before any SysDb write.
                 // The SysDb transaction does not include this save.
                 // On final approval Audit has also set AuditDate, which is saved with the status.
-                string auditDate = isLast && status == AuditStatus.审核通过 ? typeof(T).GetProperties().FirstOrDefault(x => x.Name.ToLower() == "auditdate")?.Name : null;
+                string auditDate = isLast && workFlow.AuditStatus == (int)AuditStatus.审核通过 ? typeof(T).GetProperties().FirstOrDefault(x => x.Name.ToLower() == "auditdate")?.Name : null;
                 dbContext.Update(entity, new string[] { typeof(T).GetAuditFieldPropertyInfo().Name, auditDate }.Where(x => x != null).ToArray(), true);
 
                 // The entity is detached so that later updates of the same entity, in the callback
