@@ -21,7 +21,7 @@ namespace TorveLix.Core.WorkFlow
             List<Sys_WorkFlowStep> steps = db.Set<Sys_WorkFlowStep>().Where(x => ids.Contains(x.WorkFlow_Id)).ToList();
             _options = flows.Select(flow =>
             {
-                Type type = Registry.GetEntityType(flow.WorkTable) ?? Registry.GetEntityTypeByWorkTable(flow.WorkTable);
+                Type type = Registry.GetEntityType(flow.WorkTable);
                 return new WorkFlowTableOptions
                 {
                     WorkFlow_Id = flow.WorkFlow_Id,

@@ -12,7 +12,7 @@ namespace TorveLix.Core.WorkFlow.Extensions
         /// 为已保存的记录启动流程：按表的流程定义创建流程实例与节点（开始、结束在内；条件不满足的审批节点跳过；
         /// 每个审批人一行），写提交日志，通知第一个节点的审批人。
         /// rewrite：记录已有流程实例时删除后重建（否则返回错误）；changeTableStatus：同时保存记录的审核状态；
-        /// addWorkFlowExecuted：创建后以第一个节点的审批人 id 回调；ignoreFilter：不按条件跳过节点。
+        /// addWorkFlowExecuted：调用方都传 null，不回调；ignoreFilter：不按条件跳过节点。
         /// </summary>
         public static WebResponseContent AddProcese<T>(T entity, bool rewrite = false, bool changeTableStatus = true, Action<T, List<int>> addWorkFlowExecuted = null, bool ignoreFilter = false, string workFlowTableName = null) where T : class
         {
@@ -86,8 +86,6 @@ namespace TorveLix.Core.WorkFlow.Extensions
                 auditProperty.SetValue(entity, workFlowTable.AuditStatus);
                 DbManger.GetDbContext<T>().Update(entity, new[] { auditProperty.Name }, true);
             }
-            addWorkFlowExecuted?.Invoke(entity, workFlowTable.Sys_WorkFlowTableStep.Where(x => x.StepId == firstStep.StepId)
-                .SelectMany(x => WorkFlowManager.GetAuditUserIds(x.StepType.GetValueOrDefault(), x.StepValue)).Distinct().ToList());
             // 草稿、待提交还未提交审批，不通知
             if (flow.DefaultAuditStatus != AuditStatus.草稿 && flow.DefaultAuditStatus != AuditStatus.待提交)
                 workFlowTable.SendMail(flow.FilterList.FirstOrDefault(x => x.StepId == startStep?.StepId), firstStep, WorkFlowDb.SysDb);
