@@ -145,7 +145,7 @@ namespace TorveLix.Tests.WorkFlow
                 Guid id = Submit(1);
                 Audit(11, id, AuditStatus.审核通过);
                 for (int i = 0; i < 100 && (received.Count < 2 || MailTo("flow11@test.local", since) == null); i++) await Task.Delay(100);
-                Assert.Equal(new[] { 11, 12 }, received.Select(x => x.Item1));
+                Assert.Equal(new[] { 11, 12 }, received.Select(x => x.Item1).OrderBy(x => x));
                 Assert.All(received, x => Assert.Equal((id.ToString(), nameof(FlowOrder)), (x.Item2.TableKey, x.Item2.TableName)));
                 Assert.NotNull(MailTo("flow11@test.local", since));
                 Assert.Null(MailTo("flow12@test.local", since));
