@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.Json;
 using Xunit;
 
@@ -38,12 +40,24 @@ namespace TorveLix.Tests.Licensing
         }
 
         [Fact]
-        public void MissingSignatureOrTypeFails()
+        public void MissingSignatureFails()
         {
             var signature = Changed(c => c["TorveLix.Entity.DomainModels.Sys_User"] = c["TorveLix.Entity.DomainModels.Sys_User"].Append("property:Missing:System.String:True:True:False:False").ToArray());
             Assert.Contains("Sys_User", Assert.Throws<InvalidDataException>(() => Run(signature)).Message);
-            var type = Changed(c => c["TorveLix.Entity.DomainModels.Sys_Missing"] = new[] { "type:False:False:False" });
-            Assert.Contains("Sys_Missing", Assert.Throws<InvalidDataException>(() => Run(type)).Message);
+        }
+
+        [Fact]
+        public void EntityDllThatDiffersFromTheContractFails()
+        {
+            var dll = Path.Combine(Directory.CreateTempSubdirectory().FullName, "TorveLix.Entity.dll");
+            var empty = new PersistedAssemblyBuilder(new AssemblyName("TorveLix.Entity"), typeof(object).Assembly);
+            empty.DefineDynamicModule("TorveLix.Entity");
+            empty.Save(dll);
+            using var tool = Process.Start(new ProcessStartInfo("dotnet", new[] { Path.Combine(Dir, "FrameworkCheck.dll"), dll, Contract }) { RedirectStandardOutput = true, RedirectStandardError = true });
+            string output = tool.StandardOutput.ReadToEnd() + tool.StandardError.ReadToEnd();
+            tool.WaitForExit();
+            Assert.NotEqual(0, tool.ExitCode);
+            Assert.Contains("Entity 缺少框架依赖类型", output);
         }
     }
 }
