@@ -235,6 +235,16 @@ namespace TorveLix.Tests.FormWorkFlow
         }
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
+        public async Task SignBeforeACountersignNodeMovesAllItsRows(string db)
+        {
+            var host = Host(db);
+            Guid id = await Submit(host, Flow(host, N("n1", 1, "6002,6003"), N("n2", 1, "6004")));
+            Assert.True((await As(host, U2, () => FormWorkFlowSign.Sign(new FormWorkFlowSignInfo { SignType = "before", FormWorkFlowApply_Id = id, CurrentStepId = "n1", StepName = "b1", AuditType = 1,
+                Rows = new() { new Sys_FormWorkFlowApplyStep { StepId = "b1", StepName = "b1", StepValue = "6005" } } }))).Status);
+            Assert.Equal(new int?[] { 2, 2 }, Load(host, id).Sys_FormWorkFlowApplyStep.Where(x => x.StepId == "n1").Select(x => x.OrderId));
+        }
+
+        [Theory, InlineData("MySql"), InlineData("PgSql")]
         public async Task NotifiesApproversCcAndMails(string db)
         {
             var host = Host(db);

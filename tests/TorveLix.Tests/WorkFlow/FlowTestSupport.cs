@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Runtime.ExceptionServices;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Connections;
@@ -32,9 +33,22 @@ namespace TorveLix.Tests.WorkFlow
         public int? CreateID { get; set; }
     }
 
+    /// <summary>A flow record whose table name differs from its class name.</summary>
+    [Table("flow_named_order"), Entity(DBServer = nameof(FlowTestDbContext))]
+    public class NamedFlowOrder
+    {
+        [Key]
+        public Guid Id { get; set; }
+        public int? AuditStatus { get; set; }
+    }
+
     public class FlowTestDbContext : BaseDbContext
     {
-        protected override void OnModelCreating(ModelBuilder modelBuilder) => modelBuilder.Entity<FlowOrder>();
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            modelBuilder.Entity<FlowOrder>();
+            modelBuilder.Entity<NamedFlowOrder>();
+        }
     }
 
     /// <summary>Registers FlowTestDbContext in the host when the settings name this assembly as a hosting startup.</summary>
@@ -89,11 +103,14 @@ namespace TorveLix.Tests.WorkFlow
             new() { StepId = stepId, StepName = stepId, StepAttrType = "node", StepType = (int)type, StepValue = value, AuditMethod = auditMethod, AuditRefuse = refuse, AuditBack = back, Filters = filters, SendMail = sendMail };
 
         /// <summary>Replaces the flow definition of FlowOrder with start, the nodes in order, end; rebuilds the container.</summary>
-        public static void Define(int? startSendMail, params Sys_WorkFlowStep[] nodes)
+        public static void Define(int? startSendMail, params Sys_WorkFlowStep[] nodes) => Define(nameof(FlowOrder), startSendMail, nodes);
+
+        /// <summary>Replaces every flow definition with one for workTable.</summary>
+        public static void Define(string workTable, int? startSendMail, params Sys_WorkFlowStep[] nodes)
         {
             var steps = new[] { new Sys_WorkFlowStep { StepId = "start", StepName = "开始", StepAttrType = "start", SendMail = startSendMail } }
                 .Concat(nodes).Append(new Sys_WorkFlowStep { StepId = "end", StepName = "结束", StepAttrType = "end" }).ToList();
-            var flow = new Sys_WorkFlow { WorkFlow_Id = Guid.NewGuid(), WorkName = "测试流程", WorkTable = nameof(FlowOrder) };
+            var flow = new Sys_WorkFlow { WorkFlow_Id = Guid.NewGuid(), WorkName = "测试流程", WorkTable = workTable };
             for (int i = 0; i < steps.Count; i++) { steps[i].WorkStepFlow_Id = Guid.NewGuid(); steps[i].WorkFlow_Id = flow.WorkFlow_Id; steps[i].OrderId = i; }
             Host.InScope(sp =>
             {

@@ -43,6 +43,20 @@ namespace TorveLix.Tests.WorkFlow
             Assert.False(again.Status);
         }
 
+        [Fact]
+        public void AFlowTableNamedByItsTableAttributeGetsItsFlow()
+        {
+            Start("MySql");
+            WorkFlowContainer.Registry.Register(typeof(NamedFlowOrder), "命名单据", AuditStatus.待审核);
+            Define("flow_named_order", null, Node("n1", StepType.user, "11"));
+            var order = new NamedFlowOrder { Id = Guid.NewGuid() };
+            Host.InScope(sp => { var db = sp.GetRequiredService<FlowTestDbContext>(); db.Add(order); return db.SaveChanges(); });
+            WebResponseContent result = null;
+            As(10, () => result = WorkFlowAddProccessExtensions.AddProcese(WorkFlowDb.FindEntityById<NamedFlowOrder>(order.Id)));
+            Assert.True(result.Status, result.Message);
+            Assert.Equal("n1", Flow(order.Id).CurrentStepId);
+        }
+
         [Theory]
         [InlineData("MySql")]
         [InlineData("PgSql")]
@@ -107,6 +121,20 @@ namespace TorveLix.Tests.WorkFlow
             flow = Flow(id);
             Assert.Equal(("n1", 9, 9), (flow.CurrentStepId, flow.AuditStatus.Value, Order(id).AuditStatus.Value));
             Assert.All(flow.Sys_WorkFlowTableStep, x => Assert.Null(x.AuditStatus));
+        }
+
+        [Fact]
+        public async Task ARestartBackToDraftNotifiesTheCreator()
+        {
+            Start("PgSql");
+            WorkFlowContainer.Registry.Register(typeof(FlowOrder), "测试单据", AuditStatus.草稿);
+            Define(null, Node("n1", StepType.user, "11"));
+            Guid id = Submit(1);
+            var received = new List<MessageNotification>();
+            await using var connection = await Listen<MessageNotification>(Host, 10, m => { lock (received) received.Add(m); });
+            As(11, () => new AntiData().AntiUpdate(WorkFlowDb.FindEntityById<FlowOrder>(id), nameof(FlowOrder), restart: true));
+            for (int i = 0; i < 100 && received.Count == 0; i++) await Task.Delay(100);
+            Assert.Equal("[测试单据]反审回退", Assert.Single(received).Content);
         }
 
         [Theory]

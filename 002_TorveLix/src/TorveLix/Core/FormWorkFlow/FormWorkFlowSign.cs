@@ -82,7 +82,8 @@ namespace TorveLix.Core.FormWorkFlow
                 //前加签
                 if (signInfo.SignType == FormWorkFlowSignType.before.ToString())
                 {
-                    foreach (var item in flowApply.Sys_FormWorkFlowApplyStep.Where(p => p.OrderId >= currentSteps[0].OrderId))
+                    int? currentOrderId = currentSteps[0].OrderId;
+                    foreach (var item in flowApply.Sys_FormWorkFlowApplyStep.Where(p => p.OrderId >= currentOrderId))
                         item.OrderId = item.OrderId + 1;
                 }
                 else

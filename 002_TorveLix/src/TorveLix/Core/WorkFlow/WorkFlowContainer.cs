@@ -15,13 +15,13 @@ namespace TorveLix.Core.WorkFlow
 
         public static void Build()
         {
-            List<Sys_WorkFlow> flows = WorkFlowDb.GetInitFlowData(Registry.GetTableNames().ToList()).GetAwaiter().GetResult();
+            List<Sys_WorkFlow> flows = WorkFlowDb.GetInitFlowData(Registry.GetTableNames().Select(x => Registry.GetEntityType(x).GetEntityTableName()).ToList()).GetAwaiter().GetResult();
             List<Guid?> ids = flows.Select(x => (Guid?)x.WorkFlow_Id).ToList();
             using SysDbContext db = new();
             List<Sys_WorkFlowStep> steps = db.Set<Sys_WorkFlowStep>().Where(x => ids.Contains(x.WorkFlow_Id)).ToList();
             _options = flows.Select(flow =>
             {
-                Type type = Registry.GetEntityType(flow.WorkTable);
+                Type type = Registry.GetEntityTypeByWorkTable(flow.WorkTable);
                 return new WorkFlowTableOptions
                 {
                     WorkFlow_Id = flow.WorkFlow_Id,

@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using TorveLix.Core.BaseProvider;
+using TorveLix.Core.Configuration;
 using TorveLix.Core.DBManager;
 using TorveLix.Core.EFDbContext;
 using TorveLix.Core.Enums;
@@ -525,11 +526,10 @@ namespace TorveLix.Core.WorkFlow
                 {
                     var flow = WorkFlowContainer.GetFlowOptions(x => x.WorkFlow_Id == workFlow.WorkFlow_Id)?.FirstOrDefault();
                     var filter = flow?.FilterList?.Where(x => x.StepId == currentStep.StepId)?.FirstOrDefault();
-                    // A return to draft or pending-submit sends the document's key and a rollback
-                    // message. Otherwise notices go to the current step's approvers with no key
-                    // list.
+                    // A return to draft or pending-submit sends the document's creator a rollback
+                    // message. Otherwise notices go to the current step's approvers.
                     if (workFlow.AuditStatus == (int)AuditStatus.草稿 || workFlow.AuditStatus == (int)AuditStatus.待提交)
-                        workFlow.SendMail(filter, currentStep, dbContext, new List<int> { typeof(T).GetKeyProperty().GetValue(entity).GetInt() }, msg ?? "[" + workFlow.WorkTableName + "]反审回退");
+                        workFlow.SendMail(filter, currentStep, dbContext, new List<int> { typeof(T).GetProperty(AppSetting.CreateMember.UserIdField)?.GetValue(entity).GetInt() ?? 0 }, msg ?? "[" + workFlow.WorkTableName + "]反审回退");
                     else
                         workFlow.SendMail(filter, currentStep, dbContext, null);
                 }
