@@ -110,6 +110,20 @@ namespace TorveLix.Tests.ExtendField
         });
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
+        public void Search_on_two_extension_fields_finds_the_records_matching_both(string db) => Run(db, ctx =>
+        {
+            ctx.AddRange(O1, O2, O3);
+            ctx.SaveChanges();
+            Save(O1, new Row { ["Color"] = "red", ["Weight"] = 2.5 }, true);
+            Save(O2, new Row { ["Color"] = "blue", ["Weight"] = 7 }, true);
+            Save(O3, new Row { ["Color"] = "red", ["Weight"] = 12 }, true);
+            var service = new TestService<ExtendOrder>();
+            var options = new PageDataOptions { Filter = new List<SearchParameters> { P("Color", "red", "="), P("Weight", "5", ">=") } };
+            typeof(ExtendOrder).ApplyExtendFieldSearch(service, options);
+            Assert.Equal(new[] { 3 }, options.ConvertQueryFilter(service.QueryRelativeExpression(ctx.Set<ExtendOrder>())).Select(x => x.OrderId));
+        });
+
+        [Theory, InlineData("MySql"), InlineData("PgSql")]
         public void Merge_puts_extension_values_into_a_page(string db) => Run(db, ctx =>
         {
             Save(O1, new Row { ["Color"] = "red" }, true);

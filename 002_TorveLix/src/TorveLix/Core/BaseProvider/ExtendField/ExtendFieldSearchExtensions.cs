@@ -155,10 +155,12 @@ namespace TorveLix.Core.BaseProvider.ExtendField
             if (extendFilters.Count == 0) return null;
 
             var dbId = TableExtendFieldDb.GetDbServiceId();
-            var query = TableExtendFieldDb.QueryAsNoTracking(tableName, dbId);
+            var rows = TableExtendFieldDb.QueryAsNoTracking(tableName, dbId);
+            List<string> keys = null;
 
             foreach (var f in extendFilters)
             {
+                var query = rows;
                 var field = f.Name;
                 var display = (f.DisplayType ?? "like").ToLower();
                 var val = f.Value?.ToString() ?? "";
@@ -194,10 +196,14 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                         query = query.Where(x => x.Field == field && x.ValueText.Contains(val));
                         break;
                 }
+                // Each row holds one field, so each filter gives the keys it matches and a record
+                // must match every filter.
+                var matched = query.Select(x => x.TableKeyValue).Distinct().ToList();
+                keys = keys == null ? matched : keys.Intersect(matched).ToList();
             }
 
             // Distinct is needed because one record can match through several extension rows.
-            return query.Select(x => x.TableKeyValue).Distinct().ToList();
+            return keys ?? rows.Select(x => x.TableKeyValue).Distinct().ToList();
         }
 
         public static object FormatExtendDisplayValue(Sys_TableExtendData row)
