@@ -85,6 +85,15 @@ namespace TorveLix.Tests.ExtendField
         static Dictionary<string, string> Stored(SysDbContext ctx, string table) => ctx.Set<Sys_TableExtendData>().AsNoTracking()
             .Where(x => x.TableName == table).ToList().ToDictionary(x => x.TableKeyValue + "." + x.Field, x => x.ValueText);
 
+        /// <summary>The typed service's list search: the extension filters applied, then the query's own filters; the keys found.</summary>
+        static List<int> FindBy(SysDbContext ctx, PageDataOptions options)
+        {
+            var service = new TestService<ExtendOrder>();
+            typeof(ExtendOrder).ApplyExtendFieldSearch(service, options);
+            IQueryable<ExtendOrder> query = ctx.Set<ExtendOrder>();
+            return options.ConvertQueryFilter(service.QueryRelativeExpression?.Invoke(query) ?? query).Select(x => x.OrderId).OrderBy(x => x).ToList();
+        }
+
         [Theory, InlineData("MySql"), InlineData("PgSql")]
         public void Search_filters_a_list_by_extension_values(string db) => Run(db, ctx =>
         {
@@ -92,16 +101,9 @@ namespace TorveLix.Tests.ExtendField
             ctx.SaveChanges();
             Save(O1, new Row { ["Color"] = "red", ["Weight"] = 2.5 }, true);
             Save(O2, new Row { ["Color"] = "blue", ["Weight"] = 7 }, true);
-            List<int> Find(params SearchParameters[] filters) => FindBy(new PageDataOptions { Filter = filters.ToList() });
-            List<int> FindBy(PageDataOptions options)
-            {
-                var service = new TestService<ExtendOrder>();
-                typeof(ExtendOrder).ApplyExtendFieldSearch(service, options);
-                IQueryable<ExtendOrder> query = ctx.Set<ExtendOrder>();
-                return options.ConvertQueryFilter(service.QueryRelativeExpression?.Invoke(query) ?? query).Select(x => x.OrderId).OrderBy(x => x).ToList();
-            }
+            List<int> Find(params SearchParameters[] filters) => FindBy(ctx, new PageDataOptions { Filter = filters.ToList() });
             Assert.Equal(new[] { 1 }, Find(P("Color", "red", "=")));
-            Assert.Equal(new[] { 1 }, FindBy(new PageDataOptions { Wheres = "[{\"name\":\"Color\",\"value\":\"red\",\"displayType\":\"=\"}]" }));
+            Assert.Equal(new[] { 1 }, FindBy(ctx, new PageDataOptions { Wheres = "[{\"name\":\"Color\",\"value\":\"red\",\"displayType\":\"=\"}]" }));
             Assert.Equal(new[] { 2 }, Find(P("Color", "lu", "like"), P("OrderNo", "B", "=")));
             Assert.Empty(Find(P("Color", "lu", "like"), P("OrderNo", "A", "=")));
             Assert.Equal(new[] { 2 }, Find(P("Weight", "5", ">=")));
@@ -117,10 +119,7 @@ namespace TorveLix.Tests.ExtendField
             Save(O1, new Row { ["Color"] = "red", ["Weight"] = 2.5 }, true);
             Save(O2, new Row { ["Color"] = "blue", ["Weight"] = 7 }, true);
             Save(O3, new Row { ["Color"] = "red", ["Weight"] = 12 }, true);
-            var service = new TestService<ExtendOrder>();
-            var options = new PageDataOptions { Filter = new List<SearchParameters> { P("Color", "red", "="), P("Weight", "5", ">=") } };
-            typeof(ExtendOrder).ApplyExtendFieldSearch(service, options);
-            Assert.Equal(new[] { 3 }, options.ConvertQueryFilter(service.QueryRelativeExpression(ctx.Set<ExtendOrder>())).Select(x => x.OrderId));
+            Assert.Equal(new[] { 3 }, FindBy(ctx, new PageDataOptions { Filter = new List<SearchParameters> { P("Color", "red", "="), P("Weight", "5", ">=") } }));
         });
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
