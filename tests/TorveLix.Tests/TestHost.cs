@@ -4,6 +4,7 @@ using System.Security.Claims;
 using System.Text;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
@@ -29,6 +30,7 @@ namespace TorveLix.Tests
         private static TestHost _current;
         public string DbType { get; }
         public Dictionary<string, string> Settings { get; } = new();
+        private Action<IServiceCollection> _services;
 
         public TestHost(string dbType, Dictionary<string, string> settings = null)
         {
@@ -41,10 +43,11 @@ namespace TorveLix.Tests
         /// <summary>
         /// The started host for a database and extra settings. AppSetting and the caches the start loads are
         /// process-wide, so one host runs at a time: asking for another stops the current one first.
+        /// services replaces registrations of the start (give such a host settings of its own).
         /// </summary>
-        public static TestHost For(string dbType, Dictionary<string, string> settings = null)
+        public static TestHost For(string dbType, Dictionary<string, string> settings = null, Action<IServiceCollection> services = null)
         {
-            var wanted = new TestHost(dbType, settings);
+            var wanted = new TestHost(dbType, settings) { _services = services };
             if (_current != null && _current.Settings.Count == wanted.Settings.Count && !_current.Settings.Except(wanted.Settings).Any())
             {
                 wanted.Dispose();
@@ -65,6 +68,7 @@ namespace TorveLix.Tests
                 services.AddControllers().AddApplicationPart(typeof(TestHost).Assembly);
                 services.ConfigureDbContext<SysDbContext>(o => o.ReplaceService<IModelCustomizer, TestModelCustomizer>());
             });
+            if (_services != null) builder.ConfigureTestServices(_services);
         }
 
         public T InScope<T>(Func<IServiceProvider, T> action)

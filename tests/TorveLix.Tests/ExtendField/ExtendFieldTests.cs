@@ -97,7 +97,7 @@ namespace TorveLix.Tests.ExtendField
         [Theory, InlineData("MySql"), InlineData("PgSql")]
         public void Search_filters_a_list_by_extension_values(string db) => Run(db, ctx =>
         {
-            ctx.AddRange(O1, O2);
+            ctx.AddRange(O1, O2, O3);
             ctx.SaveChanges();
             Save(O1, new Row { ["Color"] = "red", ["Weight"] = 2.5 }, true);
             Save(O2, new Row { ["Color"] = "blue", ["Weight"] = 7 }, true);
@@ -109,6 +109,8 @@ namespace TorveLix.Tests.ExtendField
             Assert.Equal(new[] { 2 }, Find(P("Weight", "5", ">=")));
             Assert.Equal(new[] { 1 }, Find(P("Weight", "5", "<=")));
             Assert.Empty(Find(P("Color", "green", "=")));
+            // a filter that is skipped keeps the records without extension values
+            Assert.Equal(new[] { 1, 2, 3, 1, 2, 3 }, Find(P("Color", "", "like")).Concat(Find(P("Weight", "heavy", ">="))));
         });
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
@@ -176,6 +178,7 @@ namespace TorveLix.Tests.ExtendField
             Assert.Equal("[Code名]值已存在", typeof(ExtendOrder).PersistImportExtendFields(new List<ExtendOrder> { O3 }, new List<Row> { new() { ["Code"] = "C9" } }).Message);
             var merged = (List<Row>)typeof(ExtendOrder).MergeImportRows(entities, rows);
             Assert.Equal(new object[] { "A", "red", "B", "C9" }, new[] { merged[0]["OrderNo"], merged[0]["Color"], merged[1]["OrderNo"], merged[1]["Code"] });
+            Assert.Equal("[Code名]值已存在", typeof(ExtendOrder).PersistImportExtendFields(new List<ExtendOrder> { O2, O3 }, new List<Row> { new() { ["Code"] = "C8" }, new() { ["Code"] = "C8" } }).Message);
         });
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
@@ -204,6 +207,9 @@ namespace TorveLix.Tests.ExtendField
             Assert.NotNull(page.Rows[0]["CreateDate"]);
             red.Filter.Add(P("Weight", "5", "<="));
             Assert.Equal("1", ExtendFieldDataQueryExtensions.GetPivotPage(nameof(ExtendOrder), 1, 10, red).Rows.Single()["tableKeyValue"]);
+            // a field saved later does not change when the record was created
+            ctx.Set<Sys_TableExtendData>().Where(x => x.Field == "Color").ExecuteUpdate(x => x.SetProperty(p => p.CreateDate, new DateTime(2020, 1, 2)));
+            Assert.StartsWith("2020-01-02", ExtendFieldDataQueryExtensions.GetPivotPage(nameof(ExtendOrder), 1, 10, red).Rows.Single()["CreateDate"].ToString());
         });
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
@@ -237,6 +243,11 @@ namespace TorveLix.Tests.ExtendField
                 options.Filter[0].DisplayType = "<=";
                 Assert.Equal(0, ExtendFieldDataQueryExtensions.GetPivotPage(nameof(ExtendOrder), 1, 10, options).Total);
             }
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { Save(O2, new Row { ["Weight"] = "7,5" }, true); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(7.5m, ctx.Set<Sys_TableExtendData>().Single(x => x.TableKeyValue == "2").ValueNumber);
         });
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
@@ -244,6 +255,9 @@ namespace TorveLix.Tests.ExtendField
         {
             Save(O1, new Row(), true, (new Row { ["ItemId"] = 0, ["Batch"] = "b1" }, 11), (new Row { ["ItemId"] = "0", ["Batch"] = "b2" }, 12));
             Assert.Equal(new Dictionary<string, string> { ["11.Batch"] = "b1", ["12.Batch"] = "b2" }, Stored(ctx, nameof(ExtendOrderItem)));
+            // a row without extension values does not take over the row before it
+            Save(O2, new Row(), true, (new Row { ["ItemId"] = 0, ["Batch"] = "b3" }, 13), (new Row { ["ItemId"] = 0 }, 14));
+            Assert.Equal("b3", Stored(ctx, nameof(ExtendOrderItem))["13.Batch"]);
         });
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]

@@ -109,6 +109,7 @@ namespace TorveLix.Tests.FormWorkFlow
             Guid flow = Flow(host, N("n1", 1, "6002,6003"), N("n2", 2, "61"), N("n3", 3, D2.ToString()), N("n4", 6, null), N("n5", 4, null),
                 N("n6", 8, "{\"field\":\"manager\",\"type\":1}"), N("c1", 1, "6007", attr: "cc"), N("n7", 9, null), N("n8", 10, null));
             Assert.False((await As(host, Applicant, () => FormWorkFlowManager.Submit(flow, new()))).Status);
+            Assert.False((await As(host, Applicant, () => FormWorkFlowManager.Submit(flow, new() { ["Manager"] = "[]" }))).Status);
             Guid id = await Submit(host, flow, new() { ["Manager"] = "[\"6006\"]" });
             var apply = Load(host, id);
             Assert.Equal(((byte)FlowApplyAuditState.审核中, "n1", Applicant), (apply.AuditStatus.Value, apply.CurrentStepId, apply.CreateID.Value));

@@ -3,6 +3,8 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
+using TorveLix.Core.EFDbContext;
+using TorveLix.Core.Models;
 using Xunit;
 using static TorveLix.Tests.Generic.GenericSetup;
 
@@ -36,6 +38,9 @@ namespace TorveLix.Tests.Generic
             var page = await Post(g.Admin, "api/generic/getPageData", new { TableName = "gen_order", Sort = "Qty", Order = "asc", Rows = 2, Page = 2 });
             Assert.Equal(4, (int)page["total"]);
             Assert.Equal(new[] { "cherry", "date" }, page["rows"].Select(r => (string)r["Name"]));
+            // a like pattern is not cut to the column's length
+            g.Exec("INSERT INTO `gen_order` (`Name`,`Qty`,`IsDel`) VALUES ('abcdefghijklmnopqrst',9,0)");
+            Assert.Equal(1, (int)(await Post(g.Admin, "api/generic/getPageData", Page("[{\"name\":\"Name\",\"value\":\"abcdefghijklmnopqrs\",\"displayType\":\"like\"}]")))["total"]);
         }
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
@@ -58,6 +63,11 @@ namespace TorveLix.Tests.Generic
             Assert.Equal(new[] { "SO-0001", "SO-0002" }, g.List<string>("SELECT `OrderNo` FROM `gen_order` ORDER BY `Order_Id`"));
             Assert.Equal(new[] { AdminId.ToString(), "genadmin" }, g.List<string>("SELECT CONCAT(`CreateID`, ',', `Creator`) FROM `gen_order` WHERE `Order_Id` = @a", new { a }).Single().Split(','));
             Assert.Equal(new[] { a, a }, g.List<int>("SELECT `Order_Id` FROM `gen_orderline`"));
+            // after a restart the code goes on past the digits it was given
+            g.Exec("UPDATE `gen_order` SET `OrderNo` = CASE WHEN `Order_Id` = @a THEN 'SO-9999' ELSE 'SO-10000' END", new { a });
+            g.Host.InScope(sp => { IdentityCode.Reload(sp.GetRequiredService<SysDbContext>()); return 0; });
+            int c = await g.AddOrder("c", 1);
+            Assert.Equal("SO-10001", g.List<string>("SELECT `OrderNo` FROM `gen_order` WHERE `Order_Id` = @c", new { c }).Single());
 
             var guid = await Post(g.Admin, "api/generic/add", new { TableName = "gen_guid", MainData = new { Title = "t" } });
             Assert.True(Guid.TryParse((string)guid["data"]["Id"], out _), guid.ToString());
@@ -106,6 +116,11 @@ namespace TorveLix.Tests.Generic
             Assert.Equal("a2", g.List<string>("SELECT `Name` FROM `gen_order`").Single());
             Assert.Equal(AdminId, g.List<int>("SELECT `ModifyID` FROM `gen_order`").Single());
             Assert.Equal(new[] { $"{a}:p1b", $"{a}:p3" }, g.List<string>("SELECT CONCAT(`Order_Id`, ':', `Product`) FROM `gen_orderline` ORDER BY `Line_Id`"));
+            // removing every line sends only DelKeys
+            lines = g.List<int>("SELECT `Line_Id` FROM `gen_orderline`");
+            result = await Post(g.Admin, "api/generic/update", new { TableName = "gen_order", MainData = new { Order_Id = a, Name = "a3" }, DetailData = new object[0], DelKeys = lines });
+            Assert.True((bool)result["status"], result.ToString());
+            Assert.Empty(g.List<int>("SELECT `Line_Id` FROM `gen_orderline`"));
         }
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
@@ -150,12 +165,12 @@ namespace TorveLix.Tests.Generic
             return Enumerable.Range(1, sheet.Dimension.End.Row).Select(r => Enumerable.Range(1, sheet.Dimension.End.Column).Select(c => sheet.Cells[r, c].Text).ToArray()).ToList();
         }
 
-        private static async Task<JObject> Import(HttpClient client, string query, byte[] template, params string[] values)
+        private static async Task<JObject> Import(HttpClient client, string query, byte[] template, params object[] values)
         {
             using var package = new ExcelPackage(new MemoryStream(template));
             var sheet = package.Workbook.Worksheets.First();
             for (int i = 0; i < values.Length; i += 2)
-                sheet.Cells[2, Enumerable.Range(1, sheet.Dimension.End.Column).First(c => sheet.Cells[1, c].Text == values[i])].Value = values[i + 1];
+                sheet.Cells[2, Enumerable.Range(1, sheet.Dimension.End.Column).First(c => sheet.Cells[1, c].Text == (string)values[i])].Value = values[i + 1];
             var form = new MultipartFormDataContent { { new ByteArrayContent(package.GetAsByteArray()), "fileInput", "import.xlsx" } };
             var response = await client.PostAsync("api/generic/import?" + query, form);
             string text = await response.Content.ReadAsStringAsync();
@@ -187,9 +202,11 @@ namespace TorveLix.Tests.Generic
 
             int a = await g.AddOrder("master", 1);
             template = await g.Admin.GetByteArrayAsync("api/generic/downLoadTemplate?tableName=gen_orderline");
-            result = await Import(g.Admin, $"tableName=gen_orderline&id={a}&mainTable=gen_order", template, "产品", "ip", "金额", "3");
+            // a date cell with a time is read as a serial number
+            result = await Import(g.Admin, $"tableName=gen_orderline&id={a}&mainTable=gen_order", template, "产品", "ip", "金额", "3", "发货时间", 45321.5);
             Assert.True((bool)result["status"], result.ToString());
             Assert.Equal(new[] { a }, g.List<int>("SELECT `Order_Id` FROM `gen_orderline` WHERE `Product` = 'ip'"));
+            Assert.Equal(new DateTime(2024, 1, 30, 12, 0, 0), g.List<DateTime>("SELECT `Shipped` FROM `gen_orderline` WHERE `Product` = 'ip'").Single());
         }
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
@@ -231,6 +248,10 @@ namespace TorveLix.Tests.Generic
             Assert.Equal(new[] { "q5", "q6" }, user["rows"].Select(r => (string)r["Name"]));
             Assert.Equal(2, (int)user["total"]);
             Assert.Equal(4, (int)(await Post(g.Admin, "api/generic/getPageData", new { TableName = "gen_order" }))["total"]);
+            // a list of values without a filter type keeps the rows it names
+            g.Exec("UPDATE `Sys_RoleTableRule` SET `Rules` = '[{\"field\":\"Qty\",\"value\":\"1,4\",\"valueType\":\"0\"}]' WHERE `TableName` = 'gen_order'");
+            user = await Post(g.User, "api/generic/getPageData", new { TableName = "gen_order", Sort = "Qty", Order = "asc" });
+            Assert.Equal(new[] { "q1", "q4" }, user["rows"].Select(r => (string)r["Name"]));
         }
     }
 }

@@ -22,7 +22,7 @@ namespace TorveLix.Tests.Generic
         private const string Ddl = @"DROP TABLE IF EXISTS `gen_orderline`; DROP TABLE IF EXISTS `gen_order`; DROP TABLE IF EXISTS `gen_guid`; DROP TABLE IF EXISTS `gen_str`;
 CREATE TABLE `gen_order` (`Order_Id` int AUTO_INCREMENT PRIMARY KEY, `OrderNo` varchar(50), `Name` varchar(20) NOT NULL, `Qty` int, `Status` varchar(10), `Photo` varchar(100), `AuditStatus` int, `IsDel` int,
  `CreateID` int, `Creator` varchar(50), `CreateDate` datetime, `ModifyID` int, `Modifier` varchar(50), `ModifyDate` datetime);
-CREATE TABLE `gen_orderline` (`Line_Id` int AUTO_INCREMENT PRIMARY KEY, `Order_Id` int, `Product` varchar(50), `Amount` decimal(10,2));
+CREATE TABLE `gen_orderline` (`Line_Id` int AUTO_INCREMENT PRIMARY KEY, `Order_Id` int, `Product` varchar(50), `Amount` decimal(10,2), `Shipped` datetime);
 CREATE TABLE `gen_guid` (`Id` char(36) PRIMARY KEY, `Title` varchar(50));
 CREATE TABLE `gen_str` (`Code` varchar(36) PRIMARY KEY, `Title` varchar(50));";
 
@@ -52,7 +52,7 @@ CREATE TABLE `gen_str` (`Code` varchar(36) PRIMARY KEY, `Title` varchar(50));";
                     Col("gen_order", "ModifyID", null, "int", display: 0), Col("gen_order", "Modifier", "修改人", "string"),
                     Col("gen_order", "ModifyDate", "修改时间", "datetime"),
                     Col("gen_orderline", "Line_Id", "明细编号", "int", key: 1), Col("gen_orderline", "Order_Id", "订单编号", "int"),
-                    Col("gen_orderline", "Product", "产品", "string", isNull: 0, max: 50), Col("gen_orderline", "Amount", "金额", "decimal"),
+                    Col("gen_orderline", "Product", "产品", "string", isNull: 0, max: 50), Col("gen_orderline", "Amount", "金额", "decimal"), Col("gen_orderline", "Shipped", "发货时间", "datetime"),
                     Col("gen_guid", "Id", null, "guid", key: 1), Col("gen_guid", "Title", "标题", "string"),
                     Col("gen_str", "Code", null, "string", key: 1, max: 36), Col("gen_str", "Title", "标题", "string"));
                 ctx.Add(new Sys_CodeRule { TableName = "gen_order", Field = "OrderNo", PrefixCode = "SO", ConcatenationSymbol = "-", RuleType = "none", RuleIncremental = "none", ValueLen = 4, CreateDate = DateTime.Now });

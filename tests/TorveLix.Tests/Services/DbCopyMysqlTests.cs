@@ -43,10 +43,15 @@ namespace TorveLix.Tests.Services
                 Assert.DoesNotContain("mysql", databases);
                 Assert.False(DbCopyMysql.CopyDatabase(db, to, src, dst).Status);
                 Assert.False(DbCopyMysql.CopyDatabase(db, to, src, src.ToUpper()).Status);
+                // a table whose rows can't be copied fails the copy
+                db.ExcuteNonQuery($"USE `{src}`; CREATE TABLE g_calc (Id INT PRIMARY KEY, Twice INT AS (Id * 2)); INSERT INTO g_calc (Id) VALUES (1)");
+                var failed = DbCopyMysql.CopyDatabase(db, to, src, dst + "2");
+                Assert.False(failed.Status);
+                Assert.Contains("g_calc", failed.Message);
             }
             finally
             {
-                db.ExcuteNonQuery($"DROP DATABASE IF EXISTS `{src}`; DROP DATABASE IF EXISTS `{dst}`");
+                db.ExcuteNonQuery($"DROP DATABASE IF EXISTS `{src}`; DROP DATABASE IF EXISTS `{dst}`; DROP DATABASE IF EXISTS `{dst}2`");
             }
         }
     }

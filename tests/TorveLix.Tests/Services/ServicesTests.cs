@@ -82,6 +82,28 @@ namespace TorveLix.Tests.Services
             await Assert.ThrowsAsync<SmtpException>(() => mail.SendAsync("d@test.local", subject + "-big", new string('x', 1100000)));
         }
 
+        /// <summary>Fails the first send of a subject ending in "-flaky", as a short SMTP outage would.</summary>
+        private class FlakyMail : MailService, IMailService
+        {
+            private static readonly HashSet<string> Failed = new();
+            Task IMailService.SendAsync(string email, string subject, string body, bool isHtml) =>
+                subject.EndsWith("-flaky") && Failed.Add(subject) ? throw new SmtpException("down") : SendAsync(email, subject, body, isHtml);
+        }
+
+        [Fact]
+        public async Task QueuedMailIsRetriedAndDrainedOnStop()
+        {
+            string subject = "torvelix-" + Guid.NewGuid().ToString("N");
+            // a host of its own: it is stopped below
+            var host = TestHost.For("MySql", new() { ["Mail:Name"] = "TorveLix" }, s => s.AddSingleton<IMailService, FlakyMail>());
+            var mail = host.Services.GetRequiredService<IMailService>();
+            mail.Send("a@test.local", subject + "-flaky", "again");
+            Assert.NotNull(await WaitFor(() => Mail(subject + "-flaky")));
+            for (int i = 0; i < 20; i++) mail.Send("a@test.local", subject + "-" + i, "queued");
+            host.Dispose();
+            Assert.All(Enumerable.Range(0, 20), i => Assert.NotNull(Mail(subject + "-" + i)));
+        }
+
         [Fact]
         public async Task RateLimitsAnswer429()
         {
@@ -154,6 +176,12 @@ namespace TorveLix.Tests.Services
             Assert.Equal("wx-test", (string)after["tokens"].Last["appid"]);
             Assert.Equal(new[] { "open-1", "open-2" }, sends.Select(x => (string)x["body"]["touser"]));
             Assert.All(sends, x => Assert.Equal("审批", (string)x["body"]["data"]["first"]["value"]));
+
+            // a refused token is asked for again, not kept
+            var refused = TestHost.For("MySql", new() { ["wechat:api"] = WechatApi, ["wechat:platform_appid"] = "wx-refused" }).Services.GetRequiredService<WechatChannel>();
+            int asked = ((JArray)JObject.Parse(await http.GetStringAsync(WechatApi + "/received"))["tokens"]).Count;
+            Assert.Equal(new string[] { null, null }, new[] { await refused.GetToken(), await refused.GetToken() });
+            Assert.Equal(asked + 2, ((JArray)JObject.Parse(await http.GetStringAsync(WechatApi + "/received"))["tokens"]).Count);
         }
 
         [Fact]

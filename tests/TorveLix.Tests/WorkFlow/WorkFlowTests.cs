@@ -41,6 +41,9 @@ namespace TorveLix.Tests.WorkFlow
             WebResponseContent again = null;
             As(10, () => again = WorkFlowAddProccessExtensions.AddProcese(WorkFlowDb.FindEntityById<FlowOrder>(small)));
             Assert.False(again.Status);
+            // the step's filters decide when no predicate is given
+            var filters = new List<FieldFilter> { new() { Field = "Amount", Value = "1000", FilterType = ">" } };
+            Assert.Equal((false, true), (filters.CheckFilter(new List<FlowOrder> { Order(small) }, null), filters.CheckFilter(new List<FlowOrder> { Order(big) }, null)));
         }
 
         [Fact]
@@ -76,6 +79,10 @@ namespace TorveLix.Tests.WorkFlow
             Assert.Equal(1, Order(id).AuditStatus);
             Assert.NotNull(Order(id).AuditDate);
             Assert.Equal(new int?[] { 14, 15, 11 }, flow.Sys_WorkFlowTableStep.Where(x => x.AuditStatus == 1).OrderBy(x => x.OrderId).ThenBy(x => x.StepValue).Select(x => x.AuditId));
+            // rewriting the instance writes the steps' cleared statuses
+            flow.Sys_WorkFlowTableStep.ForEach(x => x.AuditStatus = null);
+            As(10, () => WorkFlowDb.UpdateRewriteFlow(flow, Order(id), false));
+            Assert.All(Flow(id).Sys_WorkFlowTableStep, x => Assert.Null(x.AuditStatus));
         }
 
         [Theory]

@@ -85,6 +85,9 @@ namespace TorveLix.Core.Extensions
             };
 
             string dateStr = dateNow?.ToString("yyyy-MM-dd") ?? "none";
+            // With prefix "SO", separator "-" and no date pattern this is "SO-"; with a pattern, the
+            // formatted current time sits between two separators.
+            string codePrefix = (suffix == null ? preCode : (preCode + ruleSplit + DateTime.Now.ToString(suffix))) + ruleSplit;
             string dateFieldName = !string.IsNullOrWhiteSpace(rule.OrderFiled) ? rule.OrderFiled : AppSetting.CreateMember.DateField;
 
             string mulUserId = "";
@@ -114,16 +117,15 @@ namespace TorveLix.Core.Extensions
                         dateFieldName: dateFieldName,
                         dateNow: dateNow,
                         len: rule.ValueLen,
+                        prefixLength: codePrefix.Length,
                         leftQuote: leftQuote,
                         rightQuote: rightQuote) + 1;
                 },
                 (k, existingValue) => existingValue + 1);
 
             // With prefix "SO", separator "-", no date pattern, ValueLen 4 and increment 12, this
-            // gives "SO-0012"; with a pattern, the formatted current time sits between two
-            // separators.
-            string newCode = (suffix == null ? preCode : (preCode + ruleSplit + DateTime.Now.ToString(suffix)))
-                             + ruleSplit
+            // gives "SO-0012"; past 9999 the number takes more digits, e.g. "SO-10000".
+            string newCode = codePrefix
                              + currentIncrement.ToString("D" + rule.ValueLen.ToString());
 
             mainData[codeFieldName] = newCode;
@@ -132,7 +134,7 @@ namespace TorveLix.Core.Extensions
         /// <summary>
         /// Execute SQL to get max code
         /// </summary>
-        private static int GetLastIncrementBySql(string dbService, string dbTableName, string codeFieldName, string preCode, string dateFieldName, DateTime? dateNow, int len, string leftQuote, string rightQuote)
+        private static int GetLastIncrementBySql(string dbService, string dbTableName, string codeFieldName, string preCode, string dateFieldName, DateTime? dateNow, int len, int prefixLength, string leftQuote, string rightQuote)
         {
             string fullTableName = leftQuote + dbTableName + rightQuote;
             string fullCodeFieldName = leftQuote + codeFieldName + rightQuote;
@@ -149,18 +151,19 @@ namespace TorveLix.Core.Extensions
             var dbCurrentType = (DbCurrentType)Enum.Parse(typeof(DbCurrentType), dbType, ignoreCase: true);
             
             string sql;
-            // Each dialect needs its own syntax to return just the top row.
+            // Each dialect needs its own syntax to return just the top row. Longer codes come first,
+            // so "SO-10000" is found before "SO-9999".
             if (dbCurrentType == DbCurrentType.MsSql)
             {
-                sql = $"SELECT TOP 1 {fullCodeFieldName} FROM {fullTableName} WHERE {whereClause} ORDER BY {fullCodeFieldName} DESC";
+                sql = $"SELECT TOP 1 {fullCodeFieldName} FROM {fullTableName} WHERE {whereClause} ORDER BY LEN({fullCodeFieldName}) DESC, {fullCodeFieldName} DESC";
             }
             else if (dbCurrentType == DbCurrentType.Oracle)
             {
-                sql = $"SELECT {fullCodeFieldName} FROM {fullTableName} WHERE {whereClause} ORDER BY {fullCodeFieldName} DESC FETCH FIRST 1 ROWS ONLY";
+                sql = $"SELECT {fullCodeFieldName} FROM {fullTableName} WHERE {whereClause} ORDER BY LENGTH({fullCodeFieldName}) DESC, {fullCodeFieldName} DESC FETCH FIRST 1 ROWS ONLY";
             }
             else
             {
-                sql = $"SELECT {fullCodeFieldName} FROM {fullTableName} WHERE {whereClause} ORDER BY {fullCodeFieldName} DESC LIMIT 1";
+                sql = $"SELECT {fullCodeFieldName} FROM {fullTableName} WHERE {whereClause} ORDER BY LENGTH({fullCodeFieldName}) DESC, {fullCodeFieldName} DESC LIMIT 1";
             }
 
             var repo = DBServerProvider.GetSqlDapperWidthDbService(dbService);
@@ -170,9 +173,10 @@ namespace TorveLix.Core.Extensions
 
             if (lastCode.Length >= len)
             {
-                // The last len characters are read as the number: with len 4, "AB-0012" gives 12.
-                // A shorter or non-numeric value yields 0, so counting restarts at 1.
-                var numPart = lastCode.Substring(lastCode.Length - len);
+                // What follows the code's prefix (at least the last len characters) is read as the
+                // number: with len 4, "AB-0012" gives 12 and "AB-10012" gives 10012. A shorter or
+                // non-numeric value yields 0, so counting restarts at 1.
+                var numPart = lastCode.Substring(Math.Min(prefixLength, lastCode.Length - len));
                 if (int.TryParse(numPart, out int num)) return num;
             }
             return 0;

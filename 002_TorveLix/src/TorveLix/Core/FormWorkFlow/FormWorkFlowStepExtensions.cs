@@ -190,7 +190,7 @@ namespace TorveLix.Core.FormWorkFlow
                 try
                 {
                     var values = value.DeserializeObject<List<string>>();
-                    if (values != null && values.Count > 0)
+                    if (values != null)
                     {
                         return string.Join(",", values.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()));
                     }

@@ -800,8 +800,8 @@ namespace TorveLix.Core.Generic
         /// </summary>
         private async Task<WebResponseContent> UpdateDetailsAsync(SaveModel saveModel, TableColumnField mainKeyColumn, object mainKeyValue)
         {
-            // 1) 明细表 Upsert 及删除
-            if (saveModel.DetailData != null && saveModel.DetailData.Count > 0 && !string.IsNullOrEmpty(TableInfo.DetailName))
+            // 1) 明细表 Upsert 及删除（只有 DelKeys 时也删除）
+            if ((saveModel.DetailData?.Count > 0 || saveModel.DelKeys?.Count > 0) && !string.IsNullOrEmpty(TableInfo.DetailName))
             {
                 await UpsertDetailListAsync(TableInfo.DetailName, saveModel.DetailData, mainKeyColumn, mainKeyValue);
 
@@ -816,7 +816,7 @@ namespace TorveLix.Core.Generic
             if(saveModel.Details!=null && saveModel.Details.Count > 0)
                 foreach (var detail in saveModel.Details)
                 {
-                    if (detail?.Data == null || detail.Data.Count == 0)
+                    if (detail == null || !(detail.Data?.Count > 0 || detail.DelKeys?.Count > 0))
                         continue;
 
                     await UpsertDetailListAsync(detail.Table, detail.Data, mainKeyColumn, mainKeyValue);

@@ -232,10 +232,11 @@ namespace TorveLix.Core.Generic
             if (dbType == System.Data.DbType.String)
             {
                 var maxLen = col?.Maxlength;
-                // A null or non-positive Maxlength leaves Size unset.
+                // A null or non-positive Maxlength leaves Size unset. A longer value (such as a
+                // LIKE pattern with its % signs) widens Size, so the value is never cut.
                 if (maxLen is > 0)
                 {
-                    parameters.Add(name, value, dbType, System.Data.ParameterDirection.Input, size: maxLen.Value);
+                    parameters.Add(name, value, dbType, System.Data.ParameterDirection.Input, size: Math.Max(maxLen.Value, value?.ToString().Length ?? 0));
                     return;
                 }
             }

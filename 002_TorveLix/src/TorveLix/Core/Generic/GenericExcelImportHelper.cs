@@ -90,7 +90,7 @@ static class GenericExcelImportHelper
             // This is matched case-insensitively against ColumnName so the serial-date check below
             // finds the column whatever its casing.
             var dateCoumns = TableColumnContext.Data
-                .Where(x => x.TableName == tableName && (x.ColumnType == "Date" || x.ColumnType == "DateTime"))
+                .Where(x => x.TableName == tableName && (x.ColumnType?.ToLower() == "date" || x.ColumnType?.ToLower() == "datetime"))
                 .Select(s => s.ColumnName)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             // ---------- 4. 读取数据行 ----------
@@ -142,8 +142,8 @@ static class GenericExcelImportHelper
                         rowHasData = true; // 至少有一个单元格有值
 
                         // 日期列通过EXCEL导入之后，可能会识别为数值，所以需要进行特殊处理
-                        //5位整数视为Excel日期序列值，转换为日期
-                        if (dateCoumns.Contains(option.ColumnName) && raw.Length == 5 && int.TryParse(raw, out var days))
+                        //整数部分为5位的数值视为Excel日期序列值（小数部分为时间），转换为日期
+                        if (dateCoumns.Contains(option.ColumnName) && double.TryParse(raw, out var days) && days >= 10000 && days < 100000)
                         {
                             var date = new DateTime(1900, 1, 1).AddDays(days - 2);
                             dict[option.ColumnName] = date;

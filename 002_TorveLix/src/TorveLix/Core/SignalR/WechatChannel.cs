@@ -119,11 +119,11 @@ namespace TorveLix.Core.SignalR
 
                 var data = await this._httpClientFactory.GetAsync(url, null, null, "application/x-www-form-urlencoded");  
                 // If the response carries errcode instead of a token, access_token is null and
-                // that null is cached for the full 1000 seconds.
+                // nothing is cached, so the next call asks again.
                 token = data.DeserializeObject<Access_token>();
                 // Stamped with local time, matching the DateTime.Now comparison above.
                 token.CreateTime = DateTime.Now;
-                tokenCache[platform_appid] = token;
+                if (token.access_token != null) tokenCache[platform_appid] = token;
             }
             return token?.access_token;
         }

@@ -130,8 +130,8 @@ namespace TorveLix.Core.Tenancy
                     bool hasComma = value.Contains(',');
                     bool isExplicitIn = string.Equals(filterType, "in", StringComparison.OrdinalIgnoreCase);
                     bool isExplicitNotIn = string.Equals(filterType, "!=", StringComparison.OrdinalIgnoreCase);
-                    // A comma, "in" or "!=" makes this a list filter. Only an explicit "in" yields
-                    // "in"; "!=" or a bare comma yields "notin". For example, "a, b,,c" becomes
+                    // A comma, "in" or "!=" makes this a list filter. Only an explicit "!=" yields
+                    // "notin"; "in" or a bare comma yields "in". For example, "a, b,,c" becomes
                     // "a,b,c".
                     if (isExplicitIn || isExplicitNotIn || hasComma)
                     {
@@ -145,7 +145,7 @@ namespace TorveLix.Core.Tenancy
                             {
                                 Name = field,
                                 Value = string.Join(",", vals),
-                                DisplayType = isExplicitIn ? "in" : "notin"
+                                DisplayType = isExplicitNotIn ? "notin" : "in"
                             });
                         }
                     }

@@ -324,7 +324,7 @@ namespace TorveLix.Core.WorkFlow
             }
 
             // Detaching and then updating makes EF treat every instance column as modified. The
-            // steps that follow only write Enable and the audit columns.
+            // steps that follow only write Enable and the audit columns, the status among them.
             SysDb.Entry(workTable).State = EntityState.Detached;
             SysDb.Update(workTable);
             // Sys_WorkFlowTableStep must be loaded on workTable; a null collection is not guarded
@@ -332,6 +332,7 @@ namespace TorveLix.Core.WorkFlow
             SysDb.UpdateRange(workTable.Sys_WorkFlowTableStep, x => new
             {
                 x.Enable,
+                x.AuditStatus,
                 x.AuditId,
                 x.Auditor,
                 x.AuditDate,

@@ -22,8 +22,9 @@ namespace TorveLix.Core.WorkFlow
         public static bool CheckFilter<T>(this List<FieldFilter> filters, List<T> entities, object where)
         where T : class
         {
-            // Filters are used only when the predicate path throws; a null predicate skips
-            // straight to returning false without consulting filters.
+            // Filters are used when no predicate is given or the predicate path throws; with no
+            // condition that carries a value the check returns false.
+            where ??= filters.Create<T>()?.Compile();
             try
             {
                 if (where != null)

@@ -20,19 +20,19 @@ public class MailBackgroundService : BackgroundService
     {
 
         Console.WriteLine("发送邮件服务已启动");
-        while (!stoppingToken.IsCancellationRequested)
+        while (true)
         {
             try
             {
                 // ReadAsync waits until an item arrives and throws once the channel is completed
-                // and drained, or when stopping is requested.
-                var mailRequest = await MailService.MailQueue.Reader.ReadAsync(stoppingToken);
+                // and drained, so the mails queued before a stop are still sent.
+                var mailRequest = await MailService.MailQueue.Reader.ReadAsync();
 
-                // A request over its retry limit ends the whole loop, not only that request.
+                // A request over its retry limit is dropped; the loop goes on with the next one.
                 if (mailRequest.RetryCount > mailRequest.MaxRetryCount)
                 {
 
-                    break;
+                    continue;
                 }
 
                 // A new scope per message keeps scoped services from outliving a single send.
@@ -51,9 +51,9 @@ public class MailBackgroundService : BackgroundService
                 }
                 catch (Exception ex)
                 {
-                    // A failed send increments RetryCount, but the request is not put back on the
-                    // queue here.
+                    // A failed send increments RetryCount and puts the request back on the queue.
                     mailRequest.RetryCount++;
+                    MailService.MailQueue.Writer.TryWrite(mailRequest);
                     Console.WriteLine("邮件发送异常:" + ex.Message + ex.StackTrace);
                     // 记录发送失败日志
                     Logger.AddAsync("邮件发送异常:" + ex.Message + ex.StackTrace);

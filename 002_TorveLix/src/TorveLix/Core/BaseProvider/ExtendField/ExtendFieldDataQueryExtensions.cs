@@ -141,12 +141,12 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                 return;
             }
 
-            // The creator comes from the row with the latest creation date, and rows without a
+            // The creator comes from the row with the earliest creation date, and rows without a
             // date are ignored.
             var createRow = groupRows
                 .Select(x => new { Row = x, Date = GetDateValue(x, createDateField) })
                 .Where(x => x.Date.HasValue)
-                .OrderByDescending(x => x.Date)
+                .OrderBy(x => x.Date)
                 .Select(x => x.Row)
                 .FirstOrDefault();
 

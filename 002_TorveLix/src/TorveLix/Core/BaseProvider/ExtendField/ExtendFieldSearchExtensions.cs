@@ -164,8 +164,8 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                 var field = f.Name;
                 var display = (f.DisplayType ?? "like").ToLower();
                 var val = f.Value?.ToString() ?? "";
-                // An empty value with "like" is skipped. Empty values in the other modes still
-                // build a condition.
+                // An empty value with "like" is skipped, as is a range value that is neither a
+                // number nor a date. Empty values in "=" mode still build a condition.
                 if (string.IsNullOrWhiteSpace(val) && display == "like") continue;
 
                 switch (display)
@@ -178,6 +178,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                             query = query.Where(x => x.Field == field && x.ValueNumber >= nMin);
                         else if (DateTime.TryParse(val, out var dMin))
                             query = query.Where(x => x.Field == field && x.ValueDate >= dMin);
+                        else continue;
                         break;
                     case "lessorequal":
                     case "<=":
@@ -185,6 +186,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                             query = query.Where(x => x.Field == field && x.ValueNumber <= nMax);
                         else if (DateTime.TryParse(val, out var dMax))
                             query = query.Where(x => x.Field == field && x.ValueDate <= dMax);
+                        else continue;
                         break;
                     case "equal":
                     case "=":
@@ -202,8 +204,9 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                 keys = keys == null ? matched : keys.Intersect(matched).ToList();
             }
 
-            // Distinct is needed because one record can match through several extension rows.
-            return keys ?? rows.Select(x => x.TableKeyValue).Distinct().ToList();
+            // Null when every filter was skipped, so the search is not narrowed to the records
+            // that have extension rows.
+            return keys;
         }
 
         public static object FormatExtendDisplayValue(Sys_TableExtendData row)

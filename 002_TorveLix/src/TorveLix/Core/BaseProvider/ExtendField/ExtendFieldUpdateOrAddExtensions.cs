@@ -154,6 +154,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
             var keyProperty = typeof(TEntity).GetKeyProperty();
             var rowCount = Math.Min(entities.Count, extendRows.Count);
             var upsertItems = new List<ExtendFieldUpsertItem>();
+            var uniqueValues = new HashSet<string>();
 
             for (var i = 0; i < rowCount; i++)
             {
@@ -175,6 +176,18 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                 if (!responseContent.Status)
                 {
                     return responseContent;
+                }
+
+                // Nothing is written before the batch, so a unique value is also checked against
+                // the rows before it in this import.
+                foreach (var column in ExtendFieldContext.GetColumns(tableName).Where(x => x.IsUnique == 1))
+                {
+                    if (fields.TryGetValue(column.ColumnName, out var raw) && HasValue(raw) && !uniqueValues.Add(column.ColumnName + "\0" + NormalizeText(raw)))
+                    {
+                        return responseContent.Error(
+                            LanguageContainer.Translator($"[{column.ColumnCnName ?? column.ColumnName}]值已存在"),
+                            false);
+                    }
                 }
 
                 upsertItems.AddRange(BuildUpsertItems(tableName, keyValue, fields));
@@ -303,7 +316,8 @@ namespace TorveLix.Core.BaseProvider.ExtendField
 
         /// <summary>
         /// Must be called right after the matching AppendDetailRowExtendFields call, since it binds
-        /// to the last queued row. If that row has no fields, nothing is bound.
+        /// to the last queued row. If that row has no fields, or is already bound because the
+        /// current row queued none, nothing is bound.
         /// </summary>
         public static void BindLastExtendRowDetailEntity(this EntityData entityData, object detailEntity)
         {
@@ -313,7 +327,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
             }
 
             var row = entityData.ExtendRows[^1];
-            if (row.Fields == null || row.Fields.Count == 0)
+            if (row.Fields == null || row.Fields.Count == 0 || row.DetailEntity != null)
             {
                 return;
             }
@@ -523,11 +537,12 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                 return;
             }
 
-            // The same column the filters read. Tries the invariant culture first, then the current
-            // culture. Text that cannot be parsed is still kept in ValueText, and number and date stay null.
+            // The same column the filters read. Tries the invariant culture (without thousands
+            // separators, so a decimal comma is not read as one) first, then the current culture.
+            // Text that cannot be parsed is still kept in ValueText, and number and date stay null.
             var mode = ExtendFieldDataSearchExtensions.GetStorageFieldName(def);
             if (mode == "ValueNumber" &&
-                (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var n) ||
+                (decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var n) ||
                  decimal.TryParse(text, out n)))
             {
                 number = n;

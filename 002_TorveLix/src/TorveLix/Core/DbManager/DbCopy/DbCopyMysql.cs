@@ -59,9 +59,9 @@ namespace TorveLix.Core.DbManager.DbCopy
                 result.TriggersCount = CopyTriggers(db,sourceDatabase, targetDatabase, logs);
                 result.Success = true;
                 result.Message = "复制成功";
-                // Only the trigger step ends with success set. Failures of single objects are only
-                // logged inside each step, so "复制成功" can still be reported when some objects were
-                // skipped.
+                // Only the trigger step ends with success set. A table that fails ends the run as a
+                // failure once the other tables are copied; failures of views, routines and
+                // triggers are only logged inside each step.
                 logs.Add($"[{DateTime.Now:HH:mm:ss}] ✓ 完成! 表:{result.TablesCount} 视图:{result.ViewsCount} " + $"存储过程:{result.ProceduresCount} 函数:{result.FunctionsCount} 触发器:{result.TriggersCount} " + $"行数:{result.TotalRowsCopied} 耗时:{result.ElapsedSeconds:F2}秒");
             }
             catch (Exception ex)
@@ -127,6 +127,7 @@ namespace TorveLix.Core.DbManager.DbCopy
             // INSERT fail because its parent does not exist yet.
             db.ExecuteScalar("SET FOREIGN_KEY_CHECKS = 0");
             toDbContext.ExecuteScalar("SET FOREIGN_KEY_CHECKS = 0");
+            var failedTables = new List<string>();
 
             foreach (var table in tables)
             {
@@ -158,6 +159,7 @@ namespace TorveLix.Core.DbManager.DbCopy
                 catch (Exception ex)
                 {
                     logs.Add($"  ✗ {table}: {ex.Message}");
+                    failedTables.Add(table);
                 }
             }
 
@@ -165,6 +167,7 @@ namespace TorveLix.Core.DbManager.DbCopy
             // are caught inside the loop, so they never skip this line.
             db.ExecuteScalar("SET FOREIGN_KEY_CHECKS = 1");
             toDbContext.ExecuteScalar("SET FOREIGN_KEY_CHECKS = 1");
+            if (failedTables.Count > 0) throw new Exception($"表复制失败: {string.Join(",", failedTables)}");
         }
 
         private static int CopyViews(ISqlDapper db, ISqlDapper toDbContext, string source, string target, List<string> logs)

@@ -363,7 +363,11 @@ namespace TorveLix.Core.WorkFlow.Extensions
             var autditProperty = typeof(T).GetAuditFieldPropertyInfo();
             autditProperty.SetValue(entity, (int)status);
             //设置当前步骤审核结果（不通过she），并且更新下一个步骤（不通过时设置前面一步）
-            UpdateAuditStatus(tableDbContext, entity, workFlow, filterOptions, currentStep, status, remark, flowWriteState, isMultiAudit, workFlowTableName);
+            webResponseContent = UpdateAuditStatus(tableDbContext, entity, workFlow, filterOptions, currentStep, status, remark, flowWriteState, isMultiAudit, workFlowTableName);
+            if (!webResponseContent.Status)
+            {
+                return webResponseContent;
+            }
             webResponseContent = WorkFlowDb.ExecAuditTrans(workFlow, entity, status, autditProperty, log, workFlowExecuted, currentStep, false, auditStep);
             if (!webResponseContent.Status)
             {
