@@ -73,9 +73,9 @@ namespace TorveLix.Tests.Generic
             Assert.True(Guid.TryParse((string)guid["data"]["Id"], out _), guid.ToString());
             var str = await Post(g.Admin, "api/generic/add", new { TableName = "gen_str", MainData = new { Title = "t" } });
             Assert.Equal(36, ((string)str["data"]["Code"]).Length);
-            await Post(g.Admin, "api/generic/add", new { TableName = "gen_str", MainData = new { Code = "MYKEY", Title = "t" } });
+            await Post(g.Admin, "api/generic/add", new { TableName = "gen_str", MainData = new { Code = "MYKEY", Title = "t", Ref = (long?)null } });
             Assert.Equal(3, g.List<int>("SELECT COUNT(1) FROM `gen_guid`").Single() + g.List<int>("SELECT COUNT(1) FROM `gen_str`").Single());
-            Assert.Single(g.List<string>("SELECT `Code` FROM `gen_str` WHERE `Code` = 'MYKEY'"));
+            Assert.Single(g.List<string>("SELECT `Code` FROM `gen_str` WHERE `Code` = 'MYKEY' AND `Ref` IS NULL"));
         }
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]

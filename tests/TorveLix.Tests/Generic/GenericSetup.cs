@@ -24,7 +24,7 @@ CREATE TABLE `gen_order` (`Order_Id` int AUTO_INCREMENT PRIMARY KEY, `OrderNo` v
  `CreateID` int, `Creator` varchar(50), `CreateDate` datetime, `ModifyID` int, `Modifier` varchar(50), `ModifyDate` datetime);
 CREATE TABLE `gen_orderline` (`Line_Id` int AUTO_INCREMENT PRIMARY KEY, `Order_Id` int, `Product` varchar(50), `Amount` decimal(10,2), `Shipped` datetime);
 CREATE TABLE `gen_guid` (`Id` char(36) PRIMARY KEY, `Title` varchar(50));
-CREATE TABLE `gen_str` (`Code` varchar(36) PRIMARY KEY, `Title` varchar(50));";
+CREATE TABLE `gen_str` (`Code` varchar(36) PRIMARY KEY, `Title` varchar(50), `Ref` bigint);";
 
         public static GenericSetup Start(string db)
         {
@@ -54,7 +54,7 @@ CREATE TABLE `gen_str` (`Code` varchar(36) PRIMARY KEY, `Title` varchar(50));";
                     Col("gen_orderline", "Line_Id", "明细编号", "int", key: 1), Col("gen_orderline", "Order_Id", "订单编号", "int"),
                     Col("gen_orderline", "Product", "产品", "string", isNull: 0, max: 50), Col("gen_orderline", "Amount", "金额", "decimal"), Col("gen_orderline", "Shipped", "发货时间", "datetime"),
                     Col("gen_guid", "Id", null, "guid", key: 1), Col("gen_guid", "Title", "标题", "string"),
-                    Col("gen_str", "Code", null, "string", key: 1, max: 36), Col("gen_str", "Title", "标题", "string"));
+                    Col("gen_str", "Code", null, "string", key: 1, max: 36), Col("gen_str", "Title", "标题", "string"), Col("gen_str", "Ref", "参考号", "long"));
                 ctx.Add(new Sys_CodeRule { TableName = "gen_order", Field = "OrderNo", PrefixCode = "SO", ConcatenationSymbol = "-", RuleType = "none", RuleIncremental = "none", ValueLen = 4, CreateDate = DateTime.Now });
                 ctx.Add(new Sys_RoleTableRule { RoleId = 2, TableName = "gen_order", Rules = "[{\"field\":\"Qty\",\"value\":\"5\",\"filterType\":\">=\",\"valueType\":\"0\"}]" });
                 ctx.AddRange(new DictionaryList { DicNo = "gen_status", DicValue = "1", DicName = "启用" }, new DictionaryList { DicNo = "gen_status", DicValue = "0", DicName = "停用" });

@@ -231,6 +231,8 @@ namespace TorveLix.Core.Generic
                 return responseContent.Error("未找到表字段配置信息");
 
             var keyColumn = columns.FirstOrDefault(c => c.IsKey == 1);
+            if (keyColumn == null)
+                return responseContent.Error("未配置主键，不能新增");
 
             // ---- 默认值 ----
             saveModel.MainData.SetCreateDefaultVal();
@@ -541,10 +543,10 @@ namespace TorveLix.Core.Generic
         {
             if (col == null) return value;
             // Long columns are always converted with Convert.ToInt64 before the database-type
-            // checks, e.g. "41324" becomes 41324. Null becomes 0, and text that is not a number
+            // checks, e.g. "41324" becomes 41324. Null stays null, and text that is not a number
             // throws.
             if (col.ColumnType == "long")
-                return Convert.ToInt64(value);
+                return value == null || value is DBNull ? null : Convert.ToInt64(value);
 
             var dbType = DBManager.DbRelativeCache.GetDbType(TableInfo.DBServer);
 

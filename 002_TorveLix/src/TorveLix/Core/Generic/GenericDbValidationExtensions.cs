@@ -166,6 +166,7 @@ namespace TorveLix.Core.Generic
                         break;
 
                     case "float":
+                    case "double":
                         // A float column accepts a float or a double unchanged, but text is always
                         // parsed to a double, never to a float.
                         if (val is float || val is double) break;
@@ -201,6 +202,7 @@ namespace TorveLix.Core.Generic
                         return false;
 
                     case "guid":
+                    case "uniqueidentifier":
                         if (val is Guid) break;
                         if (!Guid.TryParse(str, out Guid g))
                         {

@@ -44,9 +44,8 @@ namespace TorveLix.Core.WorkFlow
                 {
                     var ex3 = filters.Create<T>();
                     System.Func<T, bool> fun = ex3?.Compile();
-                    // If Create returns null (no filter has a value), fun is null and Any throws
-                    // ArgumentNullException out of the catch block.
-                    return entities.AsQueryable().Any(fun);
+                    // If Create returns null (no filter has a value), fun is null and the check is false.
+                    return fun != null && entities.AsQueryable().Any(fun);
                 }
             }
             return false;

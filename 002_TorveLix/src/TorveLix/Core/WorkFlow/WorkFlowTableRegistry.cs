@@ -80,9 +80,9 @@ namespace TorveLix.Core.WorkFlow
         /// </summary>
         public void EnsureRegistered(Type type,string displayName, AuditStatus defaultAuditStatus = AuditStatus.待审核)
         {
-            // Matches by type rather than name, so an explicit registration is never overwritten
-            // or marked auto-registered here.
-            if (ContainsEntityType(type)) return;
+            // Matches by type or by the short name the entries are keyed by, so an explicit
+            // registration is never overwritten or marked auto-registered here.
+            if (ContainsEntityType(type) || Contains(type.Name)) return;
             
             Register(type, displayName, defaultAuditStatus, true);
         }

@@ -319,9 +319,10 @@ namespace TorveLix.Core.BaseProvider.ExtendField
         private static IQueryable<Sys_TableExtendData> ApplyServiceIdFilter(IQueryable<Sys_TableExtendData> query, Guid? serviceId)
         {
             // The DbServiceId filter is added only when WorkFlowGeneric.IsTenancy is set;
-            // otherwise rows of every service id match. The id is compared as given, with no
-            // Guid.Empty folding.
-            return query.WhereIF(WorkFlowGeneric.IsTenancy, x => x.DbServiceId == serviceId);
+            // otherwise rows of every service id match. Guid.Empty is folded to null, as writes
+            // store it.
+            Guid? serviceIdVal = NormalizeServiceId(serviceId);
+            return query.WhereIF(WorkFlowGeneric.IsTenancy, x => x.DbServiceId == serviceIdVal);
         }
 
         private static Guid? NormalizeServiceId(Guid? serviceId)
