@@ -50,7 +50,7 @@ namespace TorveLix.Tests.ExtendField
                     ctx.Set<ExtendOrder>().ExecuteDelete();
                     ctx.AddRange(Col("Color", "string", maxlength: 5), Col("Code", "string", unique: 1), Col("Due", "datetime"),
                         Col("Weight", "double"), Col("Nbigint", "bigint"), Col("Ntinyint", "tinyint"), Col("Nsmallint", "smallint"),
-                        Col("Batch", "string", isNull: 0, table: nameof(ExtendOrderItem)), Col("Lot", "string", table: nameof(ExtendOrderItem)));
+                        Col("Batch", "string", isNull: 0, table: nameof(ExtendOrderItem)), Col("Lot", "string", unique: 1, table: nameof(ExtendOrderItem)));
                     ctx.SaveChanges();
                     TableColumnContext.Reload(ctx);
                     action(ctx);
@@ -145,6 +145,7 @@ namespace TorveLix.Tests.ExtendField
             Assert.True(Save(O1, main, true, (new Row { ["ItemId"] = 0, ["Batch"] = "b1" }, 11)).Status);
             Assert.Equal(new[] { "OrderId" }, main.Keys);
             Assert.Equal("[Code名]值已存在", Save(O2, new Row { ["Code"] = "C1" }, true).Message);
+            Assert.Equal("[Lot名]值已存在", Save(O2, new Row(), true, (new Row { ["Batch"] = "b", ["Lot"] = "L1" }, 21), (new Row { ["Batch"] = "b", ["Lot"] = "L1" }, 22)).Message);
             Assert.True(Save(O1, new Row { ["OrderId"] = 1, ["Color"] = "blue", ["Code"] = "C1", ["Due"] = "2026-03-04" }, false,
                 (new Row { ["ItemId"] = 11, ["Batch"] = "b2" }, 11)).Status);
             Assert.True(Save(O1, new Row { ["OrderId"] = 1, ["Code"] = "" }, false).Status);

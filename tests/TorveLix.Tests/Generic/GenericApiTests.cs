@@ -118,9 +118,10 @@ namespace TorveLix.Tests.Generic
             Assert.Equal(new[] { $"{a}:p1b", $"{a}:p3" }, g.List<string>("SELECT CONCAT(`Order_Id`, ':', `Product`) FROM `gen_orderline` ORDER BY `Line_Id`"));
             // removing every line sends only DelKeys
             lines = g.List<int>("SELECT `Line_Id` FROM `gen_orderline`");
-            result = await Post(g.Admin, "api/generic/update", new { TableName = "gen_order", MainData = new { Order_Id = a, Name = "a3" }, DetailData = new object[0], DelKeys = lines });
+            result = await Post(g.Admin, "api/generic/update", new { TableName = "gen_order", MainData = new { Order_Id = a, Name = "a3", Status = 1 }, DetailData = new object[0], DelKeys = lines });
             Assert.True((bool)result["status"], result.ToString());
             Assert.Empty(g.List<int>("SELECT `Line_Id` FROM `gen_orderline`"));
+            Assert.Equal("1", g.List<string>("SELECT `Status` FROM `gen_order`").Single());
         }
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
@@ -183,12 +184,12 @@ namespace TorveLix.Tests.Generic
         {
             var g = Start(db);
             g.Exec(Seed);
-            // an image column embeds the file (libgdiplus)
+            // an image column embeds the file (libgdiplus); the export takes every row whatever page is sent
             string root = g.Host.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath;
             Directory.CreateDirectory(Path.Combine(root, "Upload"));
             File.WriteAllBytes(Path.Combine(root, "Upload", "gen.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
             g.Exec("UPDATE `gen_order` SET `Photo` = 'Upload/gen.png' WHERE `Name` = 'apple'");
-            var response = await g.Admin.PostAsync("api/generic/export", Json(new { TableName = "gen_order", Sort = "Qty", Order = "asc" }));
+            var response = await g.Admin.PostAsync("api/generic/export", Json(new { TableName = "gen_order", Sort = "Qty", Order = "asc", Page = 2 }));
             Directory.Delete(Path.Combine(root, "Upload"), true);
             var sheet = ReadSheet(await response.Content.ReadAsByteArrayAsync(), 1);
             int name = Array.IndexOf(sheet[0], "名称"), status = Array.IndexOf(sheet[0], "状态");

@@ -91,10 +91,10 @@ namespace TorveLix.Core.Generic
             // every matching row.
             string countSql = $"SELECT COUNT(1) FROM ({whereClause}) T";
 
-            // Export raises the page size to 200000 rows and skips the count query, so total is 0
-            // on export.
+            // Export reads up to 200000 rows from the first page and skips the count query, so
+            // total is 0 on export.
             if (options.Export)
-                options.Rows = 200000;
+                (options.Rows, options.Page) = (200000, 1);
             var page = options.Page <= 0 ? 1 : options.Page;
             var rows = options.Rows <= 0 ? 30 : options.Rows;
 

@@ -201,6 +201,11 @@ namespace TorveLix.Core.Generic
                         error = $"【{displayName}】必须是布尔值";
                         return false;
 
+                    case "string":
+                        // A number or other value sent to a text column is bound as its text.
+                        converted = str;
+                        break;
+
                     case "guid":
                     case "uniqueidentifier":
                         if (val is Guid) break;

@@ -84,6 +84,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
             foreach (var item in multipleTableEntity.Data)
             {
                 var detailTable = item.Key.Name;
+                var uniqueValues = new HashSet<string>();
                 // Detail rows are checked with their own IsAdd flag. Only updated rows exclude
                 // their own key from the uniqueness check.
                 foreach (var row in item.Value.ExtendRows ?? new List<ExtendDetailRowPayload>())
@@ -94,7 +95,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                     }
 
                     responseContent = detailTable.ValidateExtendFields(row.Fields, row.IsAdd,
-                        row.IsAdd ? null : row.DetailKeyValue);
+                        row.IsAdd ? null : row.DetailKeyValue, uniqueValues);
                     if (!responseContent.Status)
                     {
                         return responseContent;
@@ -172,22 +173,10 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                     continue;
                 }
 
-                responseContent = tableName.ValidateExtendFields(fields, isAdd: true);
+                responseContent = tableName.ValidateExtendFields(fields, isAdd: true, uniqueValues: uniqueValues);
                 if (!responseContent.Status)
                 {
                     return responseContent;
-                }
-
-                // Nothing is written before the batch, so a unique value is also checked against
-                // the rows before it in this import.
-                foreach (var column in ExtendFieldContext.GetColumns(tableName).Where(x => x.IsUnique == 1))
-                {
-                    if (fields.TryGetValue(column.ColumnName, out var raw) && HasValue(raw) && !uniqueValues.Add(column.ColumnName + "\0" + NormalizeText(raw)))
-                    {
-                        return responseContent.Error(
-                            LanguageContainer.Translator($"[{column.ColumnCnName ?? column.ColumnName}]值已存在"),
-                            false);
-                    }
                 }
 
                 upsertItems.AddRange(BuildUpsertItems(tableName, keyValue, fields));
@@ -364,10 +353,12 @@ namespace TorveLix.Core.BaseProvider.ExtendField
 
         /// <summary>
         /// Goes over every defined column, not only the supplied keys. A required column missing
-        /// from the dictionary therefore fails. The first broken rule is returned.
+        /// from the dictionary therefore fails. The first broken rule is returned. Nothing is
+        /// written before the whole save, so uniqueValues collects the unique values of the rows
+        /// checked before this one in the same save or import.
         /// </summary>
         internal static WebResponseContent ValidateExtendFields(this string tableName, Dictionary<string, object> fields,
-            bool isAdd, string excludeTableKeyValue = null)
+            bool isAdd, string excludeTableKeyValue = null, HashSet<string> uniqueValues = null)
         {
             var responseContent = new WebResponseContent(true);
             if (fields == null || fields.Count == 0)
@@ -401,8 +392,8 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                         false);
                 }
 
-                if (column.IsUnique == 1 && TableExtendFieldDb.ExistsUniqueValue(tableName, column.ColumnName, text,
-                        TableExtendFieldDb.GetDbServiceId(), excludeTableKeyValue))
+                if (column.IsUnique == 1 && (uniqueValues?.Add(column.ColumnName + "\0" + text) == false || TableExtendFieldDb.ExistsUniqueValue(tableName, column.ColumnName, text,
+                        TableExtendFieldDb.GetDbServiceId(), excludeTableKeyValue)))
                 {
                     return responseContent.Error(
                         LanguageContainer.Translator($"[{column.ColumnCnName ?? column.ColumnName}]值已存在"),
