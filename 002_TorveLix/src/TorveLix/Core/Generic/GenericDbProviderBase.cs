@@ -94,7 +94,10 @@ namespace TorveLix.Core.Generic
             // Export reads up to 200000 rows from the first page and skips the count query, so
             // total is 0 on export.
             if (options.Export)
-                (options.Rows, options.Page) = (200000, 1);
+            {
+                options.Rows = 200000;
+                options.Page = 1;
+            }
             var page = options.Page <= 0 ? 1 : options.Page;
             var rows = options.Rows <= 0 ? 30 : options.Rows;
 

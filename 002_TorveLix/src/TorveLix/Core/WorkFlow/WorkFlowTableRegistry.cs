@@ -80,9 +80,10 @@ namespace TorveLix.Core.WorkFlow
         /// </summary>
         public void EnsureRegistered(Type type,string displayName, AuditStatus defaultAuditStatus = AuditStatus.待审核)
         {
-            // Matches by type or by the short name the entries are keyed by, so an explicit
-            // registration is never overwritten or marked auto-registered here.
-            if (ContainsEntityType(type) || Contains(type.Name)) return;
+            // Matches by the short name the entries are keyed by, so an explicit registration of
+            // this type, or of another type with its name, is never overwritten or marked
+            // auto-registered here.
+            if (Contains(type.Name)) return;
             
             Register(type, displayName, defaultAuditStatus, true);
         }
