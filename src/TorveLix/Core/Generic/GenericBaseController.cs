@@ -66,14 +66,14 @@ namespace TorveLix.Core.Generic
                 return;
             }
 
-           var tableIfValidateList = TableColumnContext.TableInfo.Where(x=>x.TableName== TableName).ToList();
+           var tableInfoList = TableColumnContext.TableInfo.Where(x=>x.TableName== TableName).ToList();
 
-           if (tableIfValidateList.Count == 0)
+           if (tableInfoList.Count == 0)
            {
                context.Result =GetResult( context, "未找到表【" +  TableName+ "】 配置信息,请检查代码生成器配置是否存在当前表");
                return;
            } 
-           if (tableIfValidateList.Count > 1)
+           if (tableInfoList.Count > 1)
            {
                context.Result =GetResult( context, "表【" +  TableName+ "】 存在多个配置信息,请检查代码生成器配置是否重复");
                return;

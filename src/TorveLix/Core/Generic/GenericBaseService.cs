@@ -98,9 +98,8 @@ namespace TorveLix.Core.Generic
                 {
                     return _dbContext; 
                 }
-                Type dbType = DbRelativeCache.GetDbContextType(TableInfo.DBServer);
-                var dbobject=Utilities.HttpContext.Current.RequestServices.GetService(dbType); 
-                _dbContext = (BaseDbContext)dbobject;  
+                Type dbContextType = DbRelativeCache.GetDbContextType(TableInfo.DBServer);
+                _dbContext = (BaseDbContext)Utilities.HttpContext.Current.RequestServices.GetService(dbContextType);  
                 return _dbContext;    
             }
         }

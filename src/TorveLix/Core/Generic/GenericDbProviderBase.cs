@@ -80,16 +80,16 @@ namespace TorveLix.Core.Generic
 
             this.BuildWhere(options.Filter, Columns, wheres, parameters, LeftQuote, RightQuote);
 
-            var whereClause = new StringBuilder();
-            whereClause.Append(sql);
+            var baseWithWhereSql = new StringBuilder();
+            baseWithWhereSql.Append(sql);
             if (wheres.Count > 0)
-                whereClause.Append(" WHERE ").Append(string.Join(" AND ", wheres));
+                baseWithWhereSql.Append(" WHERE ").Append(string.Join(" AND ", wheres));
 
             string orderBy = BuildOrderBy(options);
 
             // The count wraps the filtered query without ORDER BY or paging, so the total covers
             // every matching row.
-            string countSql = $"SELECT COUNT(1) FROM ({whereClause}) T";
+            string countSql = $"SELECT COUNT(1) FROM ({baseWithWhereSql}) T";
 
             // Export reads up to 200000 rows from the first page and skips the count query, so
             // total is 0 on export.
@@ -101,7 +101,7 @@ namespace TorveLix.Core.Generic
             var page = options.Page <= 0 ? 1 : options.Page;
             var rows = options.Rows <= 0 ? 30 : options.Rows;
 
-            string selectSql = BuildPageSql(whereClause.ToString(), selectColumns, orderBy, page, rows);
+            string selectSql = BuildPageSql(baseWithWhereSql.ToString(), selectColumns, orderBy, page, rows);
 
             var result = new PageGridData<dynamic>
             {
@@ -632,12 +632,12 @@ namespace TorveLix.Core.Generic
 
             var columnCodes = loadData.Columns ?? System.Array.Empty<string>();
 
-            var errorMessages = new List<string>();
+            var ignoreColumns = new List<string>();
             return GenericExcelExportHelper.BuildExportBytes(
                 TableInfo.TableName,
                 rows,
                 columnCodes,
-                errorMessages);
+                ignoreColumns);
         }
 
         public byte[] DownLoadTemplateAsync()
@@ -675,10 +675,10 @@ namespace TorveLix.Core.Generic
 
             // When an id is passed in the query string, every imported row is tied to that master
             // record through the master key field; set before validation, which converts it to the column type.
-            string id = (string)Utilities.HttpContext.Current.Request.Query["id"];
+            string id = Utilities.HttpContext.Current.Request.Query["id"];
             if (!string.IsNullOrEmpty(id))
             {
-                string mainTable = (string)Utilities.HttpContext.Current.Request.Query["mainTable"];
+                string mainTable = Utilities.HttpContext.Current.Request.Query["mainTable"];
                 string mainKeyName = this.GetTableInfo(mainTable)?.MainKeyField
                     ?? this.GetTableColumns(mainTable).Where(x => x.IsKey == 1).Select(s => s.ColumnName).FirstOrDefault();
                 if (string.IsNullOrEmpty(mainKeyName))
@@ -1068,7 +1068,7 @@ namespace TorveLix.Core.Generic
                     // rows gives 500, 501, 502. This relies on the batch's ids being consecutive.
                     if (this is GenericMySqlProvider && ids != null && ids.Count == 1 && batchRows.Count > 0)
                     {
-                        long firstId = Convert.ToInt64(ids[0]);
+                        long firstId = ids[0];
                         for (int i = 0; i < batchRows.Count; i++)
                             batchRows[i][detailKeyCol.ColumnName] = firstId + i;
                     }

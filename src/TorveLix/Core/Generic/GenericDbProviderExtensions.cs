@@ -255,15 +255,15 @@ namespace TorveLix.Core.Generic
             // The counter runs across all filters, so parameter names stay unique within this
             // call; a second call on the same parameters would repeat p0.
             int paramIdx = 0;
-            foreach (var col in filters)
+            foreach (var filter in filters)
             {
-                if (string.IsNullOrEmpty(col?.Name))
+                if (string.IsNullOrEmpty(filter?.Name))
                 {
                     continue;
                 }
                 // Filters whose name matches no column are skipped without error.
                 var field = columns.FirstOrDefault(c =>
-                    c.ColumnName.Equals(col.Name, StringComparison.OrdinalIgnoreCase));
+                    c.ColumnName.Equals(filter.Name, StringComparison.OrdinalIgnoreCase));
                 // Turns the text into the column's CLR type; unparsable input yields null, which
                 // drops that value or condition. Unknown types and unmatched bit/bool text stay as
                 // the original string.
@@ -337,7 +337,7 @@ namespace TorveLix.Core.Generic
                 if (field != null)
                 {
                     // 特殊展示类型优先处理
-                    var displayType = (col.DisplayType ?? "").ToLower();
+                    var displayType = (filter.DisplayType ?? "").ToLower();
                     // IS NULL / IS NOT NULL are applied before the empty-value check, so they need
                     // no value.
                     if (displayType == "isnull")
@@ -350,7 +350,7 @@ namespace TorveLix.Core.Generic
                         whereList.Add(LeftQuote + field.ColumnName + RightQuote + " IS NOT NULL");
                         continue;
                     }
-                    if (col.Value == null || col.Value.Length <= 0)
+                    if (filter.Value == null || filter.Value.Length <= 0)
                     {
                         continue;
                     }
@@ -360,7 +360,7 @@ namespace TorveLix.Core.Generic
                     {
                         // "1, ,2" splits to ["1", "2"]; values that fail conversion are dropped,
                         // and if none remain no condition is added at all.
-                        var arr = col.Value.Split(',', StringSplitOptions.RemoveEmptyEntries)
+                        var arr = filter.Value.Split(',', StringSplitOptions.RemoveEmptyEntries)
                             .Select(v => v.Trim())
                             .ToArray();
                         if (arr.Length > 0)
@@ -390,7 +390,7 @@ namespace TorveLix.Core.Generic
                     if (displayType == "like" || displayType == "contains" || displayType == "startwith" || displayType == "likestart" || displayType == "endwith" || displayType == "likeend")
                     {
                         // 直接处理模式化匹配（like/contains/startwith/endwith...）
-                        var valLike = col.Value;
+                        var valLike = filter.Value;
                         // Pattern characters such as % or _ inside the value are passed through,
                         // so they act as wildcards.
                         string pattern = displayType switch
@@ -406,7 +406,7 @@ namespace TorveLix.Core.Generic
                         continue;
                     }
 
-                    var value = ConvertValue(col.Value);
+                    var value = ConvertValue(filter.Value);
 
                     if (value is null)
                     {

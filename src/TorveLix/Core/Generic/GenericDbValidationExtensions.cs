@@ -429,7 +429,7 @@ namespace TorveLix.Core.Generic
         /// </remarks>
         public static string ValidateDetailList<T>(
             this T provider,
-            string detailTableName, // ← 新增：明细表名
+            string detailTableName, // 明细表名
             List<Dictionary<string, object>> rows,
             TableColumnField mainKeyColumn)
             where T : GenericDbProviderBase
@@ -527,7 +527,7 @@ namespace TorveLix.Core.Generic
         /// </remarks>
         public static string ValidateDetailListForUpdate<T>(
             this T provider,
-            string detailTableName, // ← 新增：明细表名
+            string detailTableName, // 明细表名
             List<Dictionary<string, object>> rows,
             TableColumnField mainKeyColumn)
             where T : GenericDbProviderBase

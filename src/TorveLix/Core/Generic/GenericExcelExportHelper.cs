@@ -112,8 +112,7 @@ namespace TorveLix.Core.Generic
                     continue;
                 }
                 sheet.Column(colIndex + 1).Width = options.ColumnWidth / 6d;
-                var colNameVal = options.ColumnCNName;
-                sheet.Cells[1, colIndex + 1].Value = LanguageContainer.Translator(colNameVal);
+                sheet.Cells[1, colIndex + 1].Value = LanguageContainer.Translator(options.ColumnCNName);
             }
         }
 
@@ -188,7 +187,7 @@ namespace TorveLix.Core.Generic
                     return viewType switch
                     {
                         5 => dt.ToString("yyyy-MM"),
-                        6 => (object)dt.Year,
+                        6 => dt.Year,
                         _ => dt.ToString("yyyy-MM-dd")
                     };
                 }
@@ -289,9 +288,9 @@ namespace TorveLix.Core.Generic
             }
 
             // 远程 URL
-            if (Uri.TryCreate(filePath, UriKind.Absolute, out var runePath))
+            if (Uri.TryCreate(filePath, UriKind.Absolute, out var remoteUri))
             {
-                sheet.Cells[rowIndex + 2, colIndex + 1].Hyperlink = runePath;
+                sheet.Cells[rowIndex + 2, colIndex + 1].Hyperlink = remoteUri;
                 sheet.Cells[rowIndex + 2, colIndex + 1].Value = Path.GetFileName(filePath);
             }
 

@@ -84,7 +84,7 @@ static class GenericExcelImportHelper
                 .Where(x => x.SearchType == "checkbox" || x.SearchType == "selectList" || x.SearchType == "treeSelect"
                 || x.EditType == "checkbox" || x.EditType == "selectList" || x.EditType == "treeSelect")
                 .Select(x => x.ColumnName)
-                .ToList().ToArray();
+                .ToArray();
 
 
             // This is matched case-insensitively against ColumnName so the serial-date check below
@@ -228,8 +228,7 @@ static class GenericExcelImportHelper
         }
 
         // 调用私有方法获取CellOptions列表
-        var cellOptions = methodInfo.Invoke(null, new object[] { tableName, false, false, null }) as List<CellOptions>;
-        return cellOptions;
+        return methodInfo.Invoke(null, new object[] { tableName, false, false, null }) as List<CellOptions>;
     }
     /// <summary>
     /// 🔹 绑定Excel表头与模板列配置

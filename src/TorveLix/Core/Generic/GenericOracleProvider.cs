@@ -36,7 +36,7 @@ public class GenericOracleProvider : GenericDbProviderBase
     {
         // Oracle 用输出参数获取主键
         parameters.Add("newId", direction: ParameterDirection.Output, dbType: DbType.Int64, size: 8);
-        int result = await ExcuteNonQueryAsync(insertSql + " " + identitySql, parameters);
+        await ExcuteNonQueryAsync(insertSql + " " + identitySql, parameters);
         // The insert's affected-row count is ignored, and only the output parameter is returned.
         return parameters.Get<dynamic>("newId");
     }
