@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using TorveLix.Core.BaseProvider;
 using TorveLix.Core.Configuration;
@@ -29,7 +28,6 @@ namespace TorveLix.Core.WorkFlow
     /// <summary>
     /// 方便静态类中获取EF上下文对象和值传递
     /// </summary>
-    [StructLayout(LayoutKind.Auto)]
     public static class WorkFlowDb
     {
         private static bool IsTenancy => WorkFlowGeneric.IsTenancy;
@@ -477,10 +475,10 @@ namespace TorveLix.Core.WorkFlow
                 if (restart)//将state更改草稿
                 {
                     //重启流程时要判断一下该表格的默认的状态，这样重启更改的状态才不会影响后续的流程处理
-                    var autipmDefaltStatus = WorkFlowContainer.GetFlowOptions(x => x.WorkTable == workTable)?.FirstOrDefault()?.DefaultAuditStatus;
+                    var defaultAuditStatus = WorkFlowContainer.GetFlowOptions(x => x.WorkTable == workTable)?.FirstOrDefault()?.DefaultAuditStatus;
                     //如果 默认为草稿或者属待提交直接更改，否则按照启动设置
-                    if (autipmDefaltStatus == AuditStatus.草稿 || autipmDefaltStatus == AuditStatus.待提交)
-                        workFlow.AuditStatus = (int)autipmDefaltStatus.Value;
+                    if (defaultAuditStatus == AuditStatus.草稿 || defaultAuditStatus == AuditStatus.待提交)
+                        workFlow.AuditStatus = (int)defaultAuditStatus.Value;
                 }
 
                 dbContext.UpdateRange(new List<Sys_WorkFlowTable> { workFlow }

@@ -42,8 +42,7 @@ namespace TorveLix.Core.WorkFlow
                 System.Console.WriteLine("流程表达式解析异常:" + ex.Message + ex.InnerException);
                 if (filters != null)
                 {
-                    var ex3 = filters.Create<T>();
-                    System.Func<T, bool> fun = ex3?.Compile();
+                    System.Func<T, bool> fun = filters.Create<T>()?.Compile();
                     // If Create returns null (no filter has a value), fun is null and the check is false.
                     return fun != null && entities.AsQueryable().Any(fun);
                 }
@@ -87,11 +86,11 @@ namespace TorveLix.Core.WorkFlow
                 {
                     if (!publicProperty.Contains(filter.Field))
                     {
-                        var ex2 = $"表【{EntityProperties.GetEntityTableName(typeof(T), false)}】不存在字段【{filter.Field}】";
-                        System.Console.WriteLine(ex2);
+                        var message = $"表【{EntityProperties.GetEntityTableName(typeof(T), false)}】不存在字段【{filter.Field}】";
+                        System.Console.WriteLine(message);
                         // Thrown rather than skipped, so a misspelled field fails the whole check
                         // instead of silently matching.
-                        throw new Exception(ex2);
+                        throw new Exception(message);
                     }
                     filter.Value = filter.Value.Trim();
                     var opt = LinqExpressionType.Equal;

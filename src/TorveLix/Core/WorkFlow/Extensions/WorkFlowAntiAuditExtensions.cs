@@ -113,15 +113,15 @@ namespace TorveLix.Core.WorkFlow.Extensions
             // The workflow context and the business entity context are obtained separately; the
             // combined save is done by WorkFlowDb.AntiUpdate, which receives the entity, reset
             // steps and log.
-            var service = WorkFlowDb.SysDb; // 初始化工作流服务
-            var service2 = WorkFlowDb.GetEntityDbContext<T>(); // 初始化业务实体服务
+            var sysDbContext = WorkFlowDb.SysDb; // 初始化工作流服务
+            var entityDbContext = WorkFlowDb.GetEntityDbContext<T>(); // 初始化业务实体服务
 
             // 获取当前用户信息
             UserInfo userInfo = UserContext.Current.UserInfo;
 
             // ========== 步骤6: 更新工作流状态为待审核(反审) ==========
             // 设置为待审核状态(用于反审)
-            WorkFlow_Table.AuditStatus = 2;
+            WorkFlow_Table.AuditStatus = (int)AuditStatus.待审核;
 
             // 设置当前步骤为反审的目标步骤
             WorkFlow_Table.CurrentStepId = step.StepId;
@@ -142,7 +142,7 @@ namespace TorveLix.Core.WorkFlow.Extensions
                 Auditor = userInfo.UserTrueName,                                             // 反审操作人姓名
                 AuditResult = antiData.AuditReason,                                          // 反审原因
                 Remark = msg ?? $"反审:{antiData.AuditReason ?? ""},退回节点[{WorkFlow_Table.StepName}]", // 反审备注
-                AuditStatus = 2,                                                             // 状态为待审核
+                AuditStatus = (int)AuditStatus.待审核,                                       // 状态为待审核
                 CreateDate = DateTime.Now,                                                   // 记录创建时间
                 StepName = WorkFlow_Table.StepName,                                          // 反审到的目标步骤名称
             };

@@ -136,7 +136,7 @@ namespace TorveLix.Core.WorkFlow.Extensions
             string nextStepId = null;
             // True while more than one approver row on the current step has not decided yet, e.g.
             // three countersign rows with one decided gives 2 pending, so true.
-            bool hasMultipleAudit = workFlow.Sys_WorkFlowTableStep.Where(x => x.StepId == workFlow.CurrentStepId && (x.AuditStatus == null || x.AuditStatus == 0)).Count() > 1;
+            bool hasMultipleAudit = workFlow.Sys_WorkFlowTableStep.Where(x => x.StepId == workFlow.CurrentStepId && (x.AuditStatus == null || x.AuditStatus == (int)AuditStatus.待审)).Count() > 1;
             var filter = WorkFlowContainer.GetFlowOptions(x => x.WorkFlow_Id == workFlow.WorkFlow_Id).FirstOrDefault()?.FilterList?.Where(x => x.StepId == currentStep.StepId)?.FirstOrDefault();
             var userInfo = ManageUser.UserContext.Current.UserInfo;
             bool isSign = workFlow.Sys_WorkFlowTableStep.Any(x => x.SourceType == "sign" && x.StepId == currentStep.StepId && x.AuditMethod.GetValueOrDefault() == 1);
@@ -161,12 +161,12 @@ namespace TorveLix.Core.WorkFlow.Extensions
             //审核通过，正常流转
             if (status == AuditStatus.审核通过 && flowWriteState == FlowWriteState.审批 && !string.IsNullOrEmpty(nextStepId) && nextStepId != currentStep.StepId)
             {
-                var nextStepIds = workFlow.Sys_WorkFlowTableStep.Where(x => x.StepId == nextStepId && string.IsNullOrEmpty(x.StepValue)).ToList();
-                if (nextStepIds.Any(x => x.StepType == 9))
+                var emptySteps = workFlow.Sys_WorkFlowTableStep.Where(x => x.StepId == nextStepId && string.IsNullOrEmpty(x.StepValue)).ToList();
+                if (emptySteps.Any(x => x.StepType == (int)StepType.uss))
                 {
                     return response.Error(LanguageContainer.Translator("发起人未设置下一个节点的审批人信息,请等待发起人设置审批人后再操作"));
                 }
-                else if (nextStepIds.Any(x => x.StepType == 10))
+                else if (emptySteps.Any(x => x.StepType == (int)StepType.sps))
                 {
                     return response.Error(LanguageContainer.Translator("请先设置下一个节点的审批人信息后再审批"));
                 }
@@ -177,7 +177,7 @@ namespace TorveLix.Core.WorkFlow.Extensions
             // still written.
             auditStep = workFlow.Sys_WorkFlowTableStep.Where(x =>
                 workFlow.CurrentStepId == x.StepId &&
-                (x.AuditStatus == null || x.AuditStatus == 0) &&
+                (x.AuditStatus == null || x.AuditStatus == (int)AuditStatus.待审) &&
                 WorkFlowManager.CheckAuditUserValue(x.StepType, x.StepValue)).FirstOrDefault();
             if (auditStep != null)
             {
@@ -298,8 +298,8 @@ namespace TorveLix.Core.WorkFlow.Extensions
                 // steps remain; this also covers staying on the same step during multi-approver
                 // review.
                 workFlow.CurrentStepId = nextStep.StepId;
-                autditProperty.SetValue(entity, 2);
-                workFlow.AuditStatus = 2;
+                autditProperty.SetValue(entity, (int)AuditStatus.待审核);
+                workFlow.AuditStatus = (int)AuditStatus.待审核;
             }
             else
             {
@@ -339,13 +339,13 @@ namespace TorveLix.Core.WorkFlow.Extensions
                 // Log status is overridden for these write states; plain rejections keep the
                 // decision's own status.
                 case FlowWriteState.回退上一级节点:
-                    log.AuditStatus = 2;
+                    log.AuditStatus = (int)AuditStatus.待审核;
                     break;
                 case FlowWriteState.重新开始:
                     log.AuditStatus = 0;
                     break;
                 case FlowWriteState.终止:
-                    log.AuditStatus = 5;
+                    log.AuditStatus = (int)AuditStatus.终止;
                     break;
             }
             //业务逻辑
@@ -415,15 +415,14 @@ namespace TorveLix.Core.WorkFlow.Extensions
             Sys_WorkFlowTableStep currentStep, AuditStatus status, string remark, FlowWriteState flowWriteState, bool isMultiAudit, string workFlowTableName = null) where T : class
         {
             WebResponseContent response = new WebResponseContent(true);
-            PropertyInfo auditProperty;
-            auditProperty = typeof(T).GetProperties().Where(x => x.Name.ToLower() == "auditstatus").FirstOrDefault();
+            PropertyInfo auditProperty = typeof(T).GetProperties().Where(x => x.Name.ToLower() == "auditstatus").FirstOrDefault();
             if (auditProperty == null)
             {
                 return response.Error($"表缺少审核状态字段：AuditStatus");
             }
             var sysDbContext = DBServerProvider.DbContext;
             //审核未通过或者驳回处理
-            string enFlow = null;
+            string rewindRemark = null;
             var userInfo = ManageUser.UserContext.Current.UserInfo;
             // Termination overrides any incoming status and ends the flow on both the flow record
             // and the document.
@@ -443,9 +442,9 @@ namespace TorveLix.Core.WorkFlow.Extensions
                     {
                         item.AuditStatus = null;
                         item.AuditId = null;
-                        item.AuditDate = null; ;
+                        item.AuditDate = null;
                         item.Auditor = null;
-                        item.Remark = null; ;
+                        item.Remark = null;
                     }
                     WorkFlowDb.UpdateWorkFlowTableSteps(preSteps, false);
                     // When the first previous step is the start step, the flow stays on the
@@ -466,14 +465,14 @@ namespace TorveLix.Core.WorkFlow.Extensions
                     {
                         x.AuditStatus = null;
                         x.AuditId = null;
-                        x.AuditDate = null; ;
+                        x.AuditDate = null;
                         x.Auditor = null;
-                        x.Remark = null; ;
+                        x.Remark = null;
                         WorkFlowDb.UpdateWorkFlowTableStep(x, false);
                     }
                 });
-                workFlow.AuditStatus = 2;
-                auditProperty.SetValue(entity, 2);
+                workFlow.AuditStatus = (int)AuditStatus.待审核;
+                auditProperty.SetValue(entity, (int)AuditStatus.待审核);
 
             }
             else if (flowWriteState == FlowWriteState.重新开始 || ((status == AuditStatus.审核未通过 && filterOptions.AuditRefuse == 2) || (status == AuditStatus.驳回 && filterOptions.AuditBack == 2)))
@@ -509,12 +508,12 @@ namespace TorveLix.Core.WorkFlow.Extensions
                     {
                         item.AuditStatus = null;
                         item.AuditId = null;
-                        item.AuditDate = null; ;
+                        item.AuditDate = null;
                         item.Auditor = null;
                     }
                     // The restart target is the lowest-OrderId node among those reset.
                     workFlow.CurrentStepId = nodeSteps.OrderBy(c => c.OrderId).Select(s => s.StepId).FirstOrDefault();
-                    workFlow.AuditStatus = isFormStatusConfig ? (int)defaultAuditStatus : 2;
+                    workFlow.AuditStatus = isFormStatusConfig ? (int)defaultAuditStatus : (int)AuditStatus.待审核;
                     WorkFlowDb.UpdateWorkFlowTableSteps(nodeSteps, false);
                 }
             }
@@ -522,11 +521,11 @@ namespace TorveLix.Core.WorkFlow.Extensions
             // with a null current step.
             if (AuditStatus.审核未通过 == status && filterOptions.AuditRefuse == 1)
             {
-                enFlow = "审批未通过,返回上一节点";
+                rewindRemark = "审批未通过,返回上一节点";
             }
             else if (AuditStatus.审核未通过 == status && filterOptions.AuditRefuse == 2)
             {
-                enFlow = "审批未通过,流程重新开始";
+                rewindRemark = "审批未通过,流程重新开始";
             }
             else if (AuditStatus.审核未通过 == status)
             {
@@ -535,11 +534,11 @@ namespace TorveLix.Core.WorkFlow.Extensions
             }
             else if (AuditStatus.驳回 == status && filterOptions.AuditBack == 1)
             {
-                enFlow = "审批被驳回,返回上一节点";
+                rewindRemark = "审批被驳回,返回上一节点";
             }
             else if (AuditStatus.驳回 == status && filterOptions.AuditBack == 2)
             {
-                enFlow = "审批被驳回,流程重新开始";
+                rewindRemark = "审批被驳回,流程重新开始";
             }
             else if (AuditStatus.驳回 == status)
             {
@@ -548,7 +547,7 @@ namespace TorveLix.Core.WorkFlow.Extensions
             }
             // The extra log entry is written only for back-one-step or restart, so these rewinds
             // appear in the history beside the decision log.
-            if (enFlow != null)
+            if (rewindRemark != null)
             {
                 //当审核状态为未通过/驳回，并且当前步骤配置审批通过/被驳回后重新开始/回退到上一步骤时，需要记录当前操作日志，比如配置审核通过之后重新开始
                 //当前配置为重新开始，那次审核操作会记录后回退上一步流程重新开始的审核日志
@@ -562,7 +561,7 @@ namespace TorveLix.Core.WorkFlow.Extensions
                     AuditId = userInfo.User_Id,
                     Auditor = userInfo.UserTrueName,
                     AuditResult = remark,
-                    Remark = enFlow,
+                    Remark = rewindRemark,
                     AuditStatus = (int)status,
                     CreateDate = DateTime.Now,
                     StepName = currentStep.StepName,
