@@ -116,8 +116,7 @@ namespace TorveLix.Core.FormWorkFlow
         {
             // The result is read without tracking, so changes to the returned step are never
             // saved. Null is returned when no step matches.
-            var query = DbContext.Set<Sys_FormWorkFlowStep>().AsNoTracking().Where(x => x.FormWorkFlow_Id == formWorkFlowId && x.StepId == stepId).FirstOrDefault();
-            return query;
+            return DbContext.Set<Sys_FormWorkFlowStep>().AsNoTracking().Where(x => x.FormWorkFlow_Id == formWorkFlowId && x.StepId == stepId).FirstOrDefault();
         }
 
 

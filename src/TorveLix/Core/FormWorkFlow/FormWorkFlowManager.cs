@@ -83,7 +83,7 @@ namespace TorveLix.Core.FormWorkFlow
                     return content.Error(errMsg, false);
             }
             //类型 1-3 的节点每个审批人一行（4、5、8 解析后也是 1-3）
-            flowApply.Sys_FormWorkFlowApplyStep = flowApply.Sys_FormWorkFlowApplyStep.SelectMany(x => x.StepType is 1 or 2 or 3 && x.StepValue?.Contains(',') == true
+            flowApply.Sys_FormWorkFlowApplyStep = flowApply.Sys_FormWorkFlowApplyStep.SelectMany(x => x.StepType is (int)StepType.user or (int)StepType.role or (int)StepType.department && x.StepValue?.Contains(',') == true
                 ? x.StepValue.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(value =>
                 {
                     var row = x.Serialize().DeserializeObject<Sys_FormWorkFlowApplyStep>();

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Threading.Tasks;using TorveLix.Core.ManageUser;
+using System.Threading.Tasks;
+using TorveLix.Core.ManageUser;
 using Microsoft.Extensions.Primitives;
 using TorveLix.Core.WorkFlow;
 using TorveLix.Entity.DomainModels;
@@ -21,7 +21,6 @@ using TorveLix.Core.DBManager;
 
 namespace TorveLix.Core.FormWorkFlow
 {
-    [StructLayout(LayoutKind.Auto, CharSet = CharSet.Unicode)]
     public static class FormWorkFlowNotify
     {
 
@@ -109,9 +108,8 @@ namespace TorveLix.Core.FormWorkFlow
             // With no recipients, neither the in-app message nor the email is sent.
             if (userIds == null || userIds.Count == 0)
                 return;
-            TorveLix.Core.SignalR.IMessageService msgService = HttpContext.Current.GetService<IMessageService>();
 
-            msgService.SendMessage(new MessageChannelData()
+            HttpContext.Current.GetService<IMessageService>().SendMessage(new MessageChannelData()
             {
                 Code = "",
                 UserIds = userIds,
@@ -142,7 +140,7 @@ namespace TorveLix.Core.FormWorkFlow
             IMailService mailService = HttpContext.Current.GetService<IMailService>();
             // All addresses go in one message as a comma-joined list, while the log joins them
             // with semicolons.
-            mailService.Send(string.Join(",", emails), title, title, true); ;
+            mailService.Send(string.Join(",", emails), title, title, true);
             Logger.AddAsync($"表单流程发送邮件,流程名称：{flowApply.Name},流程id:{flowApply.FormWorkFlow_Id},步骤:{nextStep?.StepName},步骤Id:{nextStep?.StepId},收件人:{string.Join(";", emails)}");
         }
 
@@ -158,10 +156,10 @@ namespace TorveLix.Core.FormWorkFlow
             }
             // Only a copy step whose StepId matches the next step's ParentId is notified, and only
             // the first such match.
-            var lockCCStep = flowApply.Sys_FormWorkFlowApplyStep.FirstOrDefault(x => x.StepId == nextStep.ParentId && x.StepAttrType == StepType.cc.ToString());
-            if (lockCCStep != null)
+            var ccStep = flowApply.Sys_FormWorkFlowApplyStep.FirstOrDefault(x => x.StepId == nextStep.ParentId && x.StepAttrType == StepType.cc.ToString());
+            if (ccStep != null)
             {
-                SendMail(flowApply, stepConfig, lockCCStep); ;
+                SendMail(flowApply, stepConfig, ccStep);
             }
         }
     }

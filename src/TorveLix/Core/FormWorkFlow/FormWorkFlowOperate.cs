@@ -268,17 +268,17 @@ namespace TorveLix.Core.FormWorkFlow
             };
         }
 
-        private static void SendUrgentMessage(Sys_FormWorkFlowApply flowApply, Sys_FormWorkFlowApplyStep nextStep)
+        private static void SendUrgentMessage(Sys_FormWorkFlowApply flowApply, Sys_FormWorkFlowApplyStep currentStep)
         {
             List<int> userIds = new List<int>();
-            foreach (Sys_FormWorkFlowApplyStep step in flowApply.Sys_FormWorkFlowApplyStep.Where(x => x.StepId == nextStep.StepId))
+            foreach (Sys_FormWorkFlowApplyStep step in flowApply.Sys_FormWorkFlowApplyStep.Where(x => x.StepId == currentStep.StepId))
                 userIds.AddRange(WorkFlowManager.GetAuditUserIds(step.StepType.GetValueOrDefault(), step.StepValue));
 
             userIds = userIds.Distinct().ToList();
             if (userIds.Count == 0)
                 return;
 
-            string content = $"有新的审批流程【{flowApply.Name}】,节点【{nextStep.StepName}】";
+            string content = $"有新的审批流程【{flowApply.Name}】,节点【{currentStep.StepName}】";
 
             HttpContext.Current.GetService<SignalR.IMessageService>().SendMessage(new SignalR.MessageChannelData()
             {

@@ -115,14 +115,14 @@ namespace TorveLix.Core.FormWorkFlow
                 else
                 {
                     //后加签当前节点的下级节点
-                    var parallelSteps = flowApply.Sys_FormWorkFlowApplyStep.Where(c => c.ParentId == currentSteps[0].StepId).ToList();
+                    var childSteps = flowApply.Sys_FormWorkFlowApplyStep.Where(c => c.ParentId == currentSteps[0].StepId).ToList();
                     foreach (var item in signInfo.Rows)
                     {
                         item.ParentId = currentSteps[0].StepId;
-                        item.NextStepId = parallelSteps.Count > 0 ? parallelSteps[0].StepId : currentSteps[0].NextStepId;
+                        item.NextStepId = childSteps.Count > 0 ? childSteps[0].StepId : currentSteps[0].NextStepId;
                     }
 
-                    foreach (var item in parallelSteps)
+                    foreach (var item in childSteps)
                         item.ParentId = signInfo.Rows[0].StepId;
 
                     foreach (var item in currentSteps)

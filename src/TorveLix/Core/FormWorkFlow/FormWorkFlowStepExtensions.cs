@@ -5,6 +5,7 @@ using TorveLix.Core.Helpers;
 using TorveLix.Core.ManageUser;
 using TorveLix.Core.Services;
 using TorveLix.Core.Utilities;
+using TorveLix.Core.WorkFlow;
 using TorveLix.Entity.DomainModels;
 
 namespace TorveLix.Core.FormWorkFlow
@@ -39,7 +40,7 @@ namespace TorveLix.Core.FormWorkFlow
                 {
                     if (item.StepType == 4)
                     {
-                        item.StepType = 3;
+                        item.StepType = (int)StepType.department;
                         item.StepValue = deptIds;
                         item.Remark = errMsg;
                     }
@@ -62,7 +63,7 @@ namespace TorveLix.Core.FormWorkFlow
                 {
                     if (item.StepType == 5)
                     {
-                        item.StepType = 2;
+                        item.StepType = (int)StepType.role;
                         item.StepValue = roleIds;
                         item.Remark = errMsg;
                     }
@@ -85,20 +86,20 @@ namespace TorveLix.Core.FormWorkFlow
                 {
                     if (item.StepType == 7)
                     {
-                        item.StepType = 2;
+                        item.StepType = (int)StepType.role;
                         item.StepValue = roleIds[^1].ToString();
                         item.Remark = errMsg;
                     }
                 }
             }
 
-            if (steps.Exists(x => x.StepType == 6))
+            if (steps.Exists(x => x.StepType == (int)StepType.applicant))
             {
                 foreach (var item in steps)
                 {
-                    if (item.StepType == 6)
+                    if (item.StepType == (int)StepType.applicant)
                     {
-                        item.StepType = 1;
+                        item.StepType = (int)StepType.user;
                         item.StepValue = userId.ToString();
                         item.Remark = errMsg;
                     }
@@ -154,7 +155,7 @@ namespace TorveLix.Core.FormWorkFlow
             }
 
             int stepType = typeObj.GetInt();
-            if (stepType != 1 && stepType != 2 && stepType != 3)
+            if (stepType != (int)StepType.user && stepType != (int)StepType.role && stepType != (int)StepType.department)
             {
                 errorMsg = LanguageContainer.Translator($"节点【{step.StepName}】字段类型配置错误");
                 return false;
