@@ -4,7 +4,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using TorveLix.Core.BaseProvider;
 using TorveLix.Core.Configuration;
 using TorveLix.Core.Const;
@@ -17,7 +16,6 @@ using TorveLix.Entity.DomainModels;
 
 namespace TorveLix.Core.Extensions
 {
-    [StructLayout(LayoutKind.Auto, CharSet = CharSet.Unicode)]
     public static class IdentitySqlCode
     {
         public static void CreateCode(Dictionary<string, object> mainData, string tableName, List<TableColumnField> tableColumns = null,string leftQuote = null, string rightQuote = null)
@@ -107,8 +105,6 @@ namespace TorveLix.Core.Extensions
             int currentIncrement = IdentityCode._counters.AddOrUpdate(cacheKey,
                 k =>
                 {
-                    var dbType = DbRelativeCache.GetDbType(dbService) ?? DBType.Name;
-                    var dbCurrentType = (DbCurrentType)Enum.Parse(typeof(DbCurrentType), dbType, ignoreCase: true);
                     return GetLastIncrementBySql(
                         dbService: dbService,
                         dbTableName: dbTableName,

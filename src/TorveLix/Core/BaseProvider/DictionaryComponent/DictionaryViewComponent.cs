@@ -4,7 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using TorveLix.Entity.DomainModels;
 
@@ -30,7 +29,6 @@ namespace TorveLix.Core.BaseProvider.DictionaryComponent
             //多个下拉框收集容器
             List<List<DictionaryList>> dictionaries = new List<List<DictionaryList>>();
 
-            StringBuilder sb = new StringBuilder(100);
             // The DbContext is resolved once per invocation and shared by every ID in the loop.
             var context = HttpContext.RequestServices.GetRequiredService<DbContext>();
             foreach (var item in dropDownIdsValue)

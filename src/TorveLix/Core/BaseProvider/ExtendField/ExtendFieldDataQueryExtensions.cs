@@ -38,8 +38,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
 
             // The filtered query is paged by distinct (TableKeyValue, DbServiceId) pairs, so Total
             // counts records, not stored field rows.
-            var dataDs = baseQuery;
-            var groupedDs = dataDs.GroupBy(x => new { x.TableKeyValue, x.DbServiceId }).Select(g => new { g.Key.TableKeyValue, g.Key.DbServiceId });
+            var groupedDs = baseQuery.GroupBy(x => new { x.TableKeyValue, x.DbServiceId }).Select(g => new { g.Key.TableKeyValue, g.Key.DbServiceId });
             result.Total = groupedDs.Count();
             if (result.Total == 0)
                 return result;

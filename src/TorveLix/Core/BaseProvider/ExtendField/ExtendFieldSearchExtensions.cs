@@ -163,7 +163,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
                 var query = rows;
                 var field = f.Name;
                 var display = (f.DisplayType ?? "like").ToLower();
-                var val = f.Value?.ToString() ?? "";
+                var val = f.Value ?? "";
                 // An empty value with "like" is skipped, as is a range value that is neither a
                 // number nor a date. Empty values in "=" mode still build a condition.
                 if (string.IsNullOrWhiteSpace(val) && display == "like") continue;

@@ -150,8 +150,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
             {
                 return;
             }
-            // Cast to object picks the non-generic range overload on the context.
-            Db.AddRange(list.Cast<object>());
+            Db.AddRange(list);
         }
 
         /// <summary>
@@ -176,7 +175,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
             {
                 return;
             }
-            Db.UpdateRange(list.Cast<object>());
+            Db.UpdateRange(list);
         }
 
         /// <summary>
@@ -201,7 +200,7 @@ namespace TorveLix.Core.BaseProvider.ExtendField
             {
                 return;
             }
-            Db.RemoveRange(list.Cast<object>());
+            Db.RemoveRange(list);
         }
 
         /// <summary>
