@@ -112,7 +112,7 @@ namespace TorveLix.Core.SignalR
                 token = tokenCache[platform_appid];
             }
             //先从缓存里面去查看下是否存在              
-            if (token == null || token.CreateTime.AddSeconds(Convert.ToDouble(1000)) < DateTime.Now)
+            if (token == null || token.CreateTime.AddSeconds(1000) < DateTime.Now)
             {
                 string grant_type = "client_credential";
                 var url = String.Format("{0}/cgi-bin/token?grant_type={1}&appid={2}&secret={3}", api, grant_type, platform_appid, platform_secret);//直接网络上获取json token信息   
