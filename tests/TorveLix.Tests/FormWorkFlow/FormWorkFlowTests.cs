@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using TorveLix.Core.EFDbContext;
+using TorveLix.Core.Enums;
 using TorveLix.Core.FormWorkFlow;
 using TorveLix.Core.Utilities;
 using TorveLix.Core.WorkFlow;
@@ -95,9 +96,9 @@ namespace TorveLix.Tests.FormWorkFlow
             throw new TimeoutException();
         }
 
-        static string Message(List<JObject> received, int type, string content)
+        static string Message(List<JObject> received, NotificationType type, string content)
         {
-            lock (received) return received.FirstOrDefault(x => (int)x.GetValue("notificationType", StringComparison.OrdinalIgnoreCase) == type && ((string)x.GetValue("content", StringComparison.OrdinalIgnoreCase)).Contains(content))?.ToString();
+            lock (received) return received.FirstOrDefault(x => (int)x.GetValue("notificationType", StringComparison.OrdinalIgnoreCase) == (int)type && ((string)x.GetValue("content", StringComparison.OrdinalIgnoreCase)).Contains(content))?.ToString();
         }
 
         static string Mail(int userId) => FlowTest.MailTo($"ff{userId}{Run}@test.local");
@@ -193,7 +194,7 @@ namespace TorveLix.Tests.FormWorkFlow
             Guid id = await Submit(host, Flow(host, N("n1", 2, "61")));
             Assert.True((await As(host, Applicant, () => Task.FromResult(FormWorkFlowOperate.UrgentAudit(new object[] { id.ToString() })))).Status);
             Assert.Equal($"ff{Applicant}{Run},催办了流程", Logs(host, id).Last().Remark);
-            await WaitFor(() => Message(received, 1, "节点【n1】"));
+            await WaitFor(() => Message(received, NotificationType.审批, "节点【n1】"));
         }
 
         [Theory, InlineData("MySql"), InlineData("PgSql")]
@@ -253,13 +254,13 @@ namespace TorveLix.Tests.FormWorkFlow
             var connections = new List<HubConnection>();
             foreach (var item in received) connections.Add(await Listen(host, item.Key, item.Value));
             Guid id = await Submit(host, Flow(host, N("n1", 1, "6002"), N("c1", 1, "6007", attr: "cc"), N("n2", 1, "6004", mail: 1)));
-            await WaitFor(() => Message(received[U2], 2, "节点【n1】"));
+            await WaitFor(() => Message(received[U2], NotificationType.业务流程提醒, "节点【n1】"));
             await Audit(host, U2, id, AuditStatus.审核通过);
-            await WaitFor(() => Message(received[U7], 3, "节点【c1】"));
-            await WaitFor(() => Message(received[U4], 2, "节点【n2】"));
+            await WaitFor(() => Message(received[U7], NotificationType.业务流程抄送, "节点【c1】"));
+            await WaitFor(() => Message(received[U4], NotificationType.业务流程提醒, "节点【n2】"));
             await WaitFor(() => Mail(U4));
             await Audit(host, U4, id, AuditStatus.审核通过);
-            await WaitFor(() => Message(received[Applicant], 2, "审批流程【审核通过】,审批结果：【ok】"));
+            await WaitFor(() => Message(received[Applicant], NotificationType.业务流程提醒, "审批流程【审核通过】,审批结果：【ok】"));
             await WaitFor(() => Mail(Applicant));
             foreach (var connection in connections) await connection.DisposeAsync();
         }

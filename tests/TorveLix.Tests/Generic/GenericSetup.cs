@@ -5,6 +5,7 @@ using TorveLix.Core.BaseProvider.DictionaryComponent;
 using TorveLix.Core.Configuration;
 using TorveLix.Core.Dapper;
 using TorveLix.Core.EFDbContext;
+using TorveLix.Core.ManageUser;
 using TorveLix.Core.Models;
 using TorveLix.Core.UserManager;
 using TorveLix.Entity.DomainModels;
@@ -64,7 +65,7 @@ CREATE TABLE `gen_str` (`Code` varchar(36) PRIMARY KEY, `Title` varchar(50), `Re
                 IdentityCode.Reload(ctx);
                 return 0;
             });
-            setup.Admin = host.ClientFor(host.SaveUser(AdminId, "genadmin", 1, 1));
+            setup.Admin = host.ClientFor(host.SaveUser(AdminId, "genadmin", 1, UserContext.SuperAdminRoleId));
             setup.User = host.ClientFor(host.SaveUser(UserId, "genuser", 1, 2));
             return setup;
         }
